@@ -1,0 +1,9 @@
+namespace Reason {
+    //// ////////////////////////////////////////////////////////////////////////
+    /// <summary>
+    /// represent an atom
+    /// </summary>
+    public class Atom : Field {
+
+    }
+}

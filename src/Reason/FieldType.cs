@@ -1,0 +1,4 @@
+namespace Reason {
+  public enum FieldType { SymbolType, BooleanType, NumericType, 
+                          StringType, VariableType, FactType, DataType };
+}

@@ -1,0 +1,3 @@
+namespace VELRINIX {
+  public enum AltitudeValue { VLow, Low, LMed, HMed, High, VHigh };
+}

@@ -1,0 +1,4 @@
+namespace VELRINIX {
+  public enum CategoryValue { XNoCategory = -1, 
+	                      XOrganizationValue, XSeacraftValue, XAircraftValue };
+}

@@ -1,0 +1,4 @@
+namespace VELRINIX {
+  public enum CraftValue { XNoCraft = -1,
+                           XSeacraft, XAircraft, XSpacecraft, XGroundcraft, XCybercraft};
+}

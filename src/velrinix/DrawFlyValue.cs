@@ -1,0 +1,3 @@
+namespace VELRINIX {
+  public enum DrawFlyValue { FlyTo, Attack, Patrol, Land };
+}

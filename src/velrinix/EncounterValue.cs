@@ -1,0 +1,3 @@
+namespace VELRINIX {
+  public enum EncounterValue { None, Visual, Radar, Sonar};
+}

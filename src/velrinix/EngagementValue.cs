@@ -1,0 +1,3 @@
+namespace VELRINIX {
+  public enum EngagementValue { None, Sinking, MobilityKill, FirepowerKill, BothKill };
+}

@@ -1,0 +1,4 @@
+namespace VELRINIX {
+  public enum LoadValue { XNoCraft = -1,
+                          XGun, XMissile, XTorpedo, XBomb};
+}

@@ -1,0 +1,3 @@
+namespace VELRINIX {
+  public enum MacroType { SubMacro, SurfMacro, AirMacro };
+}

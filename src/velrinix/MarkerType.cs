@@ -1,0 +1,3 @@
+namespace VELRINIX {
+  public enum MarkerType { XPortMarker, XAirBaseMarker, XMissileSiteMarker, XLocationMarker };
+}

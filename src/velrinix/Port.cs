@@ -1,0 +1,60 @@
+using Classic;
+using System.Collections.Generic;
+using System.IO;
+
+namespace VELRINIX
+{
+	public class Port : Marker
+	{
+		private const int DefaultSize = 30;
+
+		public Port() : base(MarkerType.XPortMarker)
+		{
+			this._size = 30;
+		}
+
+		public override bool Read(TextReader istr, List<Load> loads, int version)
+		{
+			if (!StreamIO.Read(istr, out this._force) || !this._coor.Read(istr))
+			{
+				return false;
+			}
+			this._size = 30;
+			this._damage = 0;
+			if (version >= 13)
+			{
+				if (!StreamIO.Read(istr, out this._size) || !StreamIO.Read(istr, out this._damage))
+				{
+					return false;
+				}
+			}
+			this._flags = 0;
+			if (version >= 10 && !StreamIO.Read(istr, out this._flags))
+			{
+				return false;
+			}
+			istr.Read();
+			this._name = istr.ReadLine();
+			return true;
+		}
+
+		public override bool Write(TextWriter ostr)
+		{
+			ostr.Write(this._force);
+			ostr.Write(' ');
+			if (!this._coor.Write(ostr))
+			{
+				return false;
+			}
+			ostr.Write(' ');
+			ostr.Write(this._size);
+			ostr.Write(' ');
+			ostr.Write(this._damage);
+			ostr.Write(' ');
+			ostr.Write(this._flags);
+			ostr.Write(' ');
+			ostr.WriteLine(this._name);
+			return true;
+		}
+	}
+}

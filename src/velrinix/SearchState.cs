@@ -1,0 +1,3 @@
+namespace VELRINIX {
+  public enum SearchState { NotSearched, IsSearched, DoneSearched };
+}

@@ -1,0 +1,3 @@
+namespace VELRINIX {
+  public enum ShipSizeValue { VeryLarge, Large, Medium, Small, VerySmall, Periscope };
+}
