@@ -479,5 +479,6 @@ namespace VELRINIX
 		private const double Cx = 0.28867513459481287;
 		private const double Cy = 0.5;
 		private const double S = 0.5773502691896257;
+		public const double SIN_60 = 0.8660254037844386;
 	}
 }

@@ -6,7 +6,7 @@ using Reason;
 
 namespace VELRINIX
 {
-    public class Rules
+    public class Rules : Reason.Engine
     {
         public Rules()
         {

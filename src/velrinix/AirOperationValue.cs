@@ -1,4 +1,5 @@
 namespace VELRINIX {
   public enum AirOperationValue { Strike, DCA, OCA, ASW, ASuW, EA, 
-				  AEW, SEAD, CAS, ISR, AAR, CSAR, Airlift };
+				  AEW, SEAD, CAS, ISR, AAR, CSAR, Airlift,
+				  AWACS = AEW };
 }

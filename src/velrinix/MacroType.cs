@@ -1,3 +1,4 @@
 namespace VELRINIX {
-  public enum MacroType { SubMacro, SurfMacro, AirMacro };
+  public enum MacroType { SubMacro, SurfMacro, AirMacro,
+    UwMacro = SubMacro };
 }

@@ -1,3 +1,4 @@
 namespace VELRINIX {
-  public enum SideValue { XNoSide = -1, XSideA = 0, XSideB=1 };
+  public enum SideValue { XNoSide = -1, XSideA = 0, XSideB=1,
+    XBlue = XSideA, XRed = XSideB };
 }

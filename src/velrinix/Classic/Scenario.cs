@@ -30,18 +30,18 @@ namespace VELRINIX
 				Action<List <Encounter>> compare, was;
 				do
 				{
-					was = q;
+					was = _encounter_report;
 					compare = (Action<List <Encounter>>) Delegate.Combine (was, value);
-				} while (was != Interlocked.CompareExchange (ref q, compare, was));
+				} while (was != Interlocked.CompareExchange (ref _encounter_report, compare, was));
 			}
 			remove
 			{
 				Action<List <Encounter>> compare, was;
 				do
 				{
-					was = q;
+					was = _encounter_report;
 					compare = (Action<List <Encounter>>) Delegate.Remove (was, value);
-				} while (was != Interlocked.CompareExchange (ref q, compare, was));
+				} while (was != Interlocked.CompareExchange (ref _encounter_report, compare, was));
 			}
 		}
 
@@ -52,18 +52,18 @@ namespace VELRINIX
 				Action<List <Engagement>> compare, was;
 				do
 				{
-					was = r;
+					was = _engagement_report;
 					compare = (Action<List <Engagement>>) Delegate.Combine (was, value);
-				} while (was != Interlocked.CompareExchange (ref r, compare, was));
+				} while (was != Interlocked.CompareExchange (ref _engagement_report, compare, was));
 			}
 			remove
 			{
 				Action<List <Engagement>> compare, was;
 				do
 				{
-					was = r;
+					was = _engagement_report;
 					compare = (Action<List <Engagement>>) Delegate.Remove (was, value);
-				} while (was != Interlocked.CompareExchange (ref r, compare, was));
+				} while (was != Interlocked.CompareExchange (ref _engagement_report, compare, was));
 			}
 		}
 
@@ -80,17 +80,17 @@ namespace VELRINIX
 				_logic.Restart ();
 				_logic.Assert ("(Rule Detection)");
 				SetEncounters ();
-				if (q != null && _encounters.Count != 0)
+				if (_encounter_report != null && _encounters.Count != 0)
 				{
 					CleanupEncounters ();
-					q (_encounters);
+					_encounter_report (_encounters);
 				}
 				SetEncounterDetect ();
 				CheckEngagements ();
 				BuildEngagements ();
-				if (r != null && _engagements.Count != 0)
+				if (_engagement_report != null && _engagements.Count != 0)
 				{
-					r (_engagements);
+					_engagement_report (_engagements);
 				}
 				ApplyEngagements (changed_hex, hits);
 			}
@@ -223,7 +223,7 @@ namespace VELRINIX
 					    (!submerged && load.HasFlag (2)))
 					{
 						BuildSeaEngagement (engagement, i);
-						if (load.Type != LoadType.Gun) counter.Count [i]--;
+						if (load.Type != LoadValue.XGun) counter.Count [i]--;
 					}
 				}
 			}

@@ -238,7 +238,7 @@ namespace VELRINIX
                 {
                     continue;
                 }
-                if (l.Type != LoadType.Gun)
+                if (l.Type != LoadValue.XGun)
                 {
                     counter.Count [i] -= 1;
                 }

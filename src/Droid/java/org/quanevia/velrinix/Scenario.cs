@@ -484,10 +484,6 @@ namespace VELRINIX {
 			}
 		}
 
-		public List<Macro> Macros { get { return _macros; } }
-		public List<AirOperation> AirOperations { get { return _air_operations; } }
-		public double[] Losses { get { return _losses; } }
-		public List<Objective> Objectives { get { return _objectives; } }
 
 
 		private void WriteCounters(TextWriter ostr) {
