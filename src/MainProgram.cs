@@ -19,6 +19,7 @@ namespace VELRINIX
 		const int XVictoryItem = 4;
 		const int XCallerItem = 5;
 		const int XHelpItem = 6;
+		const int XServerItem = 7;
 
 		MainLayout _view;
 
@@ -291,6 +292,7 @@ namespace VELRINIX
 			menu.Add(0x00, XAdvanceItem, 0x00, "Advance");
 			menu.Add(0x00, XVictoryItem, 0x00, "Victory");
 			menu.Add(0x00, XCallerItem, 0x00, "Caller");
+			menu.Add(0x00, XServerItem, 0x00, "Server");
 			menu.Add(0x00, XHelpItem, 0x00, "Help");
 			return true;
 		}
@@ -300,6 +302,7 @@ namespace VELRINIX
 			base.OnPrepareOptionsMenu(menu);
 			IMenuItem item = menu.FindItem(XCallerItem);
 			item.SetTitle(_view.IsCaller() ? "> Caller" : "Caller");
+			menu.FindItem(XServerItem).SetTitle(_view.IsServer() ? "> Server" : "Server");
 			return true;
 		}
 
@@ -326,6 +329,9 @@ namespace VELRINIX
 					return true;
 				case 0x06:
 					_view.OnHelp();
+					return true;
+				case 0x07:
+					_view.OnServer();
 					return true;
 			}
 			return false;

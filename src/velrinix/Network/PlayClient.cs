@@ -229,7 +229,7 @@ namespace Play
         _socket.Close();
       _socket = null;
       if(_thread != null)
-        _thread.Abort();
+        _thread.Interrupt();
       _thread = null;
     }
     #endregion

@@ -1,0 +1,79 @@
+using System.Collections.Concurrent;
+using System.Threading;
+using Play;
+using Xunit;
+
+public class NetworkTests
+{
+	// what one player's client receives, each message copied out of the client's buffer
+	class Inbox
+	{
+		BlockingCollection<byte[]> _messages = new BlockingCollection<byte[]>();
+		public void Process(byte[] buffer, int idx)
+		{
+			int end = idx;
+			while (buffer[end] != 0) end++;
+			byte[] copy = new byte[end - idx + 1];
+			System.Array.Copy(buffer, idx, copy, 0, copy.Length);
+			_messages.Add(copy);
+		}
+		public byte[] Next(PlayMessage expected)
+		{
+			byte[] message;
+			Assert.True(_messages.TryTake(out message, 5000), "no " + expected);
+			Assert.Equal(expected, (PlayMessage)message[0]);
+			return message;
+		}
+	}
+
+	static PlayClient Join(PlayServer server, Inbox inbox, string player)
+	{
+		PlayClient client = new PlayClient("VELRINIX", inbox.Process, 4096);
+		for (int tries = 0; ; tries++) {
+			try { client.Connect("localhost", 19253); break; }
+			catch (System.Net.Sockets.SocketException) { if (tries == 50) throw; Thread.Sleep(100); }
+		}
+		client.SetPlayerName(player);
+		return client;
+	}
+
+	[Fact]
+	public void ServerListsSessionsAndRelaysBetweenPlayers()
+	{
+		PlayServer server = new PlayServer(19253, null, 4096);
+		Inbox ann_inbox = new Inbox(), bob_inbox = new Inbox();
+		PlayClient ann = Join(server, ann_inbox, "Ann");
+		try {
+			int idx = 1;
+			Assert.Empty(ann.EnumSessions(ann_inbox.Next(PlayMessage.SESSIONS), ref idx));
+			Assert.True(ann.HostSession("Strait"));
+			Assert.True(ann.IsHost);
+
+			PlayClient bob = Join(server, bob_inbox, "Bob");
+			idx = 1;
+			var sessions = bob.EnumSessions(bob_inbox.Next(PlayMessage.SESSIONS), ref idx);
+			Assert.Single(sessions);
+			Assert.Equal("Strait", sessions[0].Name);
+			Assert.True(bob.JoinSession(sessions[0].Id));
+			Assert.False(bob.IsHost);
+
+			int new_id = -1;
+			idx = 1;
+			Assert.Equal("Bob", ann.OtherPlayer(ann_inbox.Next(PlayMessage.NEWPLAYER), ref idx, ref new_id));
+			Assert.Equal(bob.PlayerId, new_id);
+
+			Assert.True(bob.SendData(-1, "ORDER 1 2"));
+			Assert.Equal("ORDER 1 2", Util.Message(ann_inbox.Next(PlayMessage.DATA), 1));
+			Assert.True(ann.SendData(new_id, "TIME 3"));
+			Assert.Equal("TIME 3", Util.Message(bob_inbox.Next(PlayMessage.DATA), 1));
+
+			bob.Close();
+			idx = 1;
+			Assert.Equal("Bob", ann.OtherPlayer(ann_inbox.Next(PlayMessage.LOSTPLAYER), ref idx, ref new_id));
+		}
+		finally {
+			ann.Close();
+			server.Close();
+		}
+	}
+}
