@@ -3,6 +3,3 @@ namespace Android.Graphics.Drawables { internal static class NamespaceMarker { }
 namespace Android.Runtime { public static class NamespaceMarker { } }
 namespace Android.Text { public static class NamespaceMarker { } }
 namespace Java.Net { public static class NamespaceMarker { } }
-namespace Android.Content { public static class NamespaceMarker { } }
-namespace Android.Content.Res { public static class NamespaceMarker { } }
-namespace Android.Graphics { public static class NamespaceMarker { } }

@@ -1,0 +1,11 @@
+// Stand-in for Mono.Android (the Android device's framework): Android.Net.
+namespace Android.Net
+{
+    public class Uri : Java.Lang.Object
+    {
+        private readonly string _text;
+        private Uri(string text) { _text = text; }
+        public static Uri Parse(string uriString) { return new Uri(uriString); }
+        public override string ToString() { return _text; }
+    }
+}
