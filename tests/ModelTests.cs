@@ -3,6 +3,9 @@ using Reason;
 using VELRINIX;
 using Xunit;
 
+// the readers share one static StringBuilder (Classic.StreamIO), so tests run one at a time
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class ModelTests
 {
 	const string RuleBase =

@@ -8,9 +8,8 @@ namespace Android.App
 {
     public class Dialog : Java.Lang.Object
     {
-        public bool IsShowing { get; private set; }
-        public void Show() { IsShowing = true; DeviceHost.Shown(this, true); }
-        public void Dismiss() { IsShowing = false; DeviceHost.Shown(this, false); }
+        public void Show() { DeviceHost.Shown(this, true); }
+        public void Dismiss() { DeviceHost.Shown(this, false); }
     }
 
     public class AlertDialog : Dialog

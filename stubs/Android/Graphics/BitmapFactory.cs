@@ -84,18 +84,10 @@ namespace Android.Graphics
             return names;
         }
 
-        // VELRINIX_APP_DIR, else the first folder holding Resources/drawable up from the program's folder.
+        // Resources/drawable of the app folder that the device found
         private static string DrawableDir()
         {
-            string app_dir = Environment.GetEnvironmentVariable("VELRINIX_APP_DIR");
-            if (!string.IsNullOrEmpty(app_dir)) return System.IO.Path.Combine(app_dir, "Resources", "drawable");
-
-            for (DirectoryInfo dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-            {
-                string drawable = System.IO.Path.Combine(dir.FullName, "Resources", "drawable");
-                if (Directory.Exists(drawable)) return drawable;
-            }
-            throw new DirectoryNotFoundException("No Resources/drawable folder above " + AppContext.BaseDirectory + " (set VELRINIX_APP_DIR)");
+            return System.IO.Path.Combine(Android.App.DeviceHost.AppDir, "Resources", "drawable");
         }
     }
 }

@@ -1922,6 +1922,9 @@ namespace VELRINIX
                 if (_info.Selected[ix] && InCommand(counter) && org.IsSeaUnit()) {
                     EditSeaOrders((SeaCounter)counter, _chart.Hot);
                 }
+                if (_info.Selected[ix] && InCommand(counter) && org.IsAirUnit()) {
+                    EditAirOrders((AirCounter)counter, _chart.Hot);
+                }
             }
         }
 
@@ -2112,6 +2115,10 @@ namespace VELRINIX
                 if (_info.Selected[ix] && InCommand(counter)) {
                     if (org.IsSeaUnit() && counter.HasFlag(1u)) {
                         MakeSeaOrder(ref ix);
+                        return;
+                    }
+                    if (org.IsAirUnit()) {
+                        MakeAirOrder(ref ix);
                         return;
                     }
                     ix++;
