@@ -942,7 +942,7 @@ namespace VELRINIX
                 for (int y = 0; y < Height; y++)
                 {
                     _ahex.Set(x, y);
-                    AdvanceUnits(_ahex, is_sea, changed_hex, hits, shots);
+                    AdvanceUnits(new HexCoor(_ahex), is_sea, changed_hex, hits, shots);
                 }
             }
         }
@@ -954,7 +954,7 @@ namespace VELRINIX
                 for (int y = 0; y < Height; y++)
                 {
                     _ahex.Set(x, y);
-                    AdvanceSeaShots(_ahex, changed_hex, shots);
+                    AdvanceSeaShots(new HexCoor(_ahex), changed_hex, shots);
                 }
             }
         }

@@ -228,8 +228,6 @@ namespace Play
       if(_socket != null)
         _socket.Close();
       _socket = null;
-      if(_thread != null)
-        _thread.Interrupt();
       _thread = null;
     }
     #endregion

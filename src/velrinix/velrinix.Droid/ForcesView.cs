@@ -1704,7 +1704,7 @@ namespace VELRINIX
         {
             float yoff = Scale * pixel_y - TopEdge;
 
-            int index = (int)(yoff - XHitStart) / XHitDelta;
+            int index = (int)(yoff + XHitDelta - 12 - XHitStart) / XHitDelta;
 
             if (index >= _hits.Count || index < 0)
                 return -1;

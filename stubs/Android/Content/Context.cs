@@ -46,7 +46,7 @@ namespace Android.Content
         public Stream OpenFileOutput(string name, FileCreationMode mode)
         {
             Directory.CreateDirectory(FilesDir);
-            return File.Create(Path.Combine(FilesDir, name));
+            return new FileStream(Path.Combine(FilesDir, name), FileMode.Create, FileAccess.Write, FileShare.ReadWrite); // as Java: no lock against an open reader
         }
 
         public ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode) { return new SharedPreferences(name); }

@@ -2261,7 +2261,7 @@ namespace VELRINIX
                 Counter counter = _control.Counters(_chart.Hot)[ix];
                 BaseItem unit = counter.Base;
                 if (_info.Selected[ix]) {
-                    return false;
+                    return unit.IsAirUnit();
                 }
             }
             return false;
