@@ -1291,6 +1291,7 @@ namespace VELRINIX
 		private void ProcessNewHost(byte[] buffer, int idx)
 		{
 			Console.WriteLine("Process: New Host");
+			_play_client.NewHost(buffer, ref idx);
 		}
 
 		private void ProcessLostPlayer(byte[] buffer, int idx)
