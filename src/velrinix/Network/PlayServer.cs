@@ -421,11 +421,6 @@ namespace Play
     {
       if(_listener != null)
         _listener.Stop();
-      if(_listen != null)
-        _listen.Interrupt();
-      for(int j = 0; j < MaxPlayer; ++j)
-        if(_reader[j] != null)
-          _reader[j].Interrupt();
     }
     #endregion
   }
