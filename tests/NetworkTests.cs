@@ -24,13 +24,22 @@ public class NetworkTests
 			Assert.Equal(expected, (PlayMessage)message[0]);
 			return message;
 		}
+		// true once the relayed data arrives, passing over the messages before it
+		public bool Receives(string data)
+		{
+			byte[] message;
+			while (_messages.TryTake(out message, 5000))
+				if ((PlayMessage)message[0] == PlayMessage.DATA && Util.Message(message, 1) == data)
+					return true;
+			return false;
+		}
 	}
 
-	static PlayClient Join(PlayServer server, Inbox inbox, string player)
+	static PlayClient Join(PlayServer server, Inbox inbox, string player, int port = 19253)
 	{
-		PlayClient client = new PlayClient("VELRINIX", inbox.Process, 4096);
+		PlayClient client = new PlayClient("VELRINIX", inbox.Process, 65536);
 		for (int tries = 0; ; tries++) {
-			try { client.Connect("localhost", 19253); break; }
+			try { client.Connect("localhost", port); break; }
 			catch (System.Net.Sockets.SocketException) { if (tries == 50) throw; Thread.Sleep(100); }
 		}
 		client.SetPlayerName(player);
@@ -72,6 +81,47 @@ public class NetworkTests
 			Assert.Equal("Bob", ann.OtherPlayer(ann_inbox.Next(PlayMessage.LOSTPLAYER), ref idx, ref new_id));
 		}
 		finally {
+			ann.Close();
+			server.Close();
+		}
+	}
+
+	// each connection has its own reader thread: players joining and leaving while another's turn is relayed
+	// must not take the server down
+	[Fact]
+	public void RelayCarriesOnWhilePlayersJoinAndLeave()
+	{
+		PlayServer server = new PlayServer(19254, null, 65536);
+		Inbox ann_inbox = new Inbox(), bob_inbox = new Inbox();
+		PlayClient ann = Join(server, ann_inbox, "Ann", 19254);
+		PlayClient bob = null;
+		try {
+			int idx = 1;
+			ann.EnumSessions(ann_inbox.Next(PlayMessage.SESSIONS), ref idx);
+			Assert.True(ann.HostSession("Strait"));
+			bob = Join(server, bob_inbox, "Bob", 19254);
+			idx = 1;
+			int session = bob.EnumSessions(bob_inbox.Next(PlayMessage.SESSIONS), ref idx)[0].Id;
+			Assert.True(bob.JoinSession(session));
+
+			PlayClient sender = bob;
+			Thread turn = new Thread(() => { for (int n = 0; n < 5000; n++) { sender.SendData(-1, "TURN " + n); if (n % 20 == 0) Thread.Sleep(1); } });
+			turn.Start();
+			for (int n = 0; n < 50; n++) {
+				Inbox carl_inbox = new Inbox();
+				PlayClient carl = Join(server, carl_inbox, "Carl", 19254);
+				idx = 1;
+				carl.EnumSessions(carl_inbox.Next(PlayMessage.SESSIONS), ref idx);
+				Assert.True(carl.JoinSession(session));
+				Thread.Sleep(2);
+				carl.Close();
+			}
+			turn.Join();
+			Assert.True(bob.SendData(-1, "LAST"));
+			Assert.True(ann_inbox.Receives("LAST"));
+		}
+		finally {
+			if (bob != null) bob.Close();
 			ann.Close();
 			server.Close();
 		}

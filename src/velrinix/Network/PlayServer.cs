@@ -294,7 +294,8 @@ namespace Play
         {
           for(int j = 0; j < _stream_idx[network_id]; ++j)
           {
-            Process(network_id, buffer, j);
+            lock(_players)
+              Process(network_id, buffer, j);
             while(buffer[j] != 0)
               ++j;
           }
@@ -303,7 +304,8 @@ namespace Play
       }
 
       Report("End of Stream: " + network_id);
-      Close(network_id);
+      lock(_players)
+        Close(network_id);
     }
 
     private void Close(int network_id)
