@@ -1856,8 +1856,10 @@ namespace VELRINIX
                 act.Window.ClearFlags(WindowManagerFlags.KeepScreenOn);
                 _play_server.Close();
                 _play_server = null;
-                _play_client.Close();
-                _play_client = null;
+                if (_play_client != null) {
+                    _play_client.Close();
+                    _play_client = null;
+                }
             }
             else if (IsCaller()) {
                 act.Window.ClearFlags(WindowManagerFlags.KeepScreenOn);
@@ -1956,8 +1958,10 @@ namespace VELRINIX
                 act.Window.ClearFlags(WindowManagerFlags.KeepScreenOn);
                 _play_server.Close();
                 _play_server = null;
-                _play_client.Close();
-                _play_client = null;
+                if (_play_client != null) {
+                    _play_client.Close();
+                    _play_client = null;
+                }
                 return;
             }
             act.Window.AddFlags(WindowManagerFlags.KeepScreenOn);
