@@ -38,18 +38,21 @@ public class AirJobTests
             "menu Air Operation", "dialog", "button positive", "dialog",     // Ground Strike lists no location at 0407
             "tap 1136 416", "wait 300",                                       // hex 0907, on screen
             "menu Air Operation", "click 9", "dialog", "item 1", "button positive",
-            "dialog", "click 17", "button positive", "dialog");
+            "dialog", "click 17", "button positive", "dialog",
+            "menu Air Operation", "click 9", "dialog", "click 23", "dialog", "button negative");   // again, at +0 and +3 hrs
         string[] dialogs = output.Split("dialog: ").Skip(1).ToArray();
         Assert.StartsWith("Air Operation Dialog", dialogs[0]);
         Assert.DoesNotContain("row 1", dialogs[0]);
         Assert.StartsWith("none", dialogs[1]);                               // OK with no location does nothing
-        Assert.Contains("row 1: CVN Lincoln (0/20 aircraft) at 0407", dialogs[2]);
+        Assert.Contains("row 1: CVN Lincoln (20/20 aircraft) at 0407", dialogs[2]);   // VFA-1 and VFA-2 allocated
         Assert.StartsWith("Package Dialog", dialogs[3]);
         Assert.Contains("\"Offensive Counter Air (OCA)\"", dialogs[3]);
         Assert.StartsWith("none", dialogs[4]);
         // side 0, from 0407 to 0907, OCA, radius 3, risk 2, at +0 hrs, one package: 4 of VFA-2 (OB index 5)
         Assert.Single(battle.Split('\n'), line => line.StartsWith("7 "));
         Assert.Contains("\n7 0 4 7 9 7 2 3 2 0 0 1 2 4 5 0", battle);
+        Assert.Contains("row 1: CVN Lincoln (16/16 aircraft) at 0407", dialogs[5]);   // the 4 committed at +0 hrs
+        Assert.Contains("row 1: CVN Lincoln (20/20 aircraft) at 0407", dialogs[6]);
     }
 
     [Fact]
@@ -87,11 +90,11 @@ public class AirJobTests
     }
 
     // An air counter belongs to the sea counter before it in the hex (Scenario.Carrier, the Air Operation
-    // dialog's locations): that must be the carrier its record names.
+    // dialog's locations): that must be the carrier its record names. The air dialogs read each unit's allocation.
     [Theory]
     [InlineData("TUTORIAL_03_AIR.scn")]
     [InlineData("TUTORIAL_04_CAPSTONE.scn")]
-    public void EachCarriedAircraftFollowsItsCarrier(string scenario)
+    public void EachCarriedAircraftFollowsItsCarrierAndEachAirUnitIsAllocated(string scenario)
     {
         string assets = Path.Combine(DeviceHost.AppDir, "Assets");
         Control control = new Control(name => File.Exists(Path.Combine(assets, name))
@@ -102,11 +105,15 @@ public class AirJobTests
         for (int x = 0; x < control.Width; x++)
             for (int y = 0; y < control.Height; y++)
                 foreach (AirCounter counter in control.Counters(new HexCoor(x, y)).OfType<AirCounter>())
+                {
                     if (counter.SeaBase != null)
                     {
                         Assert.Same(counter.SeaBase, control.Carrier(counter, new HexCoor(x, y)));
                         carried++;
                     }
+                    for (int slot = 0; slot < 29; slot++)                     // takeoff +0..+21 hrs on each turn of the day
+                        Assert.InRange(counter.Allocated(slot), 1, counter.Number);
+                }
         Assert.True(carried >= 3);
     }
 }
