@@ -4,11 +4,12 @@ namespace Play
 {
   public static class Util
   {
-    private static StringBuilder _builder = new StringBuilder();
+    [System.ThreadStatic]
+    private static StringBuilder _builder;
 
     public static int ToInt(byte[] from_buffer, ref int jdx)
     {
-      _builder.Clear();
+      _builder = new StringBuilder();
       while(from_buffer[jdx] != ' ' && from_buffer[jdx] != 0)
         _builder.Append((char)from_buffer[jdx++]);
       if(from_buffer[jdx] != 0)
@@ -26,7 +27,7 @@ namespace Play
 
     public static string ToString(byte[] from_buffer, ref int jdx)
     {
-      _builder.Clear();
+      _builder = new StringBuilder();
       while(from_buffer[jdx] != '\n' && from_buffer[jdx] != 0)
         _builder.Append((char)from_buffer[jdx++]);
       if(from_buffer[jdx] != 0)
@@ -43,7 +44,7 @@ namespace Play
 
     public static string Message(byte[] from_buffer, int idx)
     {
-      _builder.Clear();
+      _builder = new StringBuilder();
       for(int j = idx; from_buffer[j] != 0; ++j)
         _builder.Append((char)from_buffer[j]);
       return _builder.ToString();
