@@ -57,6 +57,7 @@ public class NetworkTests
 			Assert.Empty(ann.EnumSessions(ann_inbox.Next(PlayMessage.SESSIONS), ref idx));
 			Assert.True(ann.HostSession("Strait"));
 			Assert.True(ann.IsHost);
+			Thread.Sleep(200);   // Ann's reader thread on the server makes her session
 
 			PlayClient bob = Join(server, bob_inbox, "Bob");
 			idx = 1;
@@ -99,6 +100,7 @@ public class NetworkTests
 			int idx = 1;
 			ann.EnumSessions(ann_inbox.Next(PlayMessage.SESSIONS), ref idx);
 			Assert.True(ann.HostSession("Strait"));
+			Thread.Sleep(200);
 			bob = Join(server, bob_inbox, "Bob", 19254);
 			idx = 1;
 			int session = bob.EnumSessions(bob_inbox.Next(PlayMessage.SESSIONS), ref idx)[0].Id;
