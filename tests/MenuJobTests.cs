@@ -1,4 +1,4 @@
-// The menu jobs through the stand-in device: Load, Advance, Victory, Help, and the pause/quit/restart lifecycle.
+// The menu jobs through the stand-in device: Load, Advance, Victory, Help, Server with no client, and the pause/quit/restart lifecycle.
 using System;
 using System.IO;
 using System.Linq;
@@ -139,6 +139,23 @@ public class MenuJobTests
             Assert.Contains("dialog: none", output);
             Assert.Contains("\n3 8 1 12 0 0", Battle(data));
             Assert.Contains("<int name=\"center_x\" value=\"6\" />", Prefs(data));
+        }
+        finally { Directory.Delete(data, true); }
+    }
+
+    // Server runs its server before its dialog: cancelled, or with an address that fails, there is no client to close
+    [Theory]
+    [InlineData("button negative")]
+    [InlineData("type 1 nohost.invalid", "button positive")]
+    public void ServerWithNoClientTurnsOffAndQuits(params string[] server_dialog)
+    {
+        string data = NewData();
+        try
+        {
+            string output = Run(data, new[] { "back", "back", "menu Server" }.Concat(server_dialog).Concat(new[] { "menu", "menu Server", "menu", "menu Server" }).ToArray());
+            Assert.DoesNotContain("crash:", output);
+            string[] menus = output.Split('\n').Where(line => line.StartsWith("menu: ")).ToArray();
+            Assert.Equal(new[] { "> Server", "Server" }, menus.Select(menu => menu.Split(" | ")[5]));
         }
         finally { Directory.Delete(data, true); }
     }

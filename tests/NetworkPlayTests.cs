@@ -51,26 +51,4 @@ public class NetworkPlayTests
             Directory.Delete(data, true);
         }
     }
-
-    // Server runs its server before its dialog: cancelled, or with an address that fails, there is no client to close
-    [Theory]
-    [InlineData("button negative")]
-    [InlineData("type 1 nohost.invalid", "button positive")]
-    public void ServerWithNoClientTurnsOffAndQuits(params string[] server_dialog)
-    {
-        string data = Path.Combine(Path.GetTempPath(), "velrinix-net-" + Guid.NewGuid().ToString("N"));
-        StringWriter output = new StringWriter();
-        Device device = new Device(1280, 800, data, output);
-        try
-        {
-            device.Start();
-            foreach (string command in new[] { "back", "back", "menu Server" }.Concat(server_dialog).Concat(new[] { "menu", "menu Server", "menu", "menu Server" }))
-                device.Execute(command);
-            device.Execute("quit");
-            Assert.DoesNotContain("crash:", output.ToString());
-            string[] menus = output.ToString().Split('\n').Where(line => line.StartsWith("menu: ")).ToArray();
-            Assert.Equal(new[] { "> Server", "Server" }, menus.Select(menu => menu.Split(" | ")[5]));
-        }
-        finally { Directory.Delete(data, true); }
-    }
 }

@@ -106,8 +106,7 @@ public class NetworkTests
 			int session = bob.EnumSessions(bob_inbox.Next(PlayMessage.SESSIONS), ref idx)[0].Id;
 			Assert.True(bob.JoinSession(session));
 
-			PlayClient sender = bob;
-			Thread turn = new Thread(() => { for (int n = 0; n < 5000; n++) { sender.SendData(-1, "TURN " + n); if (n % 20 == 0) Thread.Sleep(1); } });
+			Thread turn = new Thread(() => { for (int n = 0; n < 5000; n++) { bob.SendData(-1, "TURN " + n); if (n % 20 == 0) Thread.Sleep(1); } });
 			turn.Start();
 			for (int n = 0; n < 50; n++) {
 				Inbox carl_inbox = new Inbox();
