@@ -98,13 +98,13 @@ namespace VELRINIX
 			{ 
 				double m = (y3 - y2) / (x3 - x2);
 				double b = y2 - m * x2;
-				return LineIntersects(x0,y0,x1,y1,m,b);
+				return LineIntersects(x0,y0,x1,y1,m,b) && Between(x2,x0,x3);
 			}
 			else if (x2 == x3) // vertical
 			{ 
 				double m = (y1 - y0) / (x1 - x0);
 				double b = y0 - m * x0;
-				return LineIntersects(x2,y2,x3,y3,m,b);
+				return LineIntersects(x2,y2,x3,y3,m,b) && Between(x0,x2,x1);
 			}
 			else
 			{

@@ -73,6 +73,15 @@ public class ModelTests
 	}
 
 	[Fact]
+	public void VerticalSegmentMeetsASlopedSegmentOnlyWithinBothExtents()
+	{
+		// y = x crosses x = 0 at (0,0), inside the vertical segment but left of the sloped one
+		Assert.False(Direction.SegmentIntersects(0, -1, 0, 1, 1, 1, 2, 2));
+		Assert.False(Direction.SegmentIntersects(1, 1, 2, 2, 0, -1, 0, 1));
+		Assert.True(Direction.SegmentIntersects(0, -1, 0, 1, -1, -1, 2, 2));
+	}
+
+	[Fact]
 	public void ChartReadsItsHexesAndTables()
 	{
 		string text = "2 2\n1\n0 0 255 Deep\n2\n0 0 0 None\n90 90 90 Heavy\n" +
