@@ -82,6 +82,7 @@ namespace VELRINIX
             _air_loiter.Clear();
             _air_interceptions.Clear();
             _altitudes.Clear();
+            _fuel_used.Clear();
             ClearDetections();
             ClearEngagements();
         }

@@ -132,6 +132,12 @@ public class DataTests
         Assert.False(new Rules().Read(Reader("conclude (Scale 12 3 6)\n")));
         Assert.False(new Rules().Read(Reader("(Data Scale) => conclude (Scale 12 3 6\n")));
 
+        var rules = new Rules();
+        string rul = Text("Tutorial.rul");
+        Assert.True(rules.Read(new StringReader(rul)));                                    // read again, as each Load does
+        Assert.True(rules.Read(new StringReader(rul.Replace("(Hull \"SS\") => conclude (1 1 2", "(Hull \"SS\") => conclude (9 1 2"))));
+        Assert.Equal(9, rules.FuelUsed("SS", 0));
+
         Assert.True(new SideContext().Read(Opener()("Tutorial.ctx")));
         Assert.False(new SideContext().Read(Reader("Blue\n")));
         Assert.False(new SideContext().Read(Reader("Blue\nRed\n0")));
@@ -164,5 +170,57 @@ public class DataTests
         Assert.False(LoadScenario(scn, text: text.Replace("\n0\n", "\n9 1 1\n0\n")));          // unknown record code
         Assert.False(LoadScenario(scn, text: text.Replace("1 4 9 2 1", "1 4 9 1 1")));         // OB index 1 is an O item
         Assert.False(LoadScenario(scn, text: text.Replace("8 4 9 2 0 1 0\n0\n", "8 4 9 2 0\n"))); // truncated objective
+    }
+
+    // battle.btl as MainLayout saves it on pause (Control.Write) and reads it on restart (Control.Read)
+    static string Save(Control control)
+    {
+        var ostr = new StringWriter();
+        Assert.True(control.Write(ostr));
+        return ostr.ToString();
+    }
+
+    [Fact]
+    public void SavedAirUnitKeepsAnOrderListStillEmpty()
+    {
+        var control = new Control(Opener());
+        Assert.True(New(control, Text("TUTORIAL_03_AIR.scn")));
+        var hex = new HexCoor(16, 6);
+        ((AirCounter)control.Counters(hex)[0]).Orders.Add(new List<AirMission>()); // as the Air Mission dialog opens
+        var reloaded = new Control(Opener());
+        Assert.True(reloaded.Read(new StringReader(Save(control))));
+        Assert.Equal(2, ((AirCounter)reloaded.Counters(hex)[0]).Orders.Count);
+    }
+
+    [Fact]
+    public void ScenarioReadAgainKeepsOnlyItsOwnShots()
+    {
+        var control = new Control(Opener());
+        Assert.True(New(control, Text("TUTORIAL_01_ASUW.scn")));
+        control.Shots.Add(new Shot(2, control.Loads[0], new HexCoor(4, 9), new HexCoor(7, 9), 0));
+        Assert.True(control.Read(new StringReader(Save(control))));
+        Assert.Single(control.Shots);
+    }
+
+    [Fact]
+    public void SubmergedPathSearchRefusesTheHarbourOnLand()
+    {
+        var control = new Control(Opener());
+        Assert.True(New(control, Text("TUTORIAL_04_CAPSTONE.scn")));
+        Counter seawolf = control.Counters(new HexCoor(6, 10))[0];                   // SSN1, submerged
+        var path = new List<HexCoor>();
+        control.FastPath(new HexCoor(4, 12), new HexCoor(4, 13), seawolf, path);    // Blue Harbour's land hex
+        Assert.DoesNotContain(new HexCoor(4, 13), path);
+    }
+
+    [Fact]
+    public void SeaMacroIsInvalidForAHullInNoSeaGroup()
+    {
+        string rul = Text("Tutorial.rul").Replace("(Hull) => conclude (\"DD\" ", "(Hull) => conclude (");
+        var control = new Control(Opener(new Dictionary<string, string> { ["Tutorial.rul"] = rul }));
+        Assert.True(New(control, Text("TUTORIAL_01_ASUW.scn")));
+        var hex = new HexCoor(4, 9);
+        Counter destroyer = control.Counters(hex)[0];                                 // DDG1, hull DD
+        Assert.All(control.Macros, macro => Assert.False(control.IsValidMacro(destroyer, macro, hex, new HexCoor(7, 9))));
     }
 }

@@ -159,7 +159,7 @@ public class AirCounter : Counter
         int ndim;
         if (!Classic.StreamIO.Read(istr, out ndim))
           return false;
-        if (ndim > 0) {
+        if (ndim >= 0) {
           var loadouts = new List<AirMission>();
           while (ndim-- > 0) {
             var m = new AirMission();

@@ -113,6 +113,7 @@ namespace VELRINIX {
 			_current_time.Hour = _logic.StartOfDay;
 			_current_turn = _maximum_turn = 1;
 			_markers.Clear();
+			_shots.Clear();
 			_target_list[0].Clear();
 			_target_list[1].Clear();
 			_air_operations.Clear();
