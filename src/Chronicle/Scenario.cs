@@ -282,7 +282,8 @@ namespace VELRINIX
                 if (IsGroup(hex, idx))
                 {
                     SeaGroup group = _logic.ToSeaGroup(craft.Notation);
-                    return group.Name + ' ' + base_item.Name;
+                    if (group != null)
+                        return group.Name + ' ' + base_item.Name;
                 }
             }
             return craft.Notation + ' ' + base_item.Name;
@@ -445,7 +446,7 @@ namespace VELRINIX
             }
 
             SeaGroup group = _logic.ToSeaGroup(seacraft.Notation);
-            return group.Name == _logic.Replenish.Group;
+            return group != null && group.Name == _logic.Replenish.Group;
         }
 
         public bool SpecialFlight(string code)

@@ -770,6 +770,8 @@ namespace VELRINIX
 			BaseItem item = counter.Base;
 			Seacraft craft = (Seacraft)item.Base;
 			SeaGroup seagroup = _logic.ToSeaGroup(craft.Notation);
+			if (seagroup == null)
+				return;
 
 			SeaMission mission = counter.Orders[0];
 

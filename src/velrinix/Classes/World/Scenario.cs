@@ -551,6 +551,10 @@ namespace VELRINIX
             Craft    craft = item.Base;
             SeaGroup group = _logic.ToSeaGroup(craft.Notation);
 
+            if (group == null)
+            {
+                return false;
+            }
             foreach (SeaMission order in macro.Orders)
             {
                 if (!IsValidSeaOperation(group, order))
@@ -897,6 +901,7 @@ namespace VELRINIX
                 if (hex_range < range)
                 {
                     range = hex_range;
+                    dist = hex_dist;
                     _pick.Reset (2);
                 }
                 if (hex_dist < dist)
@@ -950,7 +955,7 @@ namespace VELRINIX
                 {
                     return 0;
                 }
-                if (Counter.IsSubmerged (counter) && (((SeaHex)hex).Depth <= 1))
+                if (Counter.IsSubmerged (counter) && (!hex.IsWater || ((SeaHex)hex).Depth <= 1))
                 {
                     return 0;
                 }
