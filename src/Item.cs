@@ -152,7 +152,7 @@ namespace VELRINIX
 				}
 				_org_list.Add(item);
 			}
-			return true;
+			return buffer == "End";
 		}
 		public override bool Write(TextWriter ostr, int margin)
 		{

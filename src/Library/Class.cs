@@ -118,6 +118,8 @@ namespace Classic
                 }
                 catch
                 {
+                    value = false;
+                    return false;
                 }
                 value = num != 0;
                 return true;

@@ -147,7 +147,7 @@ public class Load
       else
 	_builder.Append("Anti-Ship");
     }
-    if ((flags & AntiSub) != 0) {
+    if ((flags & AntiSub) != 0 && (flags & AntiShip) == 0) {
       if (_builder.Length != 0)
 	_builder.Append(", ");
       _builder.Append("Anti-Sub");
