@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Net.Sockets;
 using System.Threading;
 using Play;
 using Xunit;
@@ -9,13 +10,17 @@ public class NetworkTests
 	class Inbox
 	{
 		BlockingCollection<byte[]> _messages = new BlockingCollection<byte[]>();
+		public int Hold;        // ms the client's reader thread stays at each message
+		public Thread Reader;   // the reader thread that took the last message
 		public void Process(byte[] buffer, int idx)
 		{
 			int end = idx;
 			while (buffer[end] != 0) end++;
 			byte[] copy = new byte[end - idx + 1];
 			System.Array.Copy(buffer, idx, copy, 0, copy.Length);
+			Reader = Thread.CurrentThread;
 			_messages.Add(copy);
+			Thread.Sleep(Hold);
 		}
 		public byte[] Next(PlayMessage expected)
 		{
@@ -123,6 +128,88 @@ public class NetworkTests
 		}
 		finally {
 			if (bob != null) bob.Close();
+			ann.Close();
+			server.Close();
+		}
+	}
+
+	// the places of players who left go to new connections: over its life the server takes more than it has at once
+	[Fact]
+	public void ServerTakesMoreConnectionsOverItsLifeThanItsPlaces()
+	{
+		PlayServer server = new PlayServer(19255, null, 4096);
+		try {
+			for (int n = 0; n < 300; n++) {
+				Inbox carl_inbox = new Inbox();
+				PlayClient carl = Join(server, carl_inbox, "Carl", 19255);
+				int idx = 1;
+				carl.EnumSessions(carl_inbox.Next(PlayMessage.SESSIONS), ref idx);
+				Assert.True(carl.HostSession("Strait"));
+				carl.Close();
+			}
+		}
+		finally {
+			server.Close();
+		}
+	}
+
+	// a client that leaves before it hosts or joins a session: the server closes its end of the connection too
+	[Fact]
+	public void ServerClosesAClientLeavingBeforeASession()
+	{
+		PlayServer server = new PlayServer(19256, null, 4096);
+		PlayClient ann = Join(server, new Inbox(), "Ann", 19256);
+		TcpClient carl = new TcpClient("localhost", 19256);
+		try {
+			NetworkStream stream = carl.GetStream();
+			carl.Client.Shutdown(SocketShutdown.Send);
+			stream.ReadTimeout = 5000;
+			Assert.Equal(0, stream.Read(new byte[1], 0, 1));
+		}
+		finally {
+			carl.Close();
+			ann.Close();
+			server.Close();
+		}
+	}
+
+	// the server goes away under a player: the player's sends fail, they do not throw
+	[Fact]
+	public void SendingToAServerThatHasGoneFails()
+	{
+		PlayServer server = new PlayServer(19258, null, 4096);
+		Inbox ann_inbox = new Inbox();
+		PlayClient ann = Join(server, ann_inbox, "Ann", 19258);
+		try {
+			ann_inbox.Next(PlayMessage.SESSIONS);
+			server.Close();
+			bool sent = true;
+			for (int n = 0; n < 50 && sent; n++) {
+				sent = ann.SendData(-1, "ORDER 1 2");
+				Thread.Sleep(20);
+			}
+			Assert.False(sent);
+		}
+		finally {
+			ann.Close();
+		}
+	}
+
+	// the client connects again while its reader is still at a message of the first connection: that reader ends,
+	// it does not go on to read the new connection beside the new reader
+	[Fact]
+	public void ConnectAgainEndsTheFirstConnectionsReader()
+	{
+		PlayServer server = new PlayServer(19257, null, 4096);
+		Inbox ann_inbox = new Inbox { Hold = 300 };
+		PlayClient ann = Join(server, ann_inbox, "Ann", 19257);
+		try {
+			ann_inbox.Next(PlayMessage.SESSIONS);
+			Thread first = ann_inbox.Reader;
+			ann.Connect("localhost", 19257);
+			Assert.True(first.Join(1000));
+		}
+		finally {
 			ann.Close();
 			server.Close();
 		}

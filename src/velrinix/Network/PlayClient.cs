@@ -36,7 +36,16 @@ namespace Play
     {
       while(true)
       {
-        if(_stream.DataAvailable == true && ReaderData() == false)
+        bool available;
+        try
+        {
+          available = _stream.DataAvailable;
+        }
+        catch
+        {
+          break;
+        }
+        if(available == true && ReaderData() == false)
           break;
         Thread.Sleep(30);
       }
@@ -77,7 +86,14 @@ namespace Play
     {
       if(_stream == null)
         return -1;
-      _stream.Write(_send_buffer, 0, idx);
+      try
+      {
+        _stream.Write(_send_buffer, 0, idx);
+      }
+      catch
+      {
+        return -1;
+      }
       return idx;
     }
 
@@ -160,6 +176,9 @@ namespace Play
     {
       if(_socket != null)
         _socket.Close();
+      if(_thread != null)
+        _thread.Join();
+      _stream_idx = 0;
 
       _socket = new TcpClient(server, port);
       _stream = _socket.GetStream();
@@ -228,6 +247,7 @@ namespace Play
       if(_socket != null)
         _socket.Close();
       _socket = null;
+      _stream = null;
       _thread = null;
     }
     #endregion

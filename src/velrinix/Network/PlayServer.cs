@@ -81,8 +81,12 @@ namespace Play
         if(listener.Pending() == true)
         {
           TcpClient client = listener.AcceptTcpClient();
-          Report("Connection " + cnt);
-          AddStream(cnt++, client.GetStream());
+          lock(_players)
+          {
+            cnt = Array.IndexOf(_players, null);
+            Report("Connection " + cnt);
+            AddStream(cnt, client.GetStream());
+          }
         }
         Thread.Sleep(30);
       }
@@ -94,8 +98,12 @@ namespace Play
       while(true)
       {
         TcpClient client = listener.AcceptTcpClient();
-        Report("Connection: " + cnt);
-        AddStream(cnt++, client.GetStream());
+        lock(_players)
+        {
+          cnt = Array.IndexOf(_players, null);
+          Report("Connection: " + cnt);
+          AddStream(cnt, client.GetStream());
+        }
       }
     }
 
@@ -314,6 +322,10 @@ namespace Play
       if(session == null)
       {
         Report("Missing Close Session");
+        _players[network_id] = null;
+        _reader[network_id] = null;
+        _recv_buffer[network_id] = _send_buffer[network_id] = null;
+        _stream[network_id].Close();
         return;
       }
 
@@ -423,6 +435,9 @@ namespace Play
     {
       if(_listener != null)
         _listener.Stop();
+      foreach(NetworkStream stream in _stream)
+        if(stream != null)
+          stream.Close();
     }
     #endregion
   }
