@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Threading.Tasks;
 using Android.App;
 using Android.Views;
 using LorbeVel;
@@ -55,6 +56,23 @@ public class ChartJobTests
         Assert.True(app.Chart.Scale < scale);
         app.Do("pinch 900 400 2");
         Assert.True(app.Chart.Scale > scale);
+    }
+
+    static class Resource { public static class Drawable { public const int Undecodable = 0x7f02ff00; } }   // found by BitmapFactory as the app's are
+
+    [Fact]
+    public void ChartPictureThatDecodesToNothingLeavesTheChartBareAndTheStartGoesOn()
+    {
+        using App app = new App();
+        string file = Path.Combine(DeviceHost.AppDir, "Resources", "drawable", "Undecodable.png");
+        File.WriteAllText(file, "not a picture");                // BitmapFactory gives null for it
+        try
+        {
+            app.Chart.SetChartBitmap("Undecodable.cht", Resource.Drawable.Undecodable);
+            Task start = Task.Run(() => app.Chart.Startup("Undecodable.cht", app.Chart.Hot));   // scale 1, as Startup passes
+            Assert.True(start.Wait(10000), "Startup returns");
+        }
+        finally { File.Delete(file); }
     }
 
     [Fact]

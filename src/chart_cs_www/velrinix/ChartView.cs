@@ -428,7 +428,7 @@ public class ChartView : Geometry
 		protected void DrawHot(Canvas canvas)
 		{
 			if(_is_bighot || _is_poke) { DrawCircleHot(canvas); return;  }
-			DrawPolygonHot(canvas);
+			if(_hot_on) { DrawPolygonHot(canvas); }
 		}
 
 		/// <summary>
@@ -610,6 +610,7 @@ public class ChartView : Geometry
 					_image = BitmapFactory.DecodeResource(Resources, id, opts);
 					_chart_scaling *= scale;
 					Console.WriteLine("SetMainBitmap {0}", _chart_scaling);
+					break;
 				}
 				catch
 				{
