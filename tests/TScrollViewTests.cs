@@ -94,4 +94,16 @@ public class TScrollViewTests
         Assert.Equal("TwoDown 200 100", view.Calls[1]);
         Assert.DoesNotContain(view.Calls, c => c.StartsWith("SingleUp") || c.StartsWith("Double"));
     }
+
+    [Fact]
+    public void LiftingTheFirstFingerOfAPinchEndsItToo()
+    {
+        Probe view = new Probe();
+        Send(view, 1000, MotionEventActions.Down, 150, 100);
+        Send(view, 1020, MotionEventActions.PointerDown | Second, 150, 100, 250, 100);
+        Send(view, 1040, MotionEventActions.Move, 100, 100, 300, 100);
+        Assert.True(Send(view, 1060, MotionEventActions.PointerUp, 100, 100, 300, 100));
+        Send(view, 1080, MotionEventActions.Up, 300, 100);
+        Assert.Contains("TwoUp 150 100", view.Calls);       // at the lifted finger, (200 + 100) / 2
+    }
 }

@@ -126,6 +126,7 @@ namespace LorbeVel
 				case MotionEventActions.PointerDown + (1 << Android.Views.MotionEvent.ActionPointerIndexShift): 
 					return Event2Down(ev);
 				
+				case MotionEventActions.PointerUp: 
 				case MotionEventActions.PointerUp + (1 << Android.Views.MotionEvent.ActionPointerIndexShift): 
 					return Event2Up(ev);
 				
@@ -623,7 +624,7 @@ namespace LorbeVel
 	
 			public override void Run()
 			{
-				_view.TimerCallback();
+				((Activity) _view._context).RunOnUiThread(_view.TimerCallback);
 			}
 		}
 	}
