@@ -2175,8 +2175,8 @@ namespace VELRINIX
 
             double t1 = t0 + n * XSplayWidth;
 
-            if (t1 < t0)
-                t0 += 2.0 * Math.PI;
+            if (t < t0)
+                t += 2.0 * Math.PI;
 
             if (t < t0 || t > t1)
                 return true;

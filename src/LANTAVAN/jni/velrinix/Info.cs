@@ -895,7 +895,7 @@ namespace VELRINIX
 				Counter counter = _scenario.Counters(_gr.Hot) [i];
 				BaseItem bi = counter.Base;
 
-				if (_scenario.ShowUnit (counter))
+				if (IsDrawnUnit (counter))
 				{
 					units++;
 				}
