@@ -144,7 +144,7 @@ namespace Reason
 		{
 			Fact result = null;
 			foreach (Action action in _action)
-				result = action.Invoke(bindings);
+				result = action.Invoke(bindings) ?? result;
 			return result;
 		}
 		public void Append(Action action)
