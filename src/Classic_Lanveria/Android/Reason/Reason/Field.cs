@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 
 namespace Reason {
@@ -156,7 +157,9 @@ namespace Reason {
             for (int i = 1; i < fact.Length(); i++) {
                 Field f = fact[i];
                 if (isString || f.Type() == FieldType.StringType) {
-                    value += f.StringValue();
+                    if (!isString && i > 1)
+                        value = numeric.ToString(CultureInfo.InvariantCulture);
+                    value += f.Type() == FieldType.NumericType ? f.NumericValue().ToString(CultureInfo.InvariantCulture) : f.StringValue();
                     isString = true;
                 }
                 else {
