@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace Reason
 {
@@ -263,7 +264,7 @@ Field ParseField(ReasonScan scanner, ref int ch)
 {
     if (ch == ReasonScan.XNUMBER)
     {
-        var value = new NumericAtom(Convert.ToDouble(scanner.Text()));
+        var value = new NumericAtom(Convert.ToDouble(scanner.Text(), CultureInfo.InvariantCulture));
         ch = scanner.Lex();
 
         return value;

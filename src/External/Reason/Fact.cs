@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Collections.Generic;
 
@@ -411,9 +412,9 @@ public override bool Read(TextReader istr)
             {
                 _value.Add(new SymbolAtom(id));
             }
-            else if (char.IsDigit(ch1) || ch1 == '+' || ch1 == '-')
+            else if ((char.IsDigit(ch1) || ch1 == '+' || ch1 == '-') && double.TryParse(id, NumberStyles.Float, CultureInfo.InvariantCulture, out var number))
             {
-                _value.Add(new NumericAtom(System.Convert.ToDouble(id)));
+                _value.Add(new NumericAtom(number));
             }
             else
             {

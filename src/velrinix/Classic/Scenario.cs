@@ -298,14 +298,14 @@ namespace VELRINIX
 		void AddCandidate (string prefix, Counter counter, HexCoor hex, double distance, double range)
 		{
 			_dbuilder.Clear ();
-			_dbuilder.AppendFormat ("({0} {1} {2} {3})", prefix, _candidates.Count, distance, range);
+			_dbuilder.AppendFormat (System.Globalization.CultureInfo.InvariantCulture, "({0} {1} {2} {3})", prefix, _candidates.Count, distance, range);
 			DetectAssert (_dbuilder.ToString (), counter, hex);
 		}
 
 		void AddCandidate (string prefix, Counter counter, HexCoor hex, double distance, double radar, string emission, string operations)
 		{
 			_dbuilder.Clear ();
-			_dbuilder.AppendFormat ("({0} {1} {2} {3} \"{4}\" \"{5}\")", prefix, _candidates.Count, distance, radar, emission, operations);
+			_dbuilder.AppendFormat (System.Globalization.CultureInfo.InvariantCulture, "({0} {1} {2} {3} \"{4}\" \"{5}\")", prefix, _candidates.Count, distance, radar, emission, operations);
 			DetectAssert (_dbuilder.ToString (), counter, hex);
 		}
 

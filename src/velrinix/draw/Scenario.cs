@@ -512,7 +512,7 @@ namespace VELRINIX
 
 			double losses = (double) counter.Losses / (double) counter.Number;
 			_ibuilder.Clear();
-			_ibuilder.AppendFormat("(Losses \"{0}\" {1})", idx, losses);
+			_ibuilder.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "(Losses \"{0}\" {1})", idx, losses);
 			_logic.Assert(_ibuilder.ToString());
 
 			int avgbvr = TotalBVR(counter) / counter.Number;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.IO;
 
@@ -280,19 +281,19 @@ namespace Reason {
 
         public static void Assign(Expert expert, string format, params object[] args) {
             _builder.Clear();
-            _builder.AppendFormat(format, args);
+            _builder.AppendFormat(CultureInfo.InvariantCulture, format, args);
             expert.Assign(new Fact(_builder.ToString()));
         }
 
         public static void Assert(Expert expert, string format, params object[] args) {
             _builder.Clear();
-            _builder.AppendFormat(format, args);
+            _builder.AppendFormat(CultureInfo.InvariantCulture, format, args);
             expert.Assert(new Fact(_builder.ToString()));
         }
 
         public static void Forget(Expert expert, string format, params object[] args) {
             _builder.Clear();
-            _builder.AppendFormat(format, args);
+            _builder.AppendFormat(CultureInfo.InvariantCulture, format, args);
             expert.Forget(new Fact(_builder.ToString()));
         }
 
