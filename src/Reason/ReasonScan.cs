@@ -70,7 +70,14 @@ bool Wrap()
 
     _filename = _filenames[0];
     _filenames.RemoveAt(0);
-    _instream = new StreamReader(_filename);
+    try
+    {
+        _instream = new StreamReader(_filename);
+    }
+    catch
+    {
+        // left null: reported below
+    }
 
     if (_instream == null)
     {
@@ -225,12 +232,12 @@ int ScanNumber(int ch)
     if (ch == 'E' || ch == 'e')
     {
         _builder.Append((char)Input());
-        ch = Input();
+        ch = Peek();
         
         if (ch == '-' || ch == '+')
         {
             _builder.Append((char)Input());
-            ch = Input();
+            ch = Peek();
         }
         
         if (!char.IsDigit((char)ch))
