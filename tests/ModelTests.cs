@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using Reason;
 using VELRINIX;
@@ -45,6 +46,57 @@ public class ModelTests
 		Assert.NotNull(bindings);
 		Assert.Equal(3.0, bindings.Value("x").NumericValue());
 		Assert.Null(pattern.Match(new Fact("(Hull \"Carrier\" 3)"), false));
+	}
+
+	// reads the rule base, asserts the facts and returns what the rules conclude
+	static Fact Answer(string rule_base, params string[] facts)
+	{
+		Rules rules = new Rules();
+		Assert.True(rules.Read(new StringReader(rule_base)));
+		rules.Restart();
+		foreach (string fact in facts)
+			rules.Assert(fact);
+		return rules.Reason();
+	}
+
+	[Fact]
+	public void RulesAnswerAConclusionFollowedByAnAssert()
+	{
+		Assert.Equal("Engage", Answer("(Target #t) => conclude (Engage #t), assert (Engaged #t)\n", "(Target Frigate)")?[0].Name());
+	}
+
+	[Fact]
+	public void RulesAddNumbersAndStrings()
+	{
+		Assert.Equal("15 nm at 90", Answer("(Track) => conclude (Label (+ 10 5 \" nm at \" 90))\n", "(Track)")[1].StringValue());
+	}
+
+	[Fact]
+	public void RulesReadNumbersWithAnExponent()
+	{
+		Assert.Equal(2.5, Answer("(Track) => conclude (Range 25e-1)\n", "(Track)")[1].NumericValue());
+	}
+
+	[Fact]
+	public void FactsReadASymbolThatStartsWithADigit()
+	{
+		Assert.Equal("2nd", Answer(RuleBase, "(Target 2nd)", "(Range 2)")[1].StringValue());
+	}
+
+	[Fact]
+	public void RulesReadDecimalsInACommaCulture()
+	{
+		CultureInfo culture = CultureInfo.CurrentCulture;
+		try
+		{
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			Assert.Equal(0.7, Answer("(Loiter) => conclude (Speed 0.7)\n", "(Loiter)")[1].NumericValue());
+			Assert.Equal("Engage", Answer(RuleBase, "(Target Frigate)", "(Range 2.5)")?[0].Name());
+		}
+		finally
+		{
+			CultureInfo.CurrentCulture = culture;
+		}
 	}
 
 	[Fact]
