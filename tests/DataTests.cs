@@ -129,7 +129,7 @@ public class DataTests
         Assert.False(new Chart(Opener()).Read(Reader("2 2\n1\n")));
 
         Assert.True(new Rules().Read(Opener()("Tutorial.rul")));
-        Assert.False(new Rules().Read(Reader("conclude (Scale 12 3 6)\n")));
+        Assert.False(new Rules().Read(Reader("(Data Scale) conclude (Scale 12 3 6)\n")));
         Assert.False(new Rules().Read(Reader("(Data Scale) => conclude (Scale 12 3 6\n")));
 
         var rules = new Rules();

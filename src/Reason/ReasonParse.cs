@@ -155,7 +155,7 @@ bool ParseRule(ReasonScan scanner, ref int ch)
         return true;
     }
 
-    if (ch == ReasonScan.XASSERT || ch == ReasonScan.XRETRACT || ch == ReasonScan.XFORGET || ch == ReasonScan.XASSIGN)
+    if (ch == ReasonScan.XASSERT || ch == ReasonScan.XCONCLUDE || ch == ReasonScan.XRETRACT || ch == ReasonScan.XFORGET || ch == ReasonScan.XASSIGN)
     {
         return ParseQuick(scanner, ref ch);
     }
