@@ -123,6 +123,7 @@ namespace VELRINIX
 				}
 				reader.ReadLine();
 				list[count] = reader.ReadLine();
+				reader.Close();
 			}
 			builder.SetTitle("New Scenario Selection");
 			builder.SetIcon(Resource.Drawable.TB_New);

@@ -2,6 +2,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using Android.App;
+using VELRINIX;
 using VelrinixDevice;
 using Xunit;
 
@@ -64,6 +67,26 @@ public class MenuJobTests
             Assert.Contains("\n0 0\n0 1\n", Battle(data).Replace("\r", ""));  // no side under fog of war
         }
         finally { Directory.Delete(data, true); }
+    }
+
+    // The engine's timer hands each step to the UI thread: while that thread is busy, the battle stands still
+    [Fact]
+    public void AdvanceStepsTheBattleOnlyOnTheUiThread()
+    {
+        string data = NewData();
+        Device device = new Device(1280, 800, data, new StringWriter());
+        try
+        {
+            device.Start();
+            foreach (string command in new[] { "back", "back", "menu Advance" }) device.Execute(command);
+            Control control = ((MainLayout)DeviceHost.ContentView).Control;
+            int start = control.CurrentTime.Total();
+            Thread.Sleep(500);                                        // the UI thread does no work
+            Assert.Equal(start, control.CurrentTime.Total());
+            device.Execute("wait 500");
+            Assert.True(control.CurrentTime.Total() > start);
+        }
+        finally { device.Execute("quit"); Directory.Delete(data, true); }
     }
 
     [Fact]

@@ -49,7 +49,7 @@ namespace VELRINIX
 
             public override void Run()
             {
-                _main.EngineCallback();
+                ((Activity)_main._context).RunOnUiThread(() => _main.EngineCallback());
             }
         }
 
@@ -1057,6 +1057,7 @@ namespace VELRINIX
                     ReadDescription(istr);
                 }
             }
+            istr?.Close();
             Startup();
             if (SetTitle != null) {
                 SetTitle(Title());
@@ -2126,7 +2127,6 @@ namespace VELRINIX
                         MakeAirOrder(ref ix);
                         return;
                     }
-                    ix++;
                 }
             }
         }
@@ -2247,6 +2247,7 @@ namespace VELRINIX
             else {
                 ReadDescription(istr);
             }
+            istr?.Close();
             if (_player_side != -1) {
                 _control.DeleteOrders((SideValue)_player_side);
             }
@@ -2456,7 +2457,7 @@ namespace VELRINIX
         {
             Stream stream;
             try {
-                stream = _context.OpenFileOutput(file_name, FileCreationMode.WorldReadable);
+                stream = _context.OpenFileOutput(file_name, FileCreationMode.Private);
             }
             catch {
                 return null;
