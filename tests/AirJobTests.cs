@@ -55,6 +55,25 @@ public class AirJobTests
         Assert.Contains("row 1: CVN Lincoln (20/20 aircraft) at 0407", dialogs[6]);
     }
 
+    // Tutorial 4's carrier hex 0308 lists CVN Lincoln for OCA and FF Ingraham for ASW: the location picked goes with its list
+    [Fact]
+    public void AirOperationLocationPickedIsDroppedWhenTheOperationChanges()
+    {
+        var (output, battle) = Run("menu Load", "item 4", "button positive", "back",
+            "menu Air Operation", "click 9", "item 1", "click 10", "button positive", "dialog");
+        Assert.StartsWith("none", output.Split("dialog: ")[1]);   // OK with no location picked does nothing
+        Assert.DoesNotContain("\n7 ", battle);
+    }
+
+    [Fact]
+    public void EarlyWarningPackageFliesAtTheFixedRadiusOfOne()
+    {
+        var (output, battle) = Run("tap 1136 416", "wait 300", "menu Air Operation", "click 13", "item 1", "button positive",
+            "dialog", "click 8", "button positive");
+        Assert.Contains("(x) 1 (disabled)", output);
+        Assert.Contains("\n7 0 4 7 9 7 6 1 2 ", battle);        // AEW, radius 1, risk 2
+    }
+
     [Fact]
     public void AirMissionIsMadeThenChangedAndDeleted()
     {

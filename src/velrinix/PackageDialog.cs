@@ -207,7 +207,7 @@ namespace VELRINIX {
 	
 	_radius_group.AddView(button);
       }
-      _radius_group.Check(1); // The second button has the id "1", and the radius "3"
+      _radius_group.Check(fixed_one ? 0 : 1); // The second button has the id "1", and the radius "3"; a fixed radius takes the first, "1"
 
       radius_layout.AddView(_radius_group);      
     }

@@ -106,6 +106,7 @@ namespace VELRINIX
      {
        _locations_hex.Clear();
        _locations_str.Clear();
+       _loc = -1;
 
        if (!_view.Control.CanAirOperation(operation, _view.Hot())) {
          SetLocations();
