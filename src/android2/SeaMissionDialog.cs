@@ -84,7 +84,7 @@ namespace VELRINIX
           }
         // Select the default speed.
         int default_speed = _speed_group.CheckedRadioButtonId;
-        for (; (default_speed + 1) * delta > vessel_speed && default_speed > 1; default_speed--);
+        for (; (default_speed + 1) * delta > vessel_speed && default_speed > 0; default_speed--);
         _speed_group.Check(default_speed);
         }
       }

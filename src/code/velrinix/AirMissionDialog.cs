@@ -233,7 +233,7 @@ namespace VELRINIX {
             if ((hours != 0) && (mins == 0))
                 return hours.ToString() + ((hours == 1) ? " hr" : " hrs");
             else
-                return mins.ToString() + (" mins");
+                return ((hours != 0) ? hours.ToString() + ((hours == 1) ? " hr " : " hrs ") : "") + mins.ToString() + (" mins");
         }
         private void MakeInterception()
         {
