@@ -169,8 +169,9 @@ namespace VELRINIX
 			// by good OO practice the different kinds of Marker. Aircraft does
 			// handle the different kind of aircraft
 			if (marker != null) {
-				AttackMarker(marker, shot, hits);
-				if (marker.Type == MarkerType.XMissileSiteMarker) {
+				if (marker.Type != MarkerType.XMissileSiteMarker)
+					AttackMarker(marker, shot, hits);
+				else {
 					AttackMissileSite((MissileSite)marker, shot, hits);
 				}
 			}
@@ -293,11 +294,11 @@ namespace VELRINIX
 						count += missile.Damage;
 						double still;
 
-						still = craft.StayingPower - target.Damage - count;
+						still = craft.StayingPower - target.Damage - missile.Damage;
 						int anti = missile.Type == LoadValue.XTorpedo ? 0 : 1;	// Torpedo attack
 
-						EngagementValue flags = EngageFlag(target, anti, count, still);
-						ApplySeaDamage(target, target_hex, count, flags);
+						EngagementValue flags = EngageFlag(target, anti, missile.Damage, still);
+						ApplySeaDamage(target, target_hex, missile.Damage, flags);
 						Log("Load damage {0} prob {1} against {2} {3} {4}",
 						    missile.Damage, (int)(prob * 100),
 						    _oob.Setting.NameOf[item.Force], craft.Notation, item.Name);
@@ -419,7 +420,7 @@ namespace VELRINIX
 					bvr--;
 					return load.Capability;
 				}
-				else {		// load.Range <= bvr_wvr
+				else if (load.Range <= bvr_wvr) {
 					counter.Count[idx]--;
 					return load.Capability;
 				}

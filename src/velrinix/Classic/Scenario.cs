@@ -246,8 +246,8 @@ namespace VELRINIX
 					    (!Counter.IsSubmerged (target) && load.HasFlag (2)))
 					{
 						BuildAirEngagement (engagement, i);
+						counter.Count [i]--;
 					}
-					counter.Count [i]--;
 				}
 			}
 		}
@@ -1094,7 +1094,7 @@ namespace VELRINIX
 				AddEncounter (air_counter, hex, sea_counter, to, percentage, 
 				              EncounterValue.Sonar);
 				Log ("Successful Sonar detect prob {0}% against {1} {2}",
-				     (int) (percentage * 100), _oob.Setting.NameOf [sea_item.Force], sea_item.Name);
+				     (int) percentage, _oob.Setting.NameOf [sea_item.Force], sea_item.Name);
 			}
 			else
 			{

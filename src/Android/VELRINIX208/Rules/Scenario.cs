@@ -238,22 +238,21 @@ namespace VELRINIX
       counter.Orders.Clear();
       counter.Starting = new Time(CurrentTime);
       counter.RangeUsed = 0;
-      PositionWithSquadron(hex);
+      PositionWithSquadron(counter, hex);
       changed_hex.Add(new HexCoor(hex));
       return true;
       }
     
-    private void PositionWithSquadron(HexCoor hex)
+    private void PositionWithSquadron(AirCounter cur, HexCoor hex)
       {
-      int idx = 0;
-      AirCounter cur = (AirCounter)Counters(hex)[idx];
-      for (int n = Counters(hex).Count - 1; n > 0; n--)
+      int idx = Counters(hex).IndexOf(cur);
+      for (int n = Counters(hex).Count - 1; n >= 0; n--)
           {
           Counter dst = Counters(hex)[n];
-          if ((dst == cur.SeaBase) || (dst.Base == cur.Base))
+          if ((dst != cur) && ((dst == cur.SeaBase) || (dst.Base == cur.Base)))
             {
             Counters(hex).Insert(n + 1, cur);
-            Counters(hex).RemoveAt(idx);
+            Counters(hex).RemoveAt(n < idx ? idx + 1 : idx);
             break;
             }
           }
@@ -444,7 +443,7 @@ namespace VELRINIX
       AirMission order = orders[0];
       if (order.HasFlag(1u))
         {
-        List<AirMission> repeat = new List<AirMission>(orders);
+        List<AirMission> repeat = orders.ConvertAll(mission => new AirMission(mission));
         AirMission front = repeat[0];
         front.Takeoff += 3600 * _logic.TurnDelta;
         air_counter.Orders.Add(repeat);

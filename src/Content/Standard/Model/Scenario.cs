@@ -36,11 +36,12 @@ namespace VELRINIX
 				oth_package = other.Packages[0];
 			Package epackage = other.HasElectronicAttack();
 			double edefense = EDefense(epackage, op_package);
-			ResolveAirAttack(op_package, operation.Radius, operation.To, oth_package, other.To, edefense, hits);
+			double other_edefense = EDefense(operation.HasElectronicAttack(), oth_package);
+			ResolveAirAttack(op_package, operation.Radius, operation.To, oth_package, other.To, edefense, other_edefense, hits);
 			other.AddFlag(AirOperation.XAirCounterAttacked);
 		}
 		
-		private void ResolveAirAttack(Package package, int radius, HexCoor to, Package other_package, HexCoor other_to, double edefense, List<Hit> hits)
+		private void ResolveAirAttack(Package package, int radius, HexCoor to, Package other_package, HexCoor other_to, double edefense, double other_edefense, List<Hit> hits)
 		{	
 			AirCounter counter = package.Flight;
 			if(counter == null)
@@ -75,7 +76,7 @@ namespace VELRINIX
 				double other_detects = _logic.EncounterSeaSeaRadar(other_capability, op_signature);
 				if(Randomm() * 100 < other_detects  || IsAEWDetect(SideOf(other_counter), counter, to))
 				{
-					ResolveAirAttack(other_counter, counter, to, edefense, hits);
+					ResolveAirAttack(other_counter, counter, to, other_edefense, hits);
 				}
 			}
 		
@@ -88,6 +89,8 @@ namespace VELRINIX
 				if((AirOperationValue) operation.Operation == AirOperationValue.AWACS && operation.Side == side)
 				{
 					AirCounter counter = operation.Packages[0].Flight;
+					if(counter == null)
+						continue;
 					BaseItem base1 = counter.Base;
 					Aircraft aircraft1 = (Aircraft) base1.Base;
 					int capability1 = aircraft1.Capability;
@@ -180,7 +183,7 @@ namespace VELRINIX
 					continue;
 				counter.AddFlag(130u);
 				Counters(operation.From).Insert(0,counter);
-				PositionWithSquadron(operation.From);
+				PositionWithSquadron(counter, operation.From);
 			}
 		}
 		
@@ -370,7 +373,7 @@ namespace VELRINIX
 				return;
 			int mcapability = mload.Capability;
 			Package package = operation.HasSEAD();
-			if(package == null)
+			if(package == null || package.Flight == null)
 				package = operation.Packages[0];
 
 			AirCounter counter = package.Flight;
