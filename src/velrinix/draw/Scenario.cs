@@ -26,7 +26,7 @@ namespace VELRINIX
 			if (Randomm()*100 < prob)
 			{
 				AddEncounter(air_counter, from, sea_counter, hex, prob, EncounterValue.Radar);
-				Log("Successful Radar detect prob {0}% against {1} {2}", (int)(prob*100),
+				Log("Successful Radar detect prob {0}% against {1} {2}", (int)prob,
 					_oob.Setting.NameOf[be_sea.Force], be_sea.Name); 
 			}
 			else AddEncounter(air_counter, from, sea_counter, hex, prob, EncounterValue.None);
@@ -83,7 +83,7 @@ namespace VELRINIX
 			if (Randomm()*100 < prob)
 			{
 				AddEncounter(sea_counter0, from, sea_counter1, hex, prob, EncounterValue.Sonar);
-				Log("Successful Sonar detect prob {0}% against {1} {2}", (int)(prob*100),
+				Log("Successful Sonar detect prob {0}% against {1} {2}", (int)prob,
 					_oob.Setting.NameOf[be1.Force], be1.Name); 
 			}
 			else AddEncounter(sea_counter0, from, sea_counter1, hex, prob, EncounterValue.None);
@@ -99,7 +99,7 @@ namespace VELRINIX
 			if (Randomm()*100 < prob)
 			{
 				AddEncounter(sea_counter0, from, sea_counter1, hex, prob, EncounterValue.Visual);
-				Log("Successful Visual detect prob {0}% against {1} {2}", (int)(prob*100),
+				Log("Successful Visual detect prob {0}% against {1} {2}", (int)prob,
 					_oob.Setting.NameOf[be1.Force], be1.Name); 
 				return;
 			}
@@ -121,7 +121,7 @@ namespace VELRINIX
 				if (Randomm()*100 < prob)
 				{
 					AddEncounter(sea_counter0, from, sea_counter1, hex, prob, EncounterValue.Radar);
-					Log("Successful Radar detect prob {0}% against {1} {2}", (int)(prob*100),
+					Log("Successful Radar detect prob {0}% against {1} {2}", (int)prob,
 						_oob.Setting.NameOf[be1.Force], be1.Name); 
 				}
 				else AddEncounter(sea_counter0, from, sea_counter1, hex, prob, EncounterValue.None);
