@@ -46,9 +46,9 @@ public class ChartJobTests
     public void ChartScrollsFlingsAndZooms()
     {
         using App app = new App();
-        app.Do("drag 1000 400 800 400");
+        app.Do("drag 1100 400 700 400");
         float dragged = app.Chart.LeftEdge;
-        Assert.InRange(dragged, 190, 210);
+        Assert.InRange(dragged, 390, 410);
         app.Do("wait 500");
         Assert.True(app.Chart.LeftEdge > dragged, "the fling carries on after the finger lifts");
         float scale = app.Chart.Scale;
