@@ -144,7 +144,9 @@ namespace Android.Widget
     public class ListView : AdapterView
     {
         public ListView(Context context) : base(context) { }
-        public IListAdapter Adapter { get; set; }
+        private IListAdapter _adapter;
+        /// <summary>A new adapter clears the checked row, as ListView.setAdapter does.</summary>
+        public IListAdapter Adapter { get { return _adapter; } set { _adapter = value; CheckedItemPosition = -1; } }
         public ChoiceMode ChoiceMode { get; set; }
         public int CheckedItemPosition { get; private set; } = -1;
 
