@@ -9,7 +9,7 @@ using Xunit;
 // The data files in Assets/: each tutorial loads as MainLayout loads it, and each reader's failure path.
 public class DataTests
 {
-    static readonly string Assets = FindAssets();
+    internal static readonly string Assets = FindAssets();
 
     static string FindAssets([CallerFilePath] string source = "")
     {

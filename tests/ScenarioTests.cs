@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text;
 using VELRINIX;
 using Xunit;
@@ -12,14 +11,7 @@ using Xunit;
 // set up for each case; every roll of the Scenario's Random gives one fixed value.
 public class ScenarioTests
 {
-	static readonly string Assets = FindAssets();
-
-	static string FindAssets([CallerFilePath] string source = "")
-	{
-		for (var dir = new DirectoryInfo(Path.GetDirectoryName(source)); dir != null; dir = dir.Parent)
-			if (File.Exists(Path.Combine(dir.FullName, "Assets", "Loads.dat"))) return Path.Combine(dir.FullName, "Assets");
-		throw new DirectoryNotFoundException("Assets/ not found above " + source);
-	}
+	static readonly string Assets = DataTests.Assets;
 
 	// Random.NextDouble (the Scenario's Randomm) always returns the same value
 	sealed class Roll : Random
