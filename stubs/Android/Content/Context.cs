@@ -45,6 +45,7 @@ namespace Android.Content
 
         public Stream OpenFileOutput(string name, FileCreationMode mode)
         {
+            if (mode == FileCreationMode.WorldReadable) throw new System.Security.SecurityException("MODE_WORLD_READABLE no longer supported"); // as Android 7 (API 24) and later
             Directory.CreateDirectory(FilesDir);
             return new FileStream(Path.Combine(FilesDir, name), FileMode.Create, FileAccess.Write, FileShare.ReadWrite); // as Java: no lock against an open reader
         }
