@@ -150,7 +150,7 @@ public class MenuJobTests
         string data = NewData();
         try
         {
-            string output = Run(data, "back", "back", "menu Advance", "wait 1000", "menu Server", "type 1 localhost", "button positive",
+            string output = Run(data, "back", "back", "menu Advance", "wait 1000", "menu Server", "wait 300", "type 1 localhost", "button positive",
                 "dialog", "type 1 Alice", "button positive", "tap 949 385", "pause");
             Assert.Contains("\n2 8 1 9 0 0", Battle(data));
             string prefs = Prefs(data);
