@@ -9,7 +9,7 @@ using Xunit;
 // The data files in Assets/: each tutorial loads as MainLayout loads it, and each reader's failure path.
 public class DataTests
 {
-    internal static readonly string Assets = FindAssets();
+    static readonly string Assets = FindAssets();
 
     static string FindAssets([CallerFilePath] string source = "")
     {
@@ -27,10 +27,10 @@ public class DataTests
     static StreamReader Reader(string text) =>
         new StreamReader(new MemoryStream(Encoding.Latin1.GetBytes(text)), Encoding.Latin1);
 
-    static string Text(string name) => File.ReadAllText(Path.Combine(Assets, name), Encoding.Latin1);
+    internal static string Text(string name) => File.ReadAllText(Path.Combine(Assets, name), Encoding.Latin1);
 
     // The opener handed to the Scenario: the Assets/ file, unless replaced (null = missing file).
-    static Classic.FileOpener Opener(Dictionary<string, string> replace = null) => name =>
+    internal static Classic.FileOpener Opener(Dictionary<string, string> replace = null) => name =>
     {
         if (replace != null && replace.TryGetValue(name, out string text))
             return text == null ? null : Reader(text);
@@ -38,7 +38,7 @@ public class DataTests
         return File.Exists(path) ? new StreamReader(path, Encoding.Latin1) : null;
     };
 
-    static bool New(Control control, string text) =>
+    internal static bool New(Control control, string text) =>
         control.New(Reader(text), new bool[2], new bool[2]);
 
     static bool LoadScenario(string scenario, Dictionary<string, string> replace = null, string text = null) =>

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using VELRINIX;
 using Xunit;
 
@@ -11,8 +9,6 @@ using Xunit;
 // set up for each case; every roll of the Scenario's Random gives one fixed value.
 public class ScenarioTests
 {
-	static readonly string Assets = DataTests.Assets;
-
 	// Random.NextDouble (the Scenario's Randomm) always returns the same value
 	sealed class Roll : Random
 	{
@@ -22,19 +18,11 @@ public class ScenarioTests
 		public override double NextDouble() { return _value; }
 	}
 
-	// Loads the tutorial as MainLayout does; edit changes an Assets/ file's text before it is read
-	static Control Load(string scenario, double roll, Func<string, string, string> edit = null)
+	// Loads the tutorial as MainLayout does; replace gives an Assets/ file other text
+	static Control Load(string scenario, double roll, Dictionary<string, string> replace = null)
 	{
-		var control = new Control(name =>
-		{
-			string path = Path.Combine(Assets, name);
-			if (!File.Exists(path)) return null;
-			string text = File.ReadAllText(path, Encoding.Latin1);
-			if (edit != null) text = edit(name, text);
-			return new StreamReader(new MemoryStream(Encoding.Latin1.GetBytes(text)), Encoding.Latin1);
-		});
-		using (StreamReader istr = new StreamReader(Path.Combine(Assets, scenario), Encoding.Latin1))
-			Assert.True(control.New(istr, new bool[2], new bool[2]));
+		var control = new Control(DataTests.Opener(replace));
+		Assert.True(DataTests.New(control, DataTests.Text(scenario)));
 		typeof(Scenario).GetField("_random", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(control, new Roll(roll));
 		return control;
 	}
@@ -115,9 +103,11 @@ public class ScenarioTests
 	public void CloseInAnInterceptorWithNoBeyondVisualRangeShotsLeftFiresItsShortRangeMissiles()
 	{
 		// the F35C also carries a short range missile (range 4 nm, under half a hex)
-		Control control = Load("TUTORIAL_03_AIR.scn", 0.0, (name, text) =>
-			name == "Loads.dat" ? text + "SRM 1 6 4 1000 1 0.7 1 Short Range Air-to-Air Missile\n" :
-			name == "Aircraft.dat" ? text.Replace(" 1 6 AAM\nSH60", " 2 4 AAM 2 SRM\nSH60") : text);
+		Control control = Load("TUTORIAL_03_AIR.scn", 0.0, new Dictionary<string, string>
+		{
+			["Loads.dat"] = DataTests.Text("Loads.dat") + "SRM 1 6 4 1000 1 0.7 1 Short Range Air-to-Air Missile\n",
+			["Aircraft.dat"] = DataTests.Text("Aircraft.dat").Replace(" 1 6 AAM\nSH60", " 2 4 AAM 2 SRM\nSH60"),
+		});
 		HexCoor base_hex = Hex(16, 6), carrier = Hex(4, 7);
 		AirCounter fighters = Unit<AirCounter>(control, base_hex, "J15");
 		AirCounter stealth = Unit<AirCounter>(control, carrier, "F35C");
@@ -158,8 +148,10 @@ public class ScenarioTests
 	public void ADefenderReturnsFireThroughTheAttackersJammingNotItsOwn()
 	{
 		// the Red bomber regiment flies electronic attack: the H6D is given the EA notation
-		Control control = Load("TUTORIAL_03_AIR.scn", 0.5, (name, text) =>
-			name == "Aircraft.dat" ? text.Replace("H6D B ", "H6D EA ") : text);
+		Control control = Load("TUTORIAL_03_AIR.scn", 0.5, new Dictionary<string, string>
+		{
+			["Aircraft.dat"] = DataTests.Text("Aircraft.dat").Replace("H6D B ", "H6D EA "),
+		});
 		AirOperation blue = Operation(control, SideValue.XSideA, Hex(4, 7), Hex(10, 7), 2, new Package(2, 4, 5));
 		Operation(control, SideValue.XSideB, Hex(16, 6), Hex(10, 7), 0, new Package(0, 4, 8), new Package(5, 2, 9));
 
