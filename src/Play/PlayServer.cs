@@ -151,7 +151,7 @@ namespace Play
       int id = Util.ToInt(buffer, ref jdx);
 
       int kdx = 0;
-      _send_buffer[network_id][kdx++] = (byte)PlayMessage.NETWORKDATA;
+      _send_buffer[network_id][kdx++] = (byte)PlayMessage.DATA;
       while(buffer[jdx] != 0)
         _send_buffer[network_id][kdx++] = buffer[jdx++];
       _send_buffer[network_id][kdx++] = 0;
@@ -174,7 +174,7 @@ namespace Play
       _players[network_id] = p;
 
       int kdx = 0;
-      _send_buffer[network_id][kdx++] = (byte)PlayMessage.SESSIONLIST;
+      _send_buffer[network_id][kdx++] = (byte)PlayMessage.SESSIONS;
       Util.FromInt(_send_buffer[network_id], network_id, ref kdx);
       foreach(SessionServer s in g.Sessions)
       {
@@ -218,7 +218,7 @@ namespace Play
       int id = _players[network_id].PlayerId;
       string name = _players[network_id].Name;
       int kdx = 0;
-      _send_buffer[network_id][kdx++] = (byte)PlayMessage.PLAYERJOINED;
+      _send_buffer[network_id][kdx++] = (byte)PlayMessage.NEWPLAYER;
       Util.FromInt(_send_buffer[network_id], id, ref kdx);
       Util.FromString(_send_buffer[network_id], name, ref kdx);
       _send_buffer[network_id][kdx++] = 0;
@@ -349,7 +349,7 @@ namespace Play
         }
 
         int kdx = 0;
-        _send_buffer[network_id][kdx++] = (byte)PlayMessage.PLAYERLEFT;
+        _send_buffer[network_id][kdx++] = (byte)PlayMessage.LOSTPLAYER;
         Util.FromInt(_send_buffer[network_id], player_id, ref kdx);
         Util.FromString(_send_buffer[network_id], player_name, ref kdx);
         _send_buffer[network_id][kdx++] = 0;
