@@ -75,7 +75,6 @@ namespace Play
 
     private void ListenNonblocking(TcpListener listener)
     {
-      int cnt = 0;
       while(true)
       {
         if(listener.Pending() == true)
@@ -83,9 +82,9 @@ namespace Play
           TcpClient client = listener.AcceptTcpClient();
           lock(_players)
           {
-            cnt = Array.IndexOf(_players, null);
-            Report("Connection " + cnt);
-            AddStream(cnt, client.GetStream());
+            int network_id = Array.IndexOf(_players, null);
+            Report("Connection " + network_id);
+            AddStream(network_id, client.GetStream());
           }
         }
         Thread.Sleep(30);
@@ -94,15 +93,14 @@ namespace Play
 
     private void ListenBlocking(TcpListener listener)
     {
-      int cnt = 0;
       while(true)
       {
         TcpClient client = listener.AcceptTcpClient();
         lock(_players)
         {
-          cnt = Array.IndexOf(_players, null);
-          Report("Connection: " + cnt);
-          AddStream(cnt, client.GetStream());
+          int network_id = Array.IndexOf(_players, null);
+          Report("Connection: " + network_id);
+          AddStream(network_id, client.GetStream());
         }
       }
     }
