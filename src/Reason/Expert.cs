@@ -310,7 +310,7 @@ namespace Reason {
         public Fact Reason() {
             _watch = null;
 
-            Fact fact = null;;
+            Fact fact = null;
 
             while (fact == null && _agenda.Count != 0) { // agenda is not empty
                 Activation activation = _agenda[0];
