@@ -48,8 +48,7 @@ namespace Reason {
             _partials.Clear();
             _exclude.Clear();
             foreach (Rule r in _knowledge) {
-                Attempt attempt = FirstAttempt(r);
-                _partials.Add(attempt);
+                _partials.Add(FirstAttempt(r));
                 _exclude.Add(new List<BindingList>());
             }
 
@@ -57,8 +56,7 @@ namespace Reason {
         }
 
         private void Initialize() {
-            Fact fact = new Fact("(initial_fact)");
-            this.Assert(fact);
+            this.Assert(new Fact("(initial_fact)"));
         }
 
         private void Unlearn() {
@@ -109,8 +107,7 @@ namespace Reason {
 
             bool can_activate = false;
             foreach (Fact fact in _memory) {
-                MatchList list = new_rule.MatchAll(fact);
-                if (attempt.Include(list))
+                if (attempt.Include(new_rule.MatchAll(fact)))
                     can_activate = true;
             }
 
@@ -153,8 +150,7 @@ namespace Reason {
                 Rule rule = _knowledge[i];
                 Attempt attempt = _partials[i];
                 List<BindingList> exclude = _exclude[i];
-                MatchList list = rule.MatchAll(fact);
-                if (attempt.Include(list)) {
+                if (attempt.Include(rule.MatchAll(fact))) {
                     CheckActivation(rule, attempt, exclude, false);
                 }
             }
@@ -210,11 +206,9 @@ namespace Reason {
         private void CheckActivation(Rule rule, Attempt attempt, List<BindingList> exclude, bool no_equal) {
             Attempt ret = rule.ShouldCheck(attempt);
             if (ret != null) {
-                List<BindingList> bindings_list = ret.Bind();
-                foreach (BindingList list in bindings_list) {
+                foreach (BindingList list in ret.Bind()) {
                     if (list != null && !list.Included(exclude)) {
-                        Activation activation = new Activation(rule, list);
-                        if (_agenda.AddByPriority(activation, no_equal)) {
+                        if (_agenda.AddByPriority(new Activation(rule, list), no_equal)) {
                             Debug("PUSH ", rule);
                             exclude.Add(list);
                         }
@@ -255,8 +249,7 @@ namespace Reason {
             TakeFromRules(new_fact);
 
             for (int i = 0; i < _memory.Count; i++) {
-                Fact fact = _memory[i];
-                if (new_fact.EqualTo(fact)) {
+                if (new_fact.EqualTo(_memory[i])) {
                     _memory.RemoveAt(i);
                     break;
                 }
@@ -301,8 +294,7 @@ namespace Reason {
             Debug("forget ", old_fact);
             for (BindingList bindings = Bind(old_fact); bindings != null; bindings = Bind(old_fact))
             {
-                Fact f = old_fact.Substitute(bindings);
-                Retract(f);
+                Retract(old_fact.Substitute(bindings));
             }
         }
 
