@@ -48,8 +48,7 @@ namespace Reason {
 
         public bool Join(BindingList list) {
             foreach (Binding binding in _bindings) {
-                Binding b = new Binding(binding.Name(), binding.Value());
-                if (!list.Add(b))
+                if (!list.Add(new Binding(binding.Name(), binding.Value())))
                     return false;
             }
             return true;
@@ -78,9 +77,7 @@ namespace Reason {
                 return false;
 
             for (int i = 0; i < _bindings.Count; i++) {
-                Binding binding = _bindings[i];
-                Binding b = bindings.Bindings()[i];
-                if (!binding.IsEqual(b))
+                if (!_bindings[i].IsEqual(bindings.Bindings()[i]))
                     return false;
             }
             return true;
