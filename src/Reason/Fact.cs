@@ -88,8 +88,7 @@ public override bool EqualTo(Field field)
 {
     if (IsFunction())
     {
-        var value = Evaluate();
-        return value.EqualTo(field);
+        return Evaluate().EqualTo(field);
     }
 
     if (field.Type() != FieldType.FactType)
@@ -122,8 +121,7 @@ public override bool LessThan(Field field)
 {
     if (IsFunction())
     {
-        var value = Evaluate();
-        return value.LessThan(field);
+        return Evaluate().LessThan(field);
     }
 
     if (field.Type() != FieldType.FactType)
@@ -161,8 +159,7 @@ public override bool GreaterThan(Field field)
 {
     if (IsFunction())
     {
-        var value = Evaluate();
-        return value.GreaterThan(field);
+        return Evaluate().GreaterThan(field);
     }
 
     if (field.Type() != FieldType.FactType)
@@ -217,12 +214,10 @@ public Fact Substitute(BindingList list)
             }
             break;
         case FieldType.FactType:
-            var fact = field as Fact;
-            var subst = fact.Substitute(list);
+            var subst = (field as Fact).Substitute(list);
             if (subst.IsFunction())
             {
-                var eval = subst.Evaluate();
-                result.Append(eval);
+                result.Append(subst.Evaluate());
             }
             else
             {
@@ -302,9 +297,7 @@ public Field Evaluate()
 
 public override double NumericValue()
 {
-    var value = Evaluate();
-
-    return value.NumericValue();
+    return Evaluate().NumericValue();
 }
 
 public override bool IsInitialFact()
@@ -483,8 +476,7 @@ BindingList NegationMatch(Field field, bool has_matched)
         return null;
     }
 
-    var fact = e1 as Fact;
-    return fact.Match(field, has_matched);
+    return (e1 as Fact).Match(field, has_matched);
 }
 
 
@@ -549,8 +541,7 @@ BindingList LiteralMatch(Field field, bool has_matched)
         {
         case FieldType.VariableType:
             // binding fails if the variable is already bound in list...
-            var binding = new Binding(x.Name(), y);
-            if (!list.Add(binding))
+            if (!list.Add(new Binding(x.Name(), y)))
             {
                 return null;
             }
