@@ -74,8 +74,7 @@ namespace Reason {
 
         public static Field Or(Fact fact) {
             for (int i = 1; i < fact.Length(); i++) {
-                Field o = fact[i];
-                if (o.BooleanValue())
+                if (fact[i].BooleanValue())
                     return new BooleanAtom(true);
             }
             return new BooleanAtom(false);
@@ -83,8 +82,7 @@ namespace Reason {
 
         public static Field And(Fact fact) {
             for (int i = 1; i < fact.Length(); i++) {
-                Field o = fact[i];
-                if (!o.BooleanValue())
+                if (!fact[i].BooleanValue())
                     return new BooleanAtom(false);
             }
             return new BooleanAtom(true);
@@ -175,8 +173,7 @@ namespace Reason {
         public static Field Subtract(Fact fact) {
             double num = 0.0;
             for (int i = 1; i < fact.Length(); i++) {
-                Field f = fact[i];
-                double d = f.NumericValue();
+                double d = fact[i].NumericValue();
                 if (i == 1)
                     num = d;
                 else
@@ -188,8 +185,7 @@ namespace Reason {
         public static Field Multiply(Fact fact) {
             double num = 1.0;
             for (int i = 1; i < fact.Length(); i++) {
-                Field f = fact[i];
-                num *= f.NumericValue();
+                num *= fact[i].NumericValue();
             }
             return new NumericAtom(num);
         }
@@ -197,8 +193,7 @@ namespace Reason {
         public static Field Divide(Fact fact) {
             double num = 0.0;
             for (int i = 1; i < fact.Length(); i++) {
-                Field f = fact[i];
-                double d = f.NumericValue();
+                double d = fact[i].NumericValue();
                 if (i == 1)
                     num = d;
                 else if (d != 0.0)
@@ -244,8 +239,7 @@ namespace Reason {
         public static Field Mod(Fact fact) {
             double num = fact[1].NumericValue();
             for (int i = 2; i < fact.Length(); i++) {
-                Field f = fact[i];
-                num %= f.NumericValue();
+                num %= fact[i].NumericValue();
             }
             return new NumericAtom(num);
         }
@@ -253,8 +247,7 @@ namespace Reason {
         public static Field Max(Fact fact) {
             double num = fact[1].NumericValue();
             for (int i = 2; i < fact.Length(); i++) {
-                Field f = fact[i];
-                num = Math.Max(num, f.NumericValue());
+                num = Math.Max(num, fact[i].NumericValue());
             }
             return new NumericAtom(num);
         }
@@ -262,8 +255,7 @@ namespace Reason {
         public static Field Min(Fact fact) {
             double num = fact[1].NumericValue();
             for (int i = 2; i < fact.Length(); i++) {
-                Field f = fact[i];
-                num = Math.Min(num, f.NumericValue());
+                num = Math.Min(num, fact[i].NumericValue());
             }
             return new NumericAtom(num);
         }
@@ -271,8 +263,7 @@ namespace Reason {
         public static Field Ceil(Fact fact) {
             double val = double.MinValue;
             for (int i = 1; i < fact.Length(); i++) {
-                Field f = fact[i];
-                double d = Math.Ceiling(f.NumericValue());
+                double d = Math.Ceiling(fact[i].NumericValue());
                 if (d > val)
                     val = d;
             }
@@ -282,8 +273,7 @@ namespace Reason {
         public static Field Floor(Fact fact) {
             double val = double.MaxValue;
             for (int i = 1; i < fact.Length(); i++) {
-                Field f = fact[i];
-                double d = Math.Floor(f.NumericValue());
+                double d = Math.Floor(fact[i].NumericValue());
                 if (d < val)
                     val = d;
             }
