@@ -38,7 +38,7 @@ namespace VELRINIX
 
 		public MissileSite() : base(MarkerType.XMissileSiteMarker)
 		{
-			this._size = 10;
+			this._size = DefaultSize;
 		}
 
 		public override void ApplyHit(double loss)
@@ -46,13 +46,13 @@ namespace VELRINIX
 			base.ApplyHit(loss);
 			if (loss != 0)
 			{
-				this.AddFlag(1u);
+				this.AddFlag(NoRadar);
 			}
 		}
 
 		public override bool IsValid()
 		{
-			return base.IsValid() && !this.HasFlag(1u);
+			return base.IsValid() && !this.HasFlag(NoRadar);
 		}
 
 		public override bool Read(TextReader istr, List<Load> loads, int version)
@@ -61,7 +61,7 @@ namespace VELRINIX
 			{
 				return false;
 			}
-			this._size = 10;
+			this._size = DefaultSize;
 			this._damage = 0;
 			if (version >= 13)
 			{

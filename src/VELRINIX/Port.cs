@@ -10,7 +10,7 @@ namespace VELRINIX
 
 		public Port() : base(MarkerType.XPortMarker)
 		{
-			this._size = 30;
+			this._size = DefaultSize;
 		}
 
 		public override bool Read(TextReader istr, List<Load> loads, int version)
@@ -19,7 +19,7 @@ namespace VELRINIX
 			{
 				return false;
 			}
-			this._size = 30;
+			this._size = DefaultSize;
 			this._damage = 0;
 			if (version >= 13)
 			{
