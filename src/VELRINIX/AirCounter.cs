@@ -63,7 +63,7 @@ public class AirCounter : Counter
   public Marker  AirBase       { get { return _air_base; } set { _air_base = value; } }
   public SeaCounter SeaBase    { get { return _sea_base; } set { _sea_base = value; } }
   public string  AltitudeName() {
-    if (HasFlag(2u))
+    if (HasFlag(XOnSurface))
       return "SRF";
     switch (_altitude) {
     case AltitudeValue.VLow:  return "VLow";
@@ -84,7 +84,7 @@ public class AirCounter : Counter
     return takeoff < _alloc.Dim ? _alloc.Alloc[takeoff] : 0;
   }
 
-  public override bool HasRadar() { return !HasFlag(2u); }
+  public override bool HasRadar() { return !HasFlag(XOnSurface); }
 
   public bool HasAttackLoad() {
     var craft = (Aircraft) _base.Base;
@@ -176,7 +176,7 @@ public class AirCounter : Counter
 
   bool ReadAllocation(TextReader istr, int version)
   {
-    if (HasFlag(16u)) {
+    if (HasFlag(XIsFlight)) {
       return true;
     }
     if (!_alloc.Read(istr)) {
@@ -210,7 +210,7 @@ public class AirCounter : Counter
   }
 
   bool WriteAllocation(TextWriter ostr) {
-    if (HasFlag(16u)) {
+    if (HasFlag(XIsFlight)) {
       return true;
     }
     ostr.Write("    ");
@@ -228,7 +228,7 @@ public class AirCounter : Counter
     foreach (var l in counter.Orders) {
       if (l.Count > 0) {
         var m = l[0];
-        if (m.Takeoff == takeoff || (m.HasFlag(1u) && m.Takeoff <= takeoff))
+        if (m.Takeoff == takeoff || (m.HasFlag(Mission.XPerpetual) && m.Takeoff <= takeoff))
           assigned += m.Number;
       }
     }

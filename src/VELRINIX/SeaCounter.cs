@@ -27,8 +27,8 @@ public class SeaCounter : Counter
 
   public override bool HasRadar() {
     var craft = _base.Base;
-    return (craft.IsUndersea() == false || HasFlag(2u)) &&
-      !HasFlag(4u);
+    return (craft.IsUndersea() == false || HasFlag(XOnSurface)) &&
+      !HasFlag(XInPort);
   }
   public bool          HasFuel() {
     var sea = (Seacraft) _base.Base;
