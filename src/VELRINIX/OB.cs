@@ -44,10 +44,7 @@ namespace VELRINIX
 				}
 				else
 				{
-					SeaUnitItem mMaxIndex = seaUnitItem1;
-					int num = this._max_index;
-					this._max_index = num + 1;
-					mMaxIndex.Index = num;
+					seaUnitItem1.Index = this._max_index++;
 				}
 				return seaUnitItem1;
 			}
@@ -66,10 +63,7 @@ namespace VELRINIX
 				}
 				else
 				{
-					AirUnitItem mMaxIndex1 = airUnitItem1;
-					int num1 = this._max_index;
-					this._max_index = num1 + 1;
-					mMaxIndex1.Index = num1;
+					airUnitItem1.Index = this._max_index++;
 				}
 				return airUnitItem1;
 			}
@@ -86,10 +80,7 @@ namespace VELRINIX
 			}
 			else
 			{
-				CompoundItem compoundItem2 = compoundItem1;
-				int num2 = this._max_index;
-				this._max_index = num2 + 1;
-				compoundItem2.Index = num2;
+				compoundItem1.Index = this._max_index++;
 			}
 			foreach (BaseItem orgList in compoundItem.OrgList)
 			{
@@ -136,9 +127,7 @@ namespace VELRINIX
 
 		public int NewIndex()
 		{
-			int num = this._max_index;
-			this._max_index = num + 1;
-			return num;
+			return this._max_index++;
 		}
 
 		public System.Collections.Generic.List<BaseItem> OrgList
@@ -156,7 +145,6 @@ namespace VELRINIX
 
 		private List<BaseItem> ParentOf(BaseItem item, List<BaseItem> list)
 		{
-			List<BaseItem> baseItems;
 			foreach (BaseItem listIter in list)
 			{
 				if (listIter == item)
@@ -172,8 +160,7 @@ namespace VELRINIX
 				{
 					continue;
 				}
-				baseItems = baseItems1;
-				return baseItems;
+				return baseItems1;
 			}
 			return null;
 		}
