@@ -32,11 +32,11 @@ namespace VELRINIX
 			if (item.IsSeaUnit())
 			{
 				SeaUnitItem seaUnitItem = (SeaUnitItem)item;
-				SeaUnitItem seaUnitItem1 = new SeaUnitItem(up);
-				seaUnitItem1.Set(seaUnitItem);
+				SeaUnitItem seaUnitCopy = new SeaUnitItem(up);
+				seaUnitCopy.Set(seaUnitItem);
 				if (!increment || this.FromIndex(seaUnitItem.Index) == null)
 				{
-					seaUnitItem1.Index = seaUnitItem.Index;
+					seaUnitCopy.Index = seaUnitItem.Index;
 					if (this._max_index <= seaUnitItem.Index)
 					{
 						this._max_index = seaUnitItem.Index + 1;
@@ -44,18 +44,18 @@ namespace VELRINIX
 				}
 				else
 				{
-					seaUnitItem1.Index = this._max_index++;
+					seaUnitCopy.Index = this._max_index++;
 				}
-				return seaUnitItem1;
+				return seaUnitCopy;
 			}
 			if (item.IsAirUnit())
 			{
 				AirUnitItem airUnitItem = (AirUnitItem)item;
-				AirUnitItem airUnitItem1 = new AirUnitItem(up);
-				airUnitItem1.Set(airUnitItem);
+				AirUnitItem airUnitCopy = new AirUnitItem(up);
+				airUnitCopy.Set(airUnitItem);
 				if (!increment || this.FromIndex(airUnitItem.Index) == null)
 				{
-					airUnitItem1.Index = airUnitItem.Index;
+					airUnitCopy.Index = airUnitItem.Index;
 					if (this._max_index <= airUnitItem.Index)
 					{
 						this._max_index = airUnitItem.Index + 1;
@@ -63,16 +63,16 @@ namespace VELRINIX
 				}
 				else
 				{
-					airUnitItem1.Index = this._max_index++;
+					airUnitCopy.Index = this._max_index++;
 				}
-				return airUnitItem1;
+				return airUnitCopy;
 			}
 			CompoundItem compoundItem = (CompoundItem)item;
-			CompoundItem compoundItem1 = new CompoundItem(up);
-			compoundItem1.Set(compoundItem);
+			CompoundItem compoundCopy = new CompoundItem(up);
+			compoundCopy.Set(compoundItem);
 			if (!increment || this.FromIndex(item.Index) == null)
 			{
-				compoundItem1.Index = item.Index;
+				compoundCopy.Index = item.Index;
 				if (this._max_index <= item.Index)
 				{
 					this._max_index = item.Index + 1;
@@ -80,22 +80,22 @@ namespace VELRINIX
 			}
 			else
 			{
-				compoundItem1.Index = this._max_index++;
+				compoundCopy.Index = this._max_index++;
 			}
-			foreach (BaseItem orgList in compoundItem.OrgList)
+			foreach (BaseItem child in compoundItem.OrgList)
 			{
-				BaseItem baseItem = this.Copy(orgList, increment);
-				baseItem.Up = compoundItem1;
-				compoundItem1.OrgList.Add(baseItem);
+				BaseItem baseItem = this.Copy(child, increment);
+				baseItem.Up = compoundCopy;
+				compoundCopy.OrgList.Add(baseItem);
 			}
-			return compoundItem1;
+			return compoundCopy;
 		}
 
 		public BaseItem FromIndex(int index)
 		{
-			foreach (BaseItem _orgList in this._org_list)
+			foreach (BaseItem orgItem in this._org_list)
 			{
-				BaseItem baseItem = _orgList.FromIndex(index);
+				BaseItem baseItem = orgItem.FromIndex(index);
 				if (baseItem != null)
 				{
 					return baseItem;
@@ -155,12 +155,12 @@ namespace VELRINIX
 				{
 					continue;
 				}
-				List<BaseItem> baseItems1 = this.ParentOf(item, (listIter as CompoundItem).OrgList);
-				if (baseItems1 == null)
+				List<BaseItem> parent = this.ParentOf(item, (listIter as CompoundItem).OrgList);
+				if (parent == null)
 				{
 					continue;
 				}
-				return baseItems1;
+				return parent;
 			}
 			return null;
 		}
@@ -265,9 +265,9 @@ namespace VELRINIX
 			ostr.WriteLine(1);
 			ostr.WriteLine(this._max_index);
 			ostr.WriteLine(this._context_file);
-			foreach (BaseItem _orgList in this._org_list)
+			foreach (BaseItem orgItem in this._org_list)
 			{
-				_orgList.Write(ostr, 0);
+				orgItem.Write(ostr, 0);
 			}
 			return true;
 		}
