@@ -224,7 +224,7 @@ namespace VELRINIX
 
 		public OB(FileOpener file_open)
 		{
-			this._version = 1;
+			this._version = NewVersion;
 			this._max_index = 0;
 			this._file_open = file_open;
 		}
@@ -262,7 +262,7 @@ namespace VELRINIX
 
 		public bool Write(TextWriter ostr)
 		{
-			ostr.WriteLine(1);
+			ostr.WriteLine(NewVersion);
 			ostr.WriteLine(this._max_index);
 			ostr.WriteLine(this._context_file);
 			foreach (BaseItem orgItem in this._org_list)
