@@ -28,14 +28,13 @@ namespace Classic
             {
                 hostname = System.Net.Dns.GetHostName();
             }
-            IPHostEntry iPHostEntry = System.Net.Dns.GetHostEntry(hostname);
-            IPAddress[] addressList = iPHostEntry.AddressList;
-            for (int i = 0; i < (int)addressList.Length; i++)
+            IPAddress[] addressList = System.Net.Dns.GetHostEntry(hostname).AddressList;
+            for (int i = 0; i < addressList.Length; i++)
             {
-                IPAddress iPAddress = addressList[i];
-                if (iPAddress.AddressFamily == AddressFamily.InterNetwork)
+                IPAddress address = addressList[i];
+                if (address.AddressFamily == AddressFamily.InterNetwork)
                 {
-                    return iPAddress;
+                    return address;
                 }
             }
             return null;
@@ -68,15 +67,14 @@ namespace Classic
 
 		public void Reset(int factor = 1)
 		{
-			this._factor = (double)factor;
+			this._factor = factor;
 		}
 
 		public bool Select()
 		{
-			double num = 1;
-			double single = this._factor;
-			this._factor = single + 1;
-			return this._random.NextDouble() < num / single;
+			double factor = this._factor;
+			this._factor = factor + 1;
+			return this._random.NextDouble() < 1 / factor;
 		}
 	}
 
@@ -166,7 +164,7 @@ namespace Classic
                 }
                 return true;
             }
-            value = (long)0;
+            value = 0;
             return false;
         }
 
@@ -180,7 +178,7 @@ namespace Classic
                 }
                 return true;
             }
-            value = (ulong)0;
+            value = 0;
             return false;
         }
 
