@@ -82,7 +82,7 @@ namespace VELRINIX
 
 		public bool Write(TextWriter ostr)
 		{
-            ostr.WriteLine("{0} {1} {2} {3}", new object[]{ this._red, this._green, this._blue, this._name});
+            ostr.WriteLine("{0} {1} {2} {3}", this._red, this._green, this._blue, this._name);
 			return true;
 		}
 	}

@@ -64,7 +64,7 @@ namespace VELRINIX
 		}
 		public static DirectionValue IntToDirection(int idx)
 		{
-			return (DirectionValue)((int)1 << idx);
+			return (DirectionValue)(1 << idx);
 		}
 		public static bool LineIntersects(
 			double x0, double y0, double x1, double y1,

@@ -40,13 +40,12 @@ namespace VELRINIX
 			int inbyte = istr.Read();
 			if (inbyte == -1)
 				return false;
-			_value = ((ushort)inbyte - (ushort)48);
+			_value = inbyte - 48;
 			return true;
 		}
 		public bool Write(TextWriter ostr)
 		{ 
-			char c = (char)((_value + 48));
-			ostr.Write(c);
+			ostr.Write((char)(_value + 48));
 			return true;
 		}
 		// member data
