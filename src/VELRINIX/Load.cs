@@ -170,8 +170,7 @@ public class Load
 
   // Return copy of a passed in load
   public static Load CopyLoad(Load load) {
-    var copy = new Load(load.Id, load.Type, load.Capability, load.Range, load.Speed, load.Damage, load.Accuracy, load.Flags, load.Name);
-    return copy;
+    return new Load(load.Id, load.Type, load.Capability, load.Range, load.Speed, load.Damage, load.Accuracy, load.Flags, load.Name);
   }
 
   public static Load FindLoad(string id, List<Load> loads) {

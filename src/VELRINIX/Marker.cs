@@ -106,21 +106,20 @@ namespace VELRINIX
 
 		public static Marker MakeMarker(MarkerType type)
 		{
-			MarkerType markerType = type;
-			if (markerType == MarkerType.XPortMarker)
+			if (type == MarkerType.XPortMarker)
 			{
 				return new Port();
 			}
-			if (markerType == MarkerType.XAirBaseMarker)
+			if (type == MarkerType.XAirBaseMarker)
 			{
 				return new AirBase();
 			}
 
-            if (markerType == MarkerType.XMissileSiteMarker)
+            if (type == MarkerType.XMissileSiteMarker)
             {
                 return new MissileSite();
             }
-			if (markerType != MarkerType.XLocationMarker)
+			if (type != MarkerType.XLocationMarker)
 			{
 				return null;
 			}
