@@ -34,9 +34,9 @@ namespace VELRINIX
 		protected double _x_loc = -1;
 		protected double _y_loc = -1;
 
-		public Counter(BaseItem basse = null)
+		public Counter(BaseItem item = null)
 		{
-			_base = basse;
+			_base = item;
 		}
 
 		public BaseItem Base
@@ -131,9 +131,9 @@ namespace VELRINIX
 
 		public virtual void ToSunk()
 		{
-			for (int count = 0; count < _count.Length; count++)
+			for (int i = 0; i < _count.Length; i++)
 			{
-				_count[count] = 0;
+				_count[i] = 0;
 			}
 			AddFlag(XIsSunk);
 			DelFlag(XFlagship);
