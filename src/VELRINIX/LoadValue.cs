@@ -1,4 +1,4 @@
 namespace VELRINIX {
-  public enum LoadValue { XNoCraft = -1,
+  public enum LoadValue { XNoLoad = -1,
                           XGun, XMissile, XTorpedo, XBomb};
 }
