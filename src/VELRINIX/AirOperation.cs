@@ -42,7 +42,6 @@ namespace VELRINIX
     public const int NumOperations = 8;
     public const uint ReturnToBase = 1;
     public const uint HasBeenAttacked = 2;
-    public const uint XAirCounterAttacked = HasBeenAttacked;
     public const uint XWasIntercepted = 4;
     public const int XNoRisk = 0, XSomeRisk = 1, XMostRisk = 2;
     SideValue _side;

@@ -16,7 +16,6 @@ namespace VELRINIX
 		public const uint XMobilityKill   = 0x0100;
 		public const uint XFirepowerKill  = 0x0200;
 		public const uint XSinking        = 0x0400;
-		public const uint IsFlagship      = XFlagship;
 		public const uint AirAlert        = 0x0800;
 		public const uint Guarding        = 0x1000;
 

@@ -14,7 +14,6 @@ public class Load
   public const uint LandAttack    = 8;
   public const uint AntiRadiation = 16;
   public const uint AttackFlags   = 31;
-  public const uint XStrategic    = LandAttack;
 
   public const int NumFlags = 5;
   const int Version = 2;

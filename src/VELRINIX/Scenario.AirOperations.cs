@@ -38,7 +38,7 @@ namespace VELRINIX
 			double edefense = EDefense(epackage, op_package);
 			double other_edefense = EDefense(operation.HasElectronicAttack(), oth_package);
 			ResolveAirAttack(op_package, operation.Radius, operation.To, oth_package, other.To, edefense, other_edefense, hits);
-			other.AddFlag(AirOperation.XAirCounterAttacked);
+			other.AddFlag(AirOperation.HasBeenAttacked);
 		}
 		
 		private void ResolveAirAttack(Package package, int radius, HexCoor to, Package other_package, HexCoor other_to, double edefense, double other_edefense, List<Hit> hits)
@@ -86,7 +86,7 @@ namespace VELRINIX
 		{
 			foreach(AirOperation operation in AirOperations)
 			{
-				if((AirOperationValue) operation.Operation == AirOperationValue.AWACS && operation.Side == side)
+				if((AirOperationValue) operation.Operation == AirOperationValue.AEW && operation.Side == side)
 				{
 					AirCounter counter = operation.Packages[0].Flight;
 					if(counter == null)
@@ -293,7 +293,7 @@ namespace VELRINIX
 			switch(operation.Risk)
 			{
 				case AirOperation.XNoRisk:
-					if(operation.HasFlag(AirOperation.XAirCounterAttacked))
+					if(operation.HasFlag(AirOperation.HasBeenAttacked))
 						return true;
 					break;
 				case AirOperation.XSomeRisk:
@@ -388,7 +388,7 @@ namespace VELRINIX
 			int ops = 3;
 			if(ops > marker.Number)	ops = marker.Number;
 			marker.Number -= ops;
-			operation.AddFlag(AirOperation.XAirCounterAttacked);
+			operation.AddFlag(AirOperation.HasBeenAttacked);
 			_ebuilder.Clear();
 			
 			while(ops-- > 0)

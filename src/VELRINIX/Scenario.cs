@@ -405,11 +405,11 @@ namespace VELRINIX {
 
 		public bool IsGroup(HexCoor hex, int idx) {
 			Counter counter = Counters(hex)[idx];
-			if (!counter.HasFlag(Counter.IsFlagship)) return false;
+			if (!counter.HasFlag(Counter.XFlagship)) return false;
 			while (++idx < Counters(hex).Count) {
 				Counter next = Counters(hex)[idx];
 				if (next is SeaCounter) {
-					return !next.HasFlag(Counter.IsFlagship);
+					return !next.HasFlag(Counter.XFlagship);
 				}
 			}
 			return false;
@@ -613,7 +613,7 @@ namespace VELRINIX {
 		private SeaCounter FlagshipOf(SeaCounter sea_counter, HexCoor hex) {
 			for (int n = Counters(hex).IndexOf(sea_counter); n >= 0; n--) {
 				Counter counter = Counters(hex)[n];
-				if (counter.HasFlag(Counter.IsFlagship)) {
+				if (counter.HasFlag(Counter.XFlagship)) {
 					return (SeaCounter)counter;
 				}
 			}
@@ -842,7 +842,7 @@ namespace VELRINIX {
 			SideValue side = SideOf(counter);
 			BaseItem base_item = counter.Base;
 			Aircraft craft = (Aircraft)base_item.Base;
-			return craft.HasLoad(Load.XStrategic) && HasTarget(hex, side);
+			return craft.HasLoad(Load.LandAttack) && HasTarget(hex, side);
 		}
 
 		private bool HasTarget(HexCoor hex, SideValue side) {
