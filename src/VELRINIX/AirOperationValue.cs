@@ -1,5 +1,4 @@
 namespace VELRINIX {
   public enum AirOperationValue { Strike, DCA, OCA, ASW, ASuW, EA, 
-				  AEW, SEAD, CAS, ISR, AAR, CSAR, Airlift,
-				  AWACS = AEW };
+				  AEW, SEAD, CAS, ISR, AAR, CSAR, Airlift };
 }

@@ -488,7 +488,7 @@ namespace VELRINIX
 		void DrawMission (Canvas canvas, SeaCounter counter)
 		{
 			SideValue friend_value = _scenario.SideOf (counter);
-			SideValue enemy_value = (friend_value == SideValue.XRed) ? SideValue.XBlue : SideValue.XRed;
+			SideValue enemy_value = (friend_value == SideValue.XSideB) ? SideValue.XSideA : SideValue.XSideB;
 			float x = _xoff + 130;
 			float y = _yoff + 40 + 6;
 

@@ -1,4 +1,3 @@
 namespace VELRINIX {
-  public enum MacroType { SubMacro, SurfMacro, AirMacro,
-    UwMacro = SubMacro };
+  public enum MacroType { SubMacro, SurfMacro, AirMacro };
 }

@@ -527,7 +527,7 @@ namespace VELRINIX
             {
                 return false;
             }
-            if ((macro.Type == MacroType.UwMacro) && !craft.IsUndersea())
+            if ((macro.Type == MacroType.SubMacro) && !craft.IsUndersea())
             {
                 return false;
             }

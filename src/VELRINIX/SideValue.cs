@@ -1,4 +1,3 @@
 namespace VELRINIX {
-  public enum SideValue { XNoSide = -1, XSideA = 0, XSideB=1,
-    XBlue = XSideA, XRed = XSideB };
+  public enum SideValue { XNoSide = -1, XSideA = 0, XSideB=1 };
 }
