@@ -2,7 +2,7 @@ namespace VELRINIX
 {
 	// Other names under which the partials of Scenario and Info use the flags of Counter, Load, Objective and Marker.
 	// Bits with no twin there: Counter 0x0800 AirAlert, 0x1000 Guarding, 0x2000 Embarked, 0x4000 AwaitsReplacement,
-	// 0x8000 Stacked, 0x10000 Detected, 0x20000 Moved, 0x40000 Aborted; Marker 2 Retired.
+	// 0x8000 Stacked; Marker 2 Retired.
 	public enum CounterFlags : uint { Flag = Counter.XFlagship, Based = Counter.XOnSurface, AtPort = Counter.XInPort,
 		Controlled = Counter.XOtherControl, Flight = Counter.XIsFlight, Embarked = 0x2000, AwaitsReplacement = 0x4000 }
 
@@ -32,11 +32,4 @@ namespace VELRINIX
 	public enum ObjectiveFlags : uint { Early = Objective.EarlyTermination }
 
 	public enum MarkerFlags : uint { Retired = 2 }
-
-	public class Node
-	{
-		[System.Flags]
-		public enum Values : uint { LAND = Counter.XOnSurface, INTERCEPT = Counter.XIntercepted, RETURNING = Counter.XTurnAround,
-			DETECTED = 0x10000, MOVED = 0x20000, ABORTED = 0x40000, AIR = Load.AntiAir, SEA = Load.AntiShip }
-	}
 }

@@ -429,7 +429,7 @@ namespace VELRINIX
 			drone.From = new HexCoor(hex);
 			drone.To = new HexCoor(intercept.To);
 			drone.Target = intercept.Target;
-			drone.Target.AddFlag((uint) Node.Values.INTERCEPT);
+			drone.Target.AddFlag(Counter.XIntercepted);
 			drone.Thex = new HexCoor(intercept.To);
 			drone.Tidx = Counters(intercept.To).IndexOf(intercept.Target);
 			drone.Starting = new Time(CurrentTime);
@@ -458,7 +458,7 @@ namespace VELRINIX
 		{
 			List<AirMission> missions = counter.Orders[0];
 			AirMission mission0 = missions[0];
-			if (mission0.Target != null) mission0.Target.DelFlag((uint) Node.Values.INTERCEPT);
+			if (mission0.Target != null) mission0.Target.DelFlag(Counter.XIntercepted);
 			AirMission mission1 = missions[1];
 			AirMission mission = new AirMission();
 			mission.Tasking = mission1.Tasking;
@@ -547,7 +547,7 @@ namespace VELRINIX
 			foreach (Counter counter in Counters(hex))
 			{
 				BaseItem be = counter.Base;
-				if (be.IsAirUnit() && !counter.HasFlag((uint)(Node.Values.DETECTED|Node.Values.MOVED)))
+				if (be.IsAirUnit() && !counter.HasFlag(Counter.Detected | Counter.Moved))
 					BuildIntercepts((AirCounter) counter, hex, changed_hex);
 			}
 		}
@@ -581,10 +581,10 @@ MakeBox(hex, XIntRange, out xmin, out xmax, out ymin, out ymax);
 			BaseItem be = target.Base;
 			if (target.Detection == 0 || target.HasFlag(96) || 
 					SideOf(target) == SideOf(air_counter)) return false;
-			if (be.IsAirUnit() && !target.HasFlag((uint)Node.Values.LAND))
-				return air_counter.HasLoad((uint) Node.Values.AIR);
+			if (be.IsAirUnit() && !target.HasFlag(Counter.XOnSurface))
+				return air_counter.HasLoad(Load.AntiAir);
 			if (be.IsSeaUnit() && !Counter.IsSubmerged(target))
-				return air_counter.HasLoad((uint) Node.Values.SEA);
+				return air_counter.HasLoad(Load.AntiShip);
 			return false;
 		}
 		void FindIntercept(AirCounter air_counter, HexCoor hex, HexCoor to,
@@ -603,7 +603,7 @@ MakeBox(hex, XIntRange, out xmin, out xmax, out ymin, out ymax);
 		{// note that the counter and hex are already valid as targets in the interception
 			AirMission dynamic = counter.Orders[0][0];
 			if (dynamic.Target == null) return;
-			if (dynamic.Target.HasFlag((uint) Node.Values.RETURNING))
+			if (dynamic.Target.HasFlag(Counter.XTurnAround))
 				{MakeResume(counter, hex, changed_hex); return;}
 			Intercept intercept = new Intercept ();
 			intercept.Source = counter;
@@ -631,7 +631,7 @@ MakeBox(hex, XIntRange, out xmin, out xmax, out ymin, out ymax);
 			for (int j = 0; j < counter.Count.Length; j++)
 			{
 				Load load = ac.LoadOuts[altitude][j].Loaded;
-				if (load.HasFlag((uint) Node.Values.AIR) && load.Range > range) 
+				if (load.HasFlag(Load.AntiAir) && load.Range > range) 
 					num += counter.Count[j];
 			}
 			return num;
@@ -646,7 +646,7 @@ MakeBox(hex, XIntRange, out xmin, out xmax, out ymin, out ymax);
 			for (int j = 0; j < counter.Count.Length; j++)
 			{
 				Load load = ac.LoadOuts[altitude][j].Loaded;
-				if (load.HasFlag((uint) Node.Values.AIR) && load.Range <= range) 
+				if (load.HasFlag(Load.AntiAir) && load.Range <= range) 
 					num += counter.Count[j];
 			}
 			return num;
@@ -703,7 +703,7 @@ MakeBox(hex, XIntRange, out xmin, out xmax, out ymin, out ymax);
 			{
 				Counter counter = Counters(hex)[i];
 				BaseItem be = counter.Base;
-				if (be.IsAirUnit() && !counter.HasFlag((uint) Node.Values.ABORTED))
+				if (be.IsAirUnit() && !counter.HasFlag(Counter.Aborted))
 				{
 					if (!ApplyLosses((AirCounter) counter, hex, changed_hex)) i++;
 				}
@@ -746,7 +746,7 @@ MakeBox(hex, XIntRange, out xmin, out xmax, out ymin, out ymax);
 				AirMission mission = counter.Orders[0][0];
 				Counter target = mission.Target;
 				if (mission.Flight == _logic.InterceptCode && target != null)
-					target.DelFlag((uint) Node.Values.INTERCEPT);
+					target.DelFlag(Counter.XIntercepted);
 			}
 			ToSunk(counter, hex);
 		}
@@ -764,7 +764,7 @@ MakeBox(hex, XIntRange, out xmin, out xmax, out ymin, out ymax);
 			foreach (Counter counter in Counters(hex))
 			{
 				BaseItem be = counter.Base;
-				if (be.IsAirUnit() && !counter.HasFlag((uint)Node.Values.ABORTED))
+				if (be.IsAirUnit() && !counter.HasFlag(Counter.Aborted))
 					ApplyEngage((AirCounter) counter, hex, changed_hex, hits, shots);
 			}
 		}
