@@ -18,6 +18,9 @@ namespace VELRINIX
 		public const uint XSinking        = 0x0400;
 		public const uint AirAlert        = 0x0800;
 		public const uint Guarding        = 0x1000;
+		public const uint Embarked        = 0x2000;
+		public const uint AwaitsReplacement = 0x4000;
+		public const uint Stacked         = 0x8000;
 		public const uint Detected        = 0x10000;
 		public const uint Moved           = 0x20000;
 		public const uint Aborted         = 0x40000;

@@ -453,7 +453,7 @@ namespace VELRINIX
 			if (_scenario.IsFOW (side))
 				return;
 
-			if (counter.HasFlag (CounterValue.Sunk))
+			if (counter.HasFlag (Counter.XIsSunk))
 				return;
 
 			DrawDamage (canvas, counter);
@@ -469,7 +469,7 @@ namespace VELRINIX
 
 
 			DrawMission (canvas, counter);
-			if (counter.HasFlag (CounterValue.Sunk))   // Sunk
+			if (counter.HasFlag (Counter.XIsSunk))   // Sunk
 				return;
 
 			if (!_scenario.IsFOW (friend_value))
@@ -492,11 +492,11 @@ namespace VELRINIX
 			float x = _xoff + 130;
 			float y = _yoff + 40 + 6;
 
-			if (counter.HasFlag (CounterValue.Sunk))
+			if (counter.HasFlag (Counter.XIsSunk))
 			{
 				DrawShadow (canvas, MsgSunk, x, y, 1, _mission_font);
 			}
-			else if (counter.HasFlag (CounterValue.Flagship))
+			else if (counter.HasFlag (Counter.XFlagship))
 			{
 				_builder.Clear ();
 
@@ -534,7 +534,7 @@ namespace VELRINIX
 			float x = _xoff + 130;
 			float y = _yoff + 40 + 6;
 
-			if (counter.HasFlag (CounterValue.Sunk))
+			if (counter.HasFlag (Counter.XIsSunk))
 			{
 				DrawShadow (canvas, MsgCrashed, x, y, 1, _mission_font);
 			}
@@ -697,7 +697,7 @@ namespace VELRINIX
 			float x = _xoff + XWidth / 2;
 			float y = _yoff + XNameOffset + 10;
 
-			if (counter.HasFlag (CounterValue.Sunk))
+			if (counter.HasFlag (Counter.XIsSunk))
 			{
 				DrawShadow (canvas, c.Notation, x, y, 1, _name_font);
 				return;
@@ -716,7 +716,7 @@ namespace VELRINIX
 			float y = _yoff + XNameOffset + 10;
 
 			string name = "Sea";
-			if (_scenario.ShowGroup (counter) || counter.HasFlag (CounterValue.Sunk))
+			if (_scenario.ShowGroup (counter) || counter.HasFlag (Counter.XIsSunk))
 			{
 				name = c.Notation;
 			}
@@ -952,7 +952,7 @@ namespace VELRINIX
 				BaseItem bi = counter.Base;
 				SideValue side = _scenario.SideOf (counter);
 
-				if (!bi.IsAirUnit () && !_scenario.IsFOW (side) && !counter.HasFlag (CounterValue.Sunk))
+				if (!bi.IsAirUnit () && !_scenario.IsFOW (side) && !counter.HasFlag (Counter.XIsSunk))
 				{
 					_selected [i] = true;
 					selected = true;
@@ -970,7 +970,7 @@ namespace VELRINIX
 				BaseItem bi = counter.Base;
 				SideValue side = _scenario.SideOf (counter);
 
-				if (bi.IsAirUnit () && !_scenario.IsFOW (side) && !counter.HasFlag (CounterValue.Sunk))
+				if (bi.IsAirUnit () && !_scenario.IsFOW (side) && !counter.HasFlag (Counter.XIsSunk))
 				{
 					_selected [i] = true;
 					break;
@@ -1034,7 +1034,7 @@ namespace VELRINIX
 			}
 			else if (bi.IsSeaUnit ())
 			{
-				return counter.HasFlag (CounterValue.Flagship) && _scenario.ShowUnit (counter);
+				return counter.HasFlag (Counter.XFlagship) && _scenario.ShowUnit (counter);
 			}
 
 			return false;
@@ -1045,7 +1045,7 @@ namespace VELRINIX
 			Counter counter = _scenario.Counters(_gr.Hot) [idx];
 			BaseItem bi = counter.Base;
 
-			if (counter.HasFlag (CounterValue.Sunk))
+			if (counter.HasFlag (Counter.XIsSunk))
 			{
 				return;
 			}
@@ -1064,7 +1064,7 @@ namespace VELRINIX
 				UnselectAllAir ();
 				_selected [idx] = !_selected [idx];
 			
-				if (counter.HasFlag (CounterValue.Flagship))
+				if (counter.HasFlag (Counter.XFlagship))
 				{
 					bool value = _selected [idx];
 					while ((++idx) < _scenario.Counters(_gr.Hot).Count)
@@ -1072,7 +1072,7 @@ namespace VELRINIX
 						// Next flagship?
 						Counter c_next = _scenario.Counters(_gr.Hot) [idx];
 						BaseItem b_next = c_next.Base;
-						if (b_next.IsSeaUnit () && c_next.HasFlag (CounterValue.Flagship))
+						if (b_next.IsSeaUnit () && c_next.HasFlag (Counter.XFlagship))
 							break;
 
 						if (b_next.IsSeaUnit ())

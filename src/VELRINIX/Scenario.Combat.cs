@@ -89,7 +89,7 @@ namespace VELRINIX
 			foreach (Counter counter in Counters(hex)) {
 				BaseItem item = counter.Base;
 				Craft craft = item.Base;
-				if (!item.IsAirUnit() || counter.HasFlag(CounterFlag.Destroyed))
+				if (!item.IsAirUnit() || counter.HasFlag(Counter.XIsSunk))
 					continue;
 				if (!((Aircraft)craft).Notation.Equals("EA"))
 					continue;
@@ -120,7 +120,7 @@ namespace VELRINIX
 
 			if (target_hex == null)	// not in the combat area
 				return;
-            if (target.HasFlag(CounterFlag.Destroyed | CounterFlag.Landed))
+            if (target.HasFlag(Counter.XIsSunk | Counter.XOnSurface))
 				return;
 
 			// See figure 125
@@ -265,7 +265,7 @@ namespace VELRINIX
 
 			if (target_hex == null)	// not in the combat area
 				return;
-            if (target.HasFlag(CounterFlag.Destroyed | CounterFlag.Landed))
+            if (target.HasFlag(Counter.XIsSunk | Counter.XOnSurface))
 				return;
 
 			int capability = missile.Capability;
@@ -976,7 +976,7 @@ namespace VELRINIX
 				counter = Counters(hex) [idx];
 				BaseItem item = counter.Base;
 				// All counters on top are on damage counters
-				if (counter.HasFlag(CounterFlag.Stacked)) {
+				if (counter.HasFlag(Counter.Stacked)) {
 					break;
 				}
 				if (item.IsSeaUnit() && counter.Friction > 0 && friction < 0)
@@ -1070,7 +1070,7 @@ namespace VELRINIX
 						Counter counter = Counters(hex) [cur];
 						BaseItem item = counter.Base;
 						// All counters on top are on damage counters
-						if (counter.HasFlag(CounterFlag.Stacked)) {
+						if (counter.HasFlag(Counter.Stacked)) {
 							break;
 						}
 						if (item.IsSeaUnit() && selection.Select())

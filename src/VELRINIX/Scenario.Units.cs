@@ -15,12 +15,12 @@ namespace VELRINIX
             if (idx >= _logic.Detections.Count)
                 idx = _logic.Detections.Count - 1;
 
-            if (counter.HasFlag((uint)CounterFlags.Embarked))
+            if (counter.HasFlag(Counter.Embarked))
                 return true;
 
             if (counter is AirCounter)
             {
-                if (counter.HasFlag((uint)CounterFlags.Based))
+                if (counter.HasFlag(Counter.XOnSurface))
                     return false;
 
                 if (IsFOW(side) && !_logic.Detections[idx].ShowUnit)
@@ -28,7 +28,7 @@ namespace VELRINIX
             }
             else if (counter is SeaCounter)
             {
-                if (!counter.HasFlag((uint)CounterFlags.Flag))
+                if (!counter.HasFlag(Counter.XFlagship))
                     return false;
 
                 if (IsFOW(side) && !_logic.Detections[idx].ShowUnit)
@@ -45,13 +45,13 @@ namespace VELRINIX
             if (idx >= _logic.Detections.Count)
                 idx = _logic.Detections.Count - 1;
 
-            if (counter.HasFlag((uint)CounterFlags.Embarked))
+            if (counter.HasFlag(Counter.Embarked))
                 return true;
 
             if (counter is AirCounter)
             {
                 if (IsFOW(side))
-                    if (counter.HasFlag((uint)CounterFlags.Based))
+                    if (counter.HasFlag(Counter.XOnSurface))
                         return false;
                     else if (!_logic.Detections[idx].ShowUnit)
                         return false;
@@ -72,7 +72,7 @@ namespace VELRINIX
             if (idx >= _logic.Detections.Count)
                 idx = _logic.Detections.Count - 1;
 
-            if (counter.HasFlag((uint)CounterFlags.Embarked))
+            if (counter.HasFlag(Counter.Embarked))
                 return true;
 
             if (IsFOW(side) && !_logic.Detections[idx].ShowSide)
@@ -89,7 +89,7 @@ namespace VELRINIX
             if (idx >= _logic.Detections.Count)
                 idx = _logic.Detections.Count - 1;
 
-            if (counter.HasFlag((uint)CounterFlags.Embarked))
+            if (counter.HasFlag(Counter.Embarked))
                 return true;
 
             if (IsFOW(side) && !_logic.Detections[idx].ShowGroup)
@@ -338,13 +338,13 @@ namespace VELRINIX
         {
             if (Area(hex).IsLand)
             {
-                counter.AddFlag((uint)CounterFlags.AtPort);
-                counter.AddFlag((uint)CounterFlags.Based);
+                counter.AddFlag(Counter.XInPort);
+                counter.AddFlag(Counter.XOnSurface);
             }
             else
             {
-                counter.DelFlag((uint)CounterFlags.AtPort);
-                counter.DelFlag((uint)CounterFlags.Based);
+                counter.DelFlag(Counter.XInPort);
+                counter.DelFlag(Counter.XOnSurface);
             }
         }
         public CounterHit ReadCounterHit(TextReader istr)
@@ -475,7 +475,7 @@ namespace VELRINIX
             for (++idx; idx < Counters(hex).Count; idx++)
             {
                 Counter other = Counters(hex)[idx];
-                if (other.HasFlag((uint)CounterFlags.Flag))
+                if (other.HasFlag(Counter.XFlagship))
                     break;
 
                 SeaCounter sea_counter = other as SeaCounter;
@@ -526,10 +526,10 @@ namespace VELRINIX
             if (!base_item.IsAirUnit())
                 return false;
 
-            if (!counter.HasFlag((uint)CounterFlags.Based))
+            if (!counter.HasFlag(Counter.XOnSurface))
                 return false;
 
-            if (counter.HasFlag((uint)CounterFlags.AwaitsReplacement))
+            if (counter.HasFlag(Counter.AwaitsReplacement))
                 return false;
 
             if (Array.IndexOf(AirOperation.AircraftType[operation], craft.Notation) == -1)
@@ -626,7 +626,7 @@ namespace VELRINIX
             Package package = operation.Packages[0];
 
             Counter counter = FoundUnits(package.Index, hex);
-            return counter.HasFlag((uint)CounterFlags.Controlled);
+            return counter.HasFlag(Counter.XOtherControl);
         }
 
         public void Delete(AirOperation operation)
@@ -885,7 +885,7 @@ namespace VELRINIX
         private bool IsValidAirTarget(Counter counter)
         {
             return counter is AirCounter &&
-                   !counter.HasFlag((uint)(CounterFlags.Embarked | CounterFlags.Based)) &&
+                   !counter.HasFlag(Counter.Embarked | Counter.XOnSurface) &&
                     counter.Detection != 0;
         }
 
@@ -965,7 +965,7 @@ namespace VELRINIX
             for (int idx = 0; idx < Counters(hex).Count; idx++)
             {
                 Counter counter = Counters(hex)[idx];
-                if (counter is SeaCounter && counter.HasFlag((uint)CounterFlags.Flag))
+                if (counter is SeaCounter && counter.HasFlag(Counter.XFlagship))
                     AdvanceSeaShots(hex, idx, changed_hex, shots);
             }
         }
@@ -986,11 +986,11 @@ namespace VELRINIX
             int total = CurrentTime.Total();
 
             int delta = _logic.SeaInterval;
-            if(is_sea && base_item.IsSeaUnit() && counter.HasFlag((uint)CounterFlags.Flag) && total % delta == 0)
+            if(is_sea && base_item.IsSeaUnit() && counter.HasFlag(Counter.XFlagship) && total % delta == 0)
                 return AdvanceSeaUnits(hex, idx, changed_hex, hits, shots);
 
             delta = _logic.AirInterval;
-            if (!is_sea && base_item.IsAirUnit() && counter.HasFlag((uint)CounterFlags.Flight) && total % delta == 0)
+            if (!is_sea && base_item.IsAirUnit() && counter.HasFlag(Counter.XIsFlight) && total % delta == 0)
                 return AdvanceAirUnits(hex, idx, changed_hex, hits);
 
             return false;
@@ -1007,7 +1007,7 @@ namespace VELRINIX
             while (++idx < Counters(hex).Count)
             {
                 Counter other = Counters(hex)[idx];
-                if (other.HasFlag((uint)CounterFlags.Flag))
+                if (other.HasFlag(Counter.XFlagship))
                     return;
 
                 SeaCounter zero = other as SeaCounter;
