@@ -17,6 +17,8 @@ namespace VELRINIX
 
 		public const uint NoRadar = 1;
 
+		public const uint Retired = 2;
+
 		protected uint _flags;
 
 		protected int _size;

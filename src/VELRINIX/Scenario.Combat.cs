@@ -232,7 +232,7 @@ namespace VELRINIX
 			for (int idx = length - 1; idx >= 0; idx--) {
 				Carried carried = craft.Loads[idx];
 				Load load = carried.Loaded;
-				if (target.Count[idx] > 0 && load.HasFlag(LoadFlag.AntiAir)) {
+				if (target.Count[idx] > 0 && load.HasFlag(Load.AntiAir)) {
 					if (UseGun(load, use_gun)) {
 						target.Count[idx]--;
 						return load;
@@ -336,7 +336,7 @@ namespace VELRINIX
 
 			double range = HexCoor.Range(hex, order.Thex) * _logic.HexSize;
 
-			if (range > missile.Range || !missile.HasFlag(LoadFlag.AntiShip))
+			if (range > missile.Range || !missile.HasFlag(Load.AntiShip))
 				return;
 			int number = counter.Count[0];
 			counter.Count[0] = 0;
@@ -362,7 +362,7 @@ namespace VELRINIX
 
 			double range = HexCoor.Range(hex, order.To) * _logic.HexSize;
 
-			if (range > missile.Range || !missile.HasFlag(LoadFlag.LandAttack))
+			if (range > missile.Range || !missile.HasFlag(Load.LandAttack))
 				return;
 			int number = counter.Count[0];
 			counter.Count[0] = 0;
@@ -413,7 +413,7 @@ namespace VELRINIX
 			Load load = loadout[idx].Loaded;
 			double bvr_wvr = _logic.HexSize / 2;
 
-			if (load.HasFlag(LoadFlag.AntiAir) && counter.Count[idx] > 0) {
+			if (load.HasFlag(Load.AntiAir) && counter.Count[idx] > 0) {
 				// Consider all range BEYOND_VISUAL_RANGE
 				if (load.Range > bvr_wvr && bvr > 0) {
 					counter.Count[idx]--;
@@ -606,7 +606,7 @@ namespace VELRINIX
 			double damage= 0;
 
 			for (;;) {
-				Load load = ShotLoad(counter, LoadFlag.LandAttack);
+				Load load = ShotLoad(counter, Load.LandAttack);
 				if (load == null)
 					break;
 
@@ -683,7 +683,7 @@ namespace VELRINIX
 			double damage = 0;
 
 			for (;;) {
-				Load load = ShotLoad(counter, LoadFlag.AntiLand);
+				Load load = ShotLoad(counter, Load.LandAttack);
 				if (load == null)
 					break;
 

@@ -536,8 +536,8 @@ namespace VELRINIX
                 return false;
 
             uint loads = AirOperation.Load[operation];
-            if (loads == (uint)MissileTypeValue.XAshm)
-                loads |= (uint)MissileTypeValue.XCruise;
+            if (loads == Load.AntiShip)
+                loads |= Load.LandAttack;
             if (!(craft as Aircraft).HasLoad(loads))
                 return false;
 
@@ -738,7 +738,7 @@ namespace VELRINIX
         {
             foreach (Objective item in _objectives)
             {
-                if (item.HasFlag((uint)ObjectiveFlags.Early))
+                if (item.HasFlag(Objective.EarlyTermination))
                     return true;
             }
             return false;
@@ -749,7 +749,7 @@ namespace VELRINIX
             {
                 foreach (Objective item in _objectives)
                 {
-                    if (!item.HasFlag((uint)ObjectiveFlags.Early))
+                    if (!item.HasFlag(Objective.EarlyTermination))
                         continue;
                     if (ObjectivePoints(item) != 0)
                         return true;
@@ -824,7 +824,7 @@ namespace VELRINIX
                 if (missile_site.Number <= 0)
                     continue;
 
-                if (marker_item.HasFlag((uint)MarkerFlags.Retired))
+                if (marker_item.HasFlag(Marker.Retired))
                     continue;
 
                 if (HasShot(missile_site))
@@ -1036,7 +1036,7 @@ namespace VELRINIX
                 Load missile = carried.Loaded;
                 if (HasShot(missile, hex))
                     continue;
-                if (!missile.HasFlag((uint)MissileTypeValue.XSurface))
+                if (!missile.HasFlag(Load.AntiAir))
                     continue;
                 if (!AdvanceSAM(missile, hex, ref number, side, shots))
                     continue;
