@@ -27,7 +27,8 @@ namespace VELRINIX
        new string[] { "F", "FA", "A", "AV", "AH", "B", "MQ"  }
     };
     public static uint[] Load = {
-      8, 1, 1, 4, 2, 0, 0, 16 
+      VELRINIX.Load.LandAttack, VELRINIX.Load.AntiAir, VELRINIX.Load.AntiAir, VELRINIX.Load.AntiSub,
+      VELRINIX.Load.AntiShip, 0, 0, VELRINIX.Load.AntiRadiation
     };
     public static int[][] Package = {
       new int[] { 2, 5, 7 },
