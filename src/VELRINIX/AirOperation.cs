@@ -27,7 +27,8 @@ namespace VELRINIX
        new string[] { "F", "FA", "A", "AV", "AH", "B", "MQ"  }
     };
     public static uint[] Load = {
-      8, 1, 1, 4, 2, 0, 0, 16 
+      VELRINIX.Load.LandAttack, VELRINIX.Load.AntiAir, VELRINIX.Load.AntiAir, VELRINIX.Load.AntiSub,
+      VELRINIX.Load.AntiShip, 0, 0, VELRINIX.Load.AntiRadiation
     };
     public static int[][] Package = {
       new int[] { 2, 5, 7 },
@@ -42,7 +43,6 @@ namespace VELRINIX
     public const int NumOperations = 8;
     public const uint ReturnToBase = 1;
     public const uint HasBeenAttacked = 2;
-    public const uint XAirCounterAttacked = HasBeenAttacked;
     public const uint XWasIntercepted = 4;
     public const int XNoRisk = 0, XSomeRisk = 1, XMostRisk = 2;
     SideValue _side;

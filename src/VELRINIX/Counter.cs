@@ -16,9 +16,14 @@ namespace VELRINIX
 		public const uint XMobilityKill   = 0x0100;
 		public const uint XFirepowerKill  = 0x0200;
 		public const uint XSinking        = 0x0400;
-		public const uint IsFlagship      = XFlagship;
 		public const uint AirAlert        = 0x0800;
 		public const uint Guarding        = 0x1000;
+		public const uint Embarked        = 0x2000;
+		public const uint AwaitsReplacement = 0x4000;
+		public const uint Stacked         = 0x8000;
+		public const uint Detected        = 0x10000;
+		public const uint Moved           = 0x20000;
+		public const uint Aborted         = 0x40000;
 
 		protected BaseItem _base;
 
@@ -34,9 +39,9 @@ namespace VELRINIX
 		protected double _x_loc = -1;
 		protected double _y_loc = -1;
 
-		public Counter(BaseItem basse = null)
+		public Counter(BaseItem item = null)
 		{
-			_base = basse;
+			_base = item;
 		}
 
 		public BaseItem Base
@@ -131,9 +136,9 @@ namespace VELRINIX
 
 		public virtual void ToSunk()
 		{
-			for (int count = 0; count < _count.Length; count++)
+			for (int i = 0; i < _count.Length; i++)
 			{
-				_count[count] = 0;
+				_count[i] = 0;
 			}
 			AddFlag(XIsSunk);
 			DelFlag(XFlagship);

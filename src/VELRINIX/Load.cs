@@ -14,7 +14,6 @@ public class Load
   public const uint LandAttack    = 8;
   public const uint AntiRadiation = 16;
   public const uint AttackFlags   = 31;
-  public const uint XStrategic    = LandAttack;
 
   public const int NumFlags = 5;
   const int Version = 2;
@@ -170,8 +169,7 @@ public class Load
 
   // Return copy of a passed in load
   public static Load CopyLoad(Load load) {
-    var copy = new Load(load.Id, load.Type, load.Capability, load.Range, load.Speed, load.Damage, load.Accuracy, load.Flags, load.Name);
-    return copy;
+    return new Load(load.Id, load.Type, load.Capability, load.Range, load.Speed, load.Damage, load.Accuracy, load.Flags, load.Name);
   }
 
   public static Load FindLoad(string id, List<Load> loads) {

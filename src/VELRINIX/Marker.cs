@@ -17,6 +17,8 @@ namespace VELRINIX
 
 		public const uint NoRadar = 1;
 
+		public const uint Retired = 2;
+
 		protected uint _flags;
 
 		protected int _size;
@@ -106,21 +108,20 @@ namespace VELRINIX
 
 		public static Marker MakeMarker(MarkerType type)
 		{
-			MarkerType markerType = type;
-			if (markerType == MarkerType.XPortMarker)
+			if (type == MarkerType.XPortMarker)
 			{
 				return new Port();
 			}
-			if (markerType == MarkerType.XAirBaseMarker)
+			if (type == MarkerType.XAirBaseMarker)
 			{
 				return new AirBase();
 			}
 
-            if (markerType == MarkerType.XMissileSiteMarker)
+            if (type == MarkerType.XMissileSiteMarker)
             {
                 return new MissileSite();
             }
-			if (markerType != MarkerType.XLocationMarker)
+			if (type != MarkerType.XLocationMarker)
 			{
 				return null;
 			}

@@ -32,11 +32,11 @@ namespace VELRINIX
 			if (item.IsSeaUnit())
 			{
 				SeaUnitItem seaUnitItem = (SeaUnitItem)item;
-				SeaUnitItem seaUnitItem1 = new SeaUnitItem(up);
-				seaUnitItem1.Set(seaUnitItem);
+				SeaUnitItem seaUnitCopy = new SeaUnitItem(up);
+				seaUnitCopy.Set(seaUnitItem);
 				if (!increment || this.FromIndex(seaUnitItem.Index) == null)
 				{
-					seaUnitItem1.Index = seaUnitItem.Index;
+					seaUnitCopy.Index = seaUnitItem.Index;
 					if (this._max_index <= seaUnitItem.Index)
 					{
 						this._max_index = seaUnitItem.Index + 1;
@@ -44,21 +44,18 @@ namespace VELRINIX
 				}
 				else
 				{
-					SeaUnitItem mMaxIndex = seaUnitItem1;
-					int num = this._max_index;
-					this._max_index = num + 1;
-					mMaxIndex.Index = num;
+					seaUnitCopy.Index = this._max_index++;
 				}
-				return seaUnitItem1;
+				return seaUnitCopy;
 			}
 			if (item.IsAirUnit())
 			{
 				AirUnitItem airUnitItem = (AirUnitItem)item;
-				AirUnitItem airUnitItem1 = new AirUnitItem(up);
-				airUnitItem1.Set(airUnitItem);
+				AirUnitItem airUnitCopy = new AirUnitItem(up);
+				airUnitCopy.Set(airUnitItem);
 				if (!increment || this.FromIndex(airUnitItem.Index) == null)
 				{
-					airUnitItem1.Index = airUnitItem.Index;
+					airUnitCopy.Index = airUnitItem.Index;
 					if (this._max_index <= airUnitItem.Index)
 					{
 						this._max_index = airUnitItem.Index + 1;
@@ -66,19 +63,16 @@ namespace VELRINIX
 				}
 				else
 				{
-					AirUnitItem mMaxIndex1 = airUnitItem1;
-					int num1 = this._max_index;
-					this._max_index = num1 + 1;
-					mMaxIndex1.Index = num1;
+					airUnitCopy.Index = this._max_index++;
 				}
-				return airUnitItem1;
+				return airUnitCopy;
 			}
 			CompoundItem compoundItem = (CompoundItem)item;
-			CompoundItem compoundItem1 = new CompoundItem(up);
-			compoundItem1.Set(compoundItem);
+			CompoundItem compoundCopy = new CompoundItem(up);
+			compoundCopy.Set(compoundItem);
 			if (!increment || this.FromIndex(item.Index) == null)
 			{
-				compoundItem1.Index = item.Index;
+				compoundCopy.Index = item.Index;
 				if (this._max_index <= item.Index)
 				{
 					this._max_index = item.Index + 1;
@@ -86,25 +80,22 @@ namespace VELRINIX
 			}
 			else
 			{
-				CompoundItem compoundItem2 = compoundItem1;
-				int num2 = this._max_index;
-				this._max_index = num2 + 1;
-				compoundItem2.Index = num2;
+				compoundCopy.Index = this._max_index++;
 			}
-			foreach (BaseItem orgList in compoundItem.OrgList)
+			foreach (BaseItem child in compoundItem.OrgList)
 			{
-				BaseItem baseItem = this.Copy(orgList, increment);
-				baseItem.Up = compoundItem1;
-				compoundItem1.OrgList.Add(baseItem);
+				BaseItem baseItem = this.Copy(child, increment);
+				baseItem.Up = compoundCopy;
+				compoundCopy.OrgList.Add(baseItem);
 			}
-			return compoundItem1;
+			return compoundCopy;
 		}
 
 		public BaseItem FromIndex(int index)
 		{
-			foreach (BaseItem _orgList in this._org_list)
+			foreach (BaseItem orgItem in this._org_list)
 			{
-				BaseItem baseItem = _orgList.FromIndex(index);
+				BaseItem baseItem = orgItem.FromIndex(index);
 				if (baseItem != null)
 				{
 					return baseItem;
@@ -136,9 +127,7 @@ namespace VELRINIX
 
 		public int NewIndex()
 		{
-			int num = this._max_index;
-			this._max_index = num + 1;
-			return num;
+			return this._max_index++;
 		}
 
 		public System.Collections.Generic.List<BaseItem> OrgList
@@ -156,7 +145,6 @@ namespace VELRINIX
 
 		private List<BaseItem> ParentOf(BaseItem item, List<BaseItem> list)
 		{
-			List<BaseItem> baseItems;
 			foreach (BaseItem listIter in list)
 			{
 				if (listIter == item)
@@ -167,13 +155,12 @@ namespace VELRINIX
 				{
 					continue;
 				}
-				List<BaseItem> baseItems1 = this.ParentOf(item, (listIter as CompoundItem).OrgList);
-				if (baseItems1 == null)
+				List<BaseItem> parent = this.ParentOf(item, (listIter as CompoundItem).OrgList);
+				if (parent == null)
 				{
 					continue;
 				}
-				baseItems = baseItems1;
-				return baseItems;
+				return parent;
 			}
 			return null;
 		}
@@ -237,7 +224,7 @@ namespace VELRINIX
 
 		public OB(FileOpener file_open)
 		{
-			this._version = 1;
+			this._version = NewVersion;
 			this._max_index = 0;
 			this._file_open = file_open;
 		}
@@ -275,12 +262,12 @@ namespace VELRINIX
 
 		public bool Write(TextWriter ostr)
 		{
-			ostr.WriteLine(1);
+			ostr.WriteLine(NewVersion);
 			ostr.WriteLine(this._max_index);
 			ostr.WriteLine(this._context_file);
-			foreach (BaseItem _orgList in this._org_list)
+			foreach (BaseItem orgItem in this._org_list)
 			{
-				_orgList.Write(ostr, 0);
+				orgItem.Write(ostr, 0);
 			}
 			return true;
 		}
