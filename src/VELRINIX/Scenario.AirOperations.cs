@@ -181,7 +181,7 @@ namespace VELRINIX
 					continue;
 				if(counter.Number == 0)
 					continue;
-				counter.AddFlag(130u);
+				counter.AddFlag(Counter.XTurnAround | Counter.XOnSurface);
 				Counters(operation.From).Insert(0,counter);
 				PositionWithSquadron(counter, operation.From);
 			}

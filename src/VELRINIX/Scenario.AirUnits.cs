@@ -234,7 +234,7 @@ namespace VELRINIX
     private bool Landing(AirCounter counter, AirMission last_order, HexCoor hex, List<HexCoor> changed_hex)
       {
       if (last_order.Flight != _logic.LandCode) return false;
-      counter.AddFlag(128u | 2u);
+      counter.AddFlag(Counter.XTurnAround | Counter.XOnSurface);
       counter.Orders.Clear();
       counter.Starting = new Time(CurrentTime);
       counter.RangeUsed = 0;
@@ -347,7 +347,7 @@ namespace VELRINIX
       Counter counter = Counters(hex)[idx];
       BaseItem counter_base = counter.Base;
       if (!counter_base.IsAirUnit()) return false;
-      if (!counter.HasFlag(128u)) return false;
+      if (!counter.HasFlag(Counter.XTurnAround)) return false;
       if (CurrentTime.Total() < (counter.Starting.Total() + _logic.TurnDelta * 3600))
         return false;
 
@@ -361,14 +361,14 @@ namespace VELRINIX
       for (int n = 0; n < idx; n++)
         {
         Counter squadron = Counters(hex)[n];
-        if ((squadron.Base == carrier_base) && !squadron.HasFlag(16u))
+        if ((squadron.Base == carrier_base) && !squadron.HasFlag(Counter.XIsFlight))
           {
           (squadron as AirCounter).Number += carrier.Number;
           Counters(hex).RemoveAt(idx);
           return true;
           }
         }
-      carrier.DelFlag(128u | 16u);
+      carrier.DelFlag(Counter.XTurnAround | Counter.XIsFlight);
       carrier.InitCounts();
       return false;
       }
@@ -383,7 +383,7 @@ namespace VELRINIX
           if ((counter as SeaCounter).Orders.Count == 0)
             counter.Starting = new Time(CurrentTime);
           }
-        if (std_base.IsAirUnit() && !counter.HasFlag(16u))
+        if (std_base.IsAirUnit() && !counter.HasFlag(Counter.XIsFlight))
           SetStarting((AirCounter)counter);
         }
       }
@@ -455,7 +455,7 @@ namespace VELRINIX
       foreach (Counter counter in Counters(hex))
         {
         BaseItem std_base = counter.Base;
-        if (std_base.IsAirUnit() && !counter.HasFlag(16u))
+        if (std_base.IsAirUnit() && !counter.HasFlag(Counter.XIsFlight))
           {
           AirCounter air_counter = (AirCounter)counter;
           int n = 0;
@@ -504,8 +504,8 @@ namespace VELRINIX
         }
       AirCounter flight = new AirCounter(air_counter.Base);
       flight.Flags = air_counter.Flags;
-      flight.AddFlag(16u);
-      flight.DelFlag(2u);
+      flight.AddFlag(Counter.XIsFlight);
+      flight.DelFlag(Counter.XOnSurface);
       flight.Friction = air_counter.Friction;
       flight.Detection = air_counter.Detection;
       flight.Number = number;
@@ -619,7 +619,7 @@ namespace VELRINIX
         SeaMission order = counter.Orders[0];
         if (order.Speed > _logic.Replenish.Speed) return false;
         }
-      if (craft.IsUndersea() && !counter.HasFlag(2u)) return false;
+      if (craft.IsUndersea() && !counter.HasFlag(Counter.XOnSurface)) return false;
       return MovingWithTanker(counter, hex);
       }
 
@@ -688,8 +688,8 @@ namespace VELRINIX
       if (number == 0) return null;
       AirCounter flight = new AirCounter(air_counter.Base);
       flight.Flags = air_counter.Flags;
-      flight.AddFlag(16u);
-      flight.DelFlag(2u);
+      flight.AddFlag(Counter.XIsFlight);
+      flight.DelFlag(Counter.XOnSurface);
       flight.Friction = air_counter.Friction;
       flight.Detection = air_counter.Detection;
       flight.Number = number;

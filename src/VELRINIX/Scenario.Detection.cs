@@ -153,7 +153,7 @@ namespace VELRINIX
 					SeaCounter target = encounter.Target;
 					HexCoor to = encounter.To;
 
-					if (target.HasFlag (1) && target.CanFire ())
+					if (target.HasFlag (Counter.IsFlagship) && target.CanFire ())
 					{
 						Classic.Selection selection = new Classic.Selection ();
 						int start = Counters (to).IndexOf (target);
@@ -161,7 +161,7 @@ namespace VELRINIX
 						{
 							Counter counter = Counters (to) [e];
 							BaseItem item = counter.Base;
-							if (counter.HasFlag (1) && e > start) break;
+							if (counter.HasFlag (Counter.IsFlagship) && e > start) break;
 							if (item.IsSeaUnit () && selection.Select ())
 							{
 								target = (SeaCounter) counter;
@@ -360,7 +360,7 @@ namespace VELRINIX
 			foreach (Counter counter in Counters (hex))
 			{
 				BaseItem item = counter.Base;
-				if (item.IsAirUnit () && !counter.HasFlag (2))
+				if (item.IsAirUnit () && !counter.HasFlag (Counter.XOnSurface))
 				{
 					DetectIntercepts ((AirCounter) counter, hex);
 				}
@@ -503,12 +503,12 @@ namespace VELRINIX
 				int block = Counters (hex).IndexOf (counter);
 				if (block != -1) 
 				{
-					while (block > 0 && !Counters (hex) [block].HasFlag (1)) block--;
+					while (block > 0 && !Counters (hex) [block].HasFlag (Counter.IsFlagship)) block--;
 					SetDetection (Counters (hex) [block++], detect);
 					for (; block < Counters (hex).Count; block++)
 					{
 						Counter follow = Counters (hex) [block];
-						if (follow.HasFlag (1)) break;
+						if (follow.HasFlag (Counter.IsFlagship)) break;
 						BaseItem next_item = follow.Base;
 						if (next_item.IsSeaUnit ()) SetDetection (follow, detect);
 					}
@@ -738,7 +738,7 @@ namespace VELRINIX
 			{
 				BaseItem item = counter.Base;
 				Craft craft = item.Base;
-				if (item.IsAirUnit () && !counter.HasFlag (2))
+				if (item.IsAirUnit () && !counter.HasFlag (Counter.XOnSurface))
 				{
 					counter.OldDetection = counter.Detection;
 					counter.Detection = 0;
@@ -774,13 +774,13 @@ namespace VELRINIX
 				Craft craft = item.Base;
 				if (counter.CanFire ())
 				{
-					if (counter is AirCounter && !counter.HasFlag (2))
+					if (counter is AirCounter && !counter.HasFlag (Counter.XOnSurface))
 					{
 						BuildCandidates ((AirCounter) counter, hex);
 						continue;
 					}
 					if (counter is SeaCounter &&
-						(!craft.IsUndersea () || counter.HasFlag (2)))
+						(!craft.IsUndersea () || counter.HasFlag (Counter.XOnSurface)))
 					{
 						BuildCandidates ((SeaCounter) counter, hex);
 						continue;
@@ -988,7 +988,7 @@ namespace VELRINIX
 			BaseItem item = counter.Base;
 			Aircraft air = (Aircraft) item.Base;
 
-			if (counter.HasFlag (2) || counter.Orders.Count == 0 ||
+			if (counter.HasFlag (Counter.XOnSurface) || counter.Orders.Count == 0 ||
 				counter.Orders [0].Count == 0) return false;
 
 			AirMission order = counter.Orders [0] [0];

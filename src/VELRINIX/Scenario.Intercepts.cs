@@ -579,7 +579,7 @@ MakeBox(hex, XIntRange, out xmin, out xmax, out ymin, out ymax);
 		bool ValidInterception(AirCounter air_counter, Counter target)
 		{
 			BaseItem be = target.Base;
-			if (target.Detection == 0 || target.HasFlag(96) || 
+			if (target.Detection == 0 || target.HasFlag(Counter.XIntercepted | Counter.XIsSunk) || 
 					SideOf(target) == SideOf(air_counter)) return false;
 			if (be.IsAirUnit() && !target.HasFlag((uint)Node.Values.LAND))
 				return air_counter.HasLoad((uint) Node.Values.AIR);

@@ -20,7 +20,7 @@ namespace VELRINIX
                 Counter  aux  = Counters (hex) [idx++];
                 BaseItem b    = aux.Base;
 
-                if (aux.HasFlag (1u))
+                if (aux.HasFlag (Counter.IsFlagship))
                 {
                     return;
                 }
@@ -77,7 +77,7 @@ namespace VELRINIX
                     ++idx;
                     continue;
                 }
-                if (aux.HasFlag (1u))
+                if (aux.HasFlag (Counter.IsFlagship))
                 {
                     break;
                 }
@@ -188,7 +188,7 @@ namespace VELRINIX
                 Counter  aux  = Counters (hex) [idx];
                 BaseItem b    = aux.Base;
 
-                if (aux.HasFlag (1u))
+                if (aux.HasFlag (Counter.IsFlagship))
                 {
                     break;
                 }
@@ -1020,7 +1020,7 @@ namespace VELRINIX
 
         private void DetachFlag (Counter counter, HexCoor hex)
         {
-            if (!counter.HasFlag (1u))
+            if (!counter.HasFlag (Counter.IsFlagship))
             {
                 return;
             }
@@ -1034,11 +1034,11 @@ namespace VELRINIX
                 {
                     continue;
                 }
-                if (aux.HasFlag (1u))
+                if (aux.HasFlag (Counter.IsFlagship))
                 {
                     break;
                 }
-                aux.AddFlag (1u);
+                aux.AddFlag (Counter.IsFlagship);
                 ((SeaCounter)aux).Orders = ((SeaCounter)counter).Orders;
                 break;
             }
@@ -1070,7 +1070,7 @@ namespace VELRINIX
 
         private void MoveToEnd (Counter counter, HexCoor hex)
         {
-            counter.AddFlag (1u);
+            counter.AddFlag (Counter.IsFlagship);
             int idx = Counters (hex).IndexOf (counter);
 
             if ((idx + 1) >= Counters (hex).Count)
@@ -1105,7 +1105,7 @@ namespace VELRINIX
 
         private EngagementValue EngageFlag (SeaCounter counter, int row, double damage, double remaining)
         {
-            if (counter.HasFlag (1024u))
+            if (counter.HasFlag (Counter.XSinking))
             {
                 return EngagementValue.None;
             }
@@ -1186,13 +1186,13 @@ namespace VELRINIX
                     ToSinking(counter, hex);
                     break;
                 case EngagementValue.MobilityKill:
-                    ToKill(counter, 256u, hex);
+                    ToKill(counter, Counter.XMobilityKill, hex);
                     break;
                 case EngagementValue.FirepowerKill:
-                    ToKill(counter, 512u, hex);
+                    ToKill(counter, Counter.XFirepowerKill, hex);
                     break;
                 case EngagementValue.BothKill:
-                    ToKill(counter, 768u, hex);
+                    ToKill(counter, Counter.XMobilityKill | Counter.XFirepowerKill, hex);
                     break;
             }
         }
@@ -1215,7 +1215,7 @@ namespace VELRINIX
 
             foreach (Counter aux in Counters (hex))
             {
-                if (!aux.HasFlag (1024u))
+                if (!aux.HasFlag (Counter.XSinking))
                 {
                     continue;
                 }

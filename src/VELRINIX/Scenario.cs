@@ -870,7 +870,7 @@ namespace VELRINIX {
 		private double ObjectivePoints(Objective objective, SeaCounter counter) {
 			BaseItem base_item = counter.Base;
 			Seacraft craft = (Seacraft)base_item.Base;
-			if (counter.HasFlag(832u)) return 0;
+			if (counter.HasFlag(Counter.XIsSunk | Counter.XMobilityKill | Counter.XFirepowerKill)) return 0;
 			string id = craft.Id;
 			int cap = craft.Capability;
 			double p = _logic.VPoints(id, cap);
