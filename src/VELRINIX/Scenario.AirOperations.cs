@@ -195,7 +195,7 @@ namespace VELRINIX
 			Marker target_at_to = MarkerAt(to);
 			if(target_at_to != null)
 			{
-				ResolveMarker(target_at_to, operation, 8u, hits);
+				ResolveMarker(target_at_to, operation, Load.LandAttack, hits);
 			}
 		}
 		
@@ -207,7 +207,7 @@ namespace VELRINIX
 			Marker target_at_to = MarkerAt(to);
 			if(target_at_to != null)
 			{
-				ResolveMarker(target_at_to, operation, 24u, hits);
+				ResolveMarker(target_at_to, operation, Load.LandAttack | Load.AntiRadiation, hits);
 			}
 		}
 		
@@ -357,7 +357,7 @@ namespace VELRINIX
 						if(package != null)
 						{
 							AirCounter counter = package.Flight;
-							uint load_flags = 24u;								
+							uint load_flags = Load.LandAttack | Load.AntiRadiation;								
 							if(counter != null && counter.Number != 0)
 								ResolveMarker(marker, counter, load_flags, hits);
 						}

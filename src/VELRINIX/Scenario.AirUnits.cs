@@ -520,8 +520,8 @@ namespace VELRINIX
       else
         {
         if (!flight.SelectActive(tasking.Load))
-          if (tasking.Load == 16u)
-            flight.SelectActive(8u);
+          if (tasking.Load == Load.AntiRadiation)
+            flight.SelectActive(Load.LandAttack);
         }
       new_flights.Add(flight);
       air_counter.Number -= number;
@@ -698,8 +698,8 @@ namespace VELRINIX
 
       uint load = AirOperation.Load[package.Operation];
       if (!flight.SelectActive(load))
-        if (load == 16u)
-          flight.SelectActive(8u);
+        if (load == Load.AntiRadiation)
+          flight.SelectActive(Load.LandAttack);
       air_counter.Number -= number;
       return flight;
       }

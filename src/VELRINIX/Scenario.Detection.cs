@@ -219,8 +219,8 @@ namespace VELRINIX
 				Load load = carried.Loaded;
 				if (counter.Count [i] > 0)
 				{
-					if ((submerged && load.HasFlag (4)) ||
-					    (!submerged && load.HasFlag (2)))
+					if ((submerged && load.HasFlag (Load.AntiSub)) ||
+					    (!submerged && load.HasFlag (Load.AntiShip)))
 					{
 						BuildSeaEngagement (engagement, i);
 						if (load.Type != LoadValue.XGun) counter.Count [i]--;
@@ -242,8 +242,8 @@ namespace VELRINIX
 				Load load = carried.Loaded;
 				if (counter.Count [i] > 0)
 				{
-					if ((Counter.IsSubmerged (target) && load.HasFlag (4)) ||
-					    (!Counter.IsSubmerged (target) && load.HasFlag (2)))
+					if ((Counter.IsSubmerged (target) && load.HasFlag (Load.AntiSub)) ||
+					    (!Counter.IsSubmerged (target) && load.HasFlag (Load.AntiShip)))
 					{
 						BuildAirEngagement (engagement, i);
 						counter.Count [i]--;
@@ -994,7 +994,7 @@ namespace VELRINIX
 			AirMission order = counter.Orders [0] [0];
 			int count = _logic.Altitudes.Count;
 			Altitude high = _logic.Altitudes [count - 1];
-			return air.HasLoad (4) && order.Altitude == high.Code && IsHoverPatrol (order);
+			return air.HasLoad (Load.AntiSub) && order.Altitude == high.Code && IsHoverPatrol (order);
 		}
 
 		public bool IsHoverPatrol (AirMission order)

@@ -226,7 +226,7 @@ namespace VELRINIX
                 {
                     continue;
                 }
-                if (!l.HasFlag (8u))
+                if (!l.HasFlag (Load.LandAttack))
                 {
                     continue;
                 }
@@ -603,9 +603,9 @@ namespace VELRINIX
 
                 uint load = task.Load;
 
-                if (load == 16u)
+                if (load == Load.AntiRadiation)
                 {
-                    load |= 8u;
+                    load |= Load.LandAttack;
                 }
                 return (task.HasCapability(aircraft.Notation) && aircraft.HasLoad(load));
             }
