@@ -343,7 +343,7 @@ namespace VELRINIX
 		{
 			if(marker.Number == 0)
 				return;
-			if(marker.HasFlag(1u))
+			if(marker.HasFlag(Marker.NoRadar))
 				return;
 			
 			foreach(AirOperation operation in AirOperations)

@@ -441,7 +441,7 @@ namespace VELRINIX
       {
       if (orders.Count == 0) return;
       AirMission order = orders[0];
-      if (order.HasFlag(1u))
+      if (order.HasFlag(Mission.XPerpetual))
         {
         List<AirMission> repeat = orders.ConvertAll(mission => new AirMission(mission));
         AirMission front = repeat[0];

@@ -579,7 +579,7 @@ namespace VELRINIX
 			radar = 0;
 
 			if (marker.Type != MarkerType.XMissileSiteMarker ||
-			    marker.HasFlag (1)) return false;
+			    marker.HasFlag (Marker.NoRadar)) return false;
 
 			MissileSite missile_site = (MissileSite) marker;
 			Load load = missile_site.Missile;

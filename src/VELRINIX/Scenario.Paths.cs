@@ -1277,7 +1277,7 @@ namespace VELRINIX
             {
                 if (operation.HasAirSuperiority () != null)
                 {
-                    if (!operation.HasFlag (1u))
+                    if (!operation.HasFlag (AirOperation.ReturnToBase))
                     {
                         AirEngagements (operation, hits, is_intercept);
                     }
@@ -1291,7 +1291,7 @@ namespace VELRINIX
             {
                 if (operation.Side != vs.Side)
                 {
-                    if (!operation.HasFlag (1u))
+                    if (!operation.HasFlag (AirOperation.ReturnToBase))
                     {
                         AirEngagement (operation, vs, hits, is_intercept);
                     }
