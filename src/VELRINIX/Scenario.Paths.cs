@@ -1008,7 +1008,7 @@ namespace VELRINIX
 
             for (int i = 0; i < cols; ++i)
             {
-                double percent = _logic.DamageTable(0, i);
+                double percent = _logic.DamageTable(PercentRow, i);
 
                 if (damage_percent <= (percent / 100d))
                 {
@@ -1117,7 +1117,7 @@ namespace VELRINIX
                 return EngagementValue.None;
             }
 
-            double chance = _logic.DamageTable(1, i) / 100d;
+            double chance = _logic.DamageTable(SinkRow, i) / 100d;
             double rand_value = Randomm ();
 
             if (rand_value < chance)
@@ -1125,7 +1125,7 @@ namespace VELRINIX
                 return EngagementValue.Sinking;
             }
 
-            chance = _logic.DamageTable(2, i) / 100d;
+            chance = _logic.DamageTable(KillRow, i) / 100d;
             rand_value = Randomm ();
 
             if (rand_value >= chance)
@@ -1244,7 +1244,7 @@ namespace VELRINIX
         double     dmg  = sd.Damage;
         double     max  = sc.StayingPower;
         int        i    = DamageTableIdx (dmg, max);
-        double     pct  = _logic.DamageTable (3, i) / 100d;
+        double     pct  = _logic.DamageTable (RestoreRow, i) / 100d;
         double     xnd  = Randomm ();
 
         if (xnd < pct)
@@ -1253,7 +1253,7 @@ namespace VELRINIX
             return true;
         }
 
-        pct = _logic.DamageTable (1, i) / 100d;
+        pct = _logic.DamageTable (SinkRow, i) / 100d;
         xnd = Randomm ();
 
         if (xnd < pct)

@@ -163,7 +163,7 @@ namespace VELRINIX {
 		public virtual bool IsAI(SideValue side) { return false; }
 		private void WriteMarkers(TextWriter ostr) {
 			foreach (Marker marker in Markers) {
-				ostr.Write(4);
+				ostr.Write(XMarkerCode);
 				ostr.Write(' ');
 				ostr.Write((int)marker.Type);
 				ostr.Write(' ');
