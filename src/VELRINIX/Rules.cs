@@ -1274,27 +1274,27 @@ namespace VELRINIX
         public double DetectionAirAirRange(int capability, int signature)
         {
             if (capability < 1) capability = 1;
-            if (capability > 9) capability = 9;
+            if (capability > Rules.CapabilityValue) capability = Rules.CapabilityValue;
             if (signature < 1) signature = 1;
-            if (signature > 9) signature = 9;
+            if (signature > Rules.CapabilityValue) signature = Rules.CapabilityValue;
             return _air_air_range[capability-1,signature-1];
         }
 
         public double DetectionAEWAirRange(int capability, int signature)
         {
             if (capability < 1) capability = 1;
-            if (capability > 9) capability = 9;
+            if (capability > Rules.CapabilityValue) capability = Rules.CapabilityValue;
             if (signature < 1) signature = 1;
-            if (signature > 9) signature = 9;
+            if (signature > Rules.CapabilityValue) signature = Rules.CapabilityValue;
             return _aew_air_range[capability-1,signature-1];
         }
 
         public double EncounterSeaSeaRadar(int capability, int signature)
         {
             if (capability < 1) capability = 1;
-            if (capability > 9) capability = 9;
+            if (capability > Rules.CapabilityValue) capability = Rules.CapabilityValue;
             if (signature < 1) signature = 1;
-            if (signature > 9) signature = 9;
+            if (signature > Rules.CapabilityValue) signature = Rules.CapabilityValue;
             return _sea_sea_radar[capability-1,signature-1];
         }
 
@@ -1306,36 +1306,36 @@ namespace VELRINIX
         public double EncounterPassiveShallow(int capability, int signature)
         {
             if (capability < 1) capability = 1;
-            if (capability > 9) capability = 9;
+            if (capability > Rules.CapabilityValue) capability = Rules.CapabilityValue;
             if (signature < 1) signature = 1;
-            if (signature > 9) signature = 9;
+            if (signature > Rules.CapabilityValue) signature = Rules.CapabilityValue;
             return _passive_shallow[capability-1,signature-1];
         }
 
         public double EncounterActiveShallow(int capability, int signature)
         {
             if (capability < 1) capability = 1;
-            if (capability > 9) capability = 9;
+            if (capability > Rules.CapabilityValue) capability = Rules.CapabilityValue;
             if (signature < 1) signature = 1;
-            if (signature > 9) signature = 9;
+            if (signature > Rules.CapabilityValue) signature = Rules.CapabilityValue;
             return _active_shallow[capability-1,signature-1];
         }
 
         public double EncounterPassiveDeep(int capability, int signature)
         {
             if (capability < 1) capability = 1;
-            if (capability > 9) capability = 9;
+            if (capability > Rules.CapabilityValue) capability = Rules.CapabilityValue;
             if (signature < 1) signature = 1;
-            if (signature > 9) signature = 9;
+            if (signature > Rules.CapabilityValue) signature = Rules.CapabilityValue;
             return _passive_deep[capability-1,signature-1];
         }
 
         public double EncounterActiveDeep(int capability, int signature)
         {
             if (capability < 1) capability = 1;
-            if (capability > 9) capability = 9;
+            if (capability > Rules.CapabilityValue) capability = Rules.CapabilityValue;
             if (signature < 1) signature = 1;
-            if (signature > 9) signature = 9;
+            if (signature > Rules.CapabilityValue) signature = Rules.CapabilityValue;
             return _active_deep[capability-1,signature-1];
         }
 
@@ -1448,9 +1448,9 @@ namespace VELRINIX
         public double EngagementEffectiveness(int capability, int signature)
         {
             if (capability < 1) capability = 1;
-            if (capability > 9) capability = 9;
+            if (capability > Rules.CapabilityValue) capability = Rules.CapabilityValue;
             if (signature < 1) signature = 1;
-            if (signature > 9) signature = 9;
+            if (signature > Rules.CapabilityValue) signature = Rules.CapabilityValue;
             return _effectiveness[capability-1,signature-1];
         }
 
