@@ -1649,7 +1649,7 @@ namespace VELRINIX
             }
             catch
             {
-                return (double)capability;
+                return capability;
             }
         }
     }

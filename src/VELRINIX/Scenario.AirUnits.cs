@@ -779,7 +779,7 @@ namespace VELRINIX
       if (group == null) return 0;
       if (order.Duration != 0) return 3600 * order.Duration;
       SeaManeuver maneuver = group.ToManeuver(order.Maneuver);
-      int real_speed = (int)(((double)order.Speed / maneuver.Cost) + 0.5);
+      int real_speed = (int)((order.Speed / maneuver.Cost) + 0.5);
       int travel_time = (3600 * _logic.HexSize) / real_speed + 0; // seconds to each hex
       int travel = (order.Path.Count - 1) * travel_time;
       int interval = _logic.SeaInterval;
@@ -812,7 +812,7 @@ namespace VELRINIX
           }
         double v1 = duration;
         SeaManeuver maneuver = group.ToManeuver(order.Maneuver);
-        int real_speed = (int)(((double)order.Speed / maneuver.Cost) + 0.5);
+        int real_speed = (int)((order.Speed / maneuver.Cost) + 0.5);
         int travel_time = (3600 * _logic.HexSize) / real_speed + 0; // seconds to each hex
         foreach (HexCoor mhex in order.Path)
           {
@@ -838,7 +838,7 @@ namespace VELRINIX
           {
           int loiter_speed = (int)(order.Speed * _logic.LoiterSpeed);
           int travel_time = (3600 * _logic.HexSize) / loiter_speed + 0; // seconds to each hex
-          double v2 = duration + 60 * ((double)order.Loiter);
+          double v2 = duration + 60 * order.Loiter;
           while (duration < v2)
             {
             foreach (HexCoor mhex in order.Path)
@@ -901,7 +901,7 @@ namespace VELRINIX
         {
         Shot shot = Shots[n];
         double range = HexCoor.Range(shot.From, shot.To) * _logic.HexSize;
-        double delta_hours = (((double)cutoff) - ((double)shot.Started)) / 3600.0;
+        double delta_hours = (cutoff - shot.Started) / 3600.0;
         if ((delta_hours * shot.Missile.Speed) >= range)
           Shots.RemoveAt(n);
         else n++;

@@ -19,7 +19,7 @@ namespace VELRINIX
 			else if (radius < 3) _logic.ApplyModifier( 1, ref sensitive, ref signature);
 			if (sea_counter.Orders.Count > 0)
 			{
-				SeaMission tobe_sm = (SeaMission) sea_counter.Orders[0];
+				SeaMission tobe_sm = sea_counter.Orders[0];
 				_logic.ApplyRadarModifiers(ref sensitive, ref signature, tobe_sm, 1);
 			}
 			double prob = _logic.EncounterSeaSeaRadar(sensitive, signature);
@@ -56,9 +56,9 @@ namespace VELRINIX
 				SeaCounter sea_counter0, HexCoor from)
 		{
 			BaseItem be1 = sea_counter1.Base;
-			Craft cs1 = (Craft) be1.Base;
+			Craft cs1 = be1.Base;
 			BaseItem be0 = sea_counter0.Base;
-			Craft cs0 = (Craft) be0.Base;
+			Craft cs0 = be0.Base;
 			bool is_Active = IsActiveSonar(sea_counter0, from);
 			SeaHex sea = (SeaHex) Area(hex);
 
@@ -66,12 +66,12 @@ namespace VELRINIX
 			int signature = cs1.Signature;
 			if (sea_counter0.Orders.Count > 0)
 			{
-				SeaMission tobe_sm0 = (SeaMission) sea_counter0.Orders[0];
+				SeaMission tobe_sm0 = sea_counter0.Orders[0];
 				_logic.ApplySonarModifiers(ref sensitive, ref signature, tobe_sm0, 0);
 			}
 			if (sea_counter1.Orders.Count > 0)
 			{
-				SeaMission tobe_sm1 = (SeaMission) sea_counter1.Orders[0];
+				SeaMission tobe_sm1 = sea_counter1.Orders[0];
 				_logic.ApplySonarModifiers(ref sensitive, ref signature, tobe_sm1, 1);
 			}
 			double prob = 0.0;
@@ -109,12 +109,12 @@ namespace VELRINIX
 				int signature = ss1.Signature;
 				if (sea_counter0.Orders.Count > 0)
 				{
-					SeaMission tobe_sm0 = (SeaMission) sea_counter0.Orders[0];
+					SeaMission tobe_sm0 = sea_counter0.Orders[0];
 					_logic.ApplyRadarModifiers(ref sensitive, ref signature, tobe_sm0, 0);
 				}
 				if (sea_counter1.Orders.Count > 0)
 				{
-					SeaMission tobe_sm1 = (SeaMission) sea_counter1.Orders[0];
+					SeaMission tobe_sm1 = sea_counter1.Orders[0];
 					_logic.ApplyRadarModifiers(ref sensitive, ref signature, tobe_sm1, 1);
 				}
 				prob = _logic.EncounterSeaSeaRadar(sensitive, signature);
@@ -132,7 +132,7 @@ namespace VELRINIX
 			SeaCounter ship = FlagshipOf(sea_counter, hex);
 			if (ship.Orders.Count > 0)
 			{
-				SeaMission sm = (SeaMission) ship.Orders[0];
+				SeaMission sm = ship.Orders[0];
 				for (int i = 0; i < _logic.SeaEmissions.Count; i++)
 					if (_logic.SeaEmissions[i].Code == sm.Emission)
 						return _logic.SeaEmissions[i].Active;
@@ -144,7 +144,7 @@ namespace VELRINIX
 			SeaCounter ship = FlagshipOf(sea_counter, hex);
 			if (ship.Orders.Count > 0)
 			{
-				SeaMission sm = (SeaMission) ship.Orders[0];
+				SeaMission sm = ship.Orders[0];
 				for (int i = 0; i < _logic.SeaEmissions.Count; i++)
 					if (_logic.SeaEmissions[i].Code == sm.Emission)
 						return _logic.SeaEmissions[i].Radar;
