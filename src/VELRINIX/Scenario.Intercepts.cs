@@ -19,8 +19,8 @@ namespace VELRINIX
 			else if (radius < 3) _logic.ApplyModifier( 1, ref sensitive, ref signature);
 			if (sea_counter.Orders.Count > 0)
 			{
-				SeaMission tobe_sm = sea_counter.Orders[0];
-				_logic.ApplyRadarModifiers(ref sensitive, ref signature, tobe_sm, 1);
+				SeaMission order = sea_counter.Orders[0];
+				_logic.ApplyRadarModifiers(ref sensitive, ref signature, order, 1);
 			}
 			double prob = _logic.EncounterSeaSeaRadar(sensitive, signature);
 			if (Randomm()*100 < prob)
@@ -66,13 +66,13 @@ namespace VELRINIX
 			int signature = cs1.Signature;
 			if (sea_counter0.Orders.Count > 0)
 			{
-				SeaMission tobe_sm0 = sea_counter0.Orders[0];
-				_logic.ApplySonarModifiers(ref sensitive, ref signature, tobe_sm0, 0);
+				SeaMission order0 = sea_counter0.Orders[0];
+				_logic.ApplySonarModifiers(ref sensitive, ref signature, order0, 0);
 			}
 			if (sea_counter1.Orders.Count > 0)
 			{
-				SeaMission tobe_sm1 = sea_counter1.Orders[0];
-				_logic.ApplySonarModifiers(ref sensitive, ref signature, tobe_sm1, 1);
+				SeaMission order1 = sea_counter1.Orders[0];
+				_logic.ApplySonarModifiers(ref sensitive, ref signature, order1, 1);
 			}
 			double prob = 0.0;
 			if (sea.Depth <= 1)
@@ -109,13 +109,13 @@ namespace VELRINIX
 				int signature = ss1.Signature;
 				if (sea_counter0.Orders.Count > 0)
 				{
-					SeaMission tobe_sm0 = sea_counter0.Orders[0];
-					_logic.ApplyRadarModifiers(ref sensitive, ref signature, tobe_sm0, 0);
+					SeaMission order0 = sea_counter0.Orders[0];
+					_logic.ApplyRadarModifiers(ref sensitive, ref signature, order0, 0);
 				}
 				if (sea_counter1.Orders.Count > 0)
 				{
-					SeaMission tobe_sm1 = sea_counter1.Orders[0];
-					_logic.ApplyRadarModifiers(ref sensitive, ref signature, tobe_sm1, 1);
+					SeaMission order1 = sea_counter1.Orders[0];
+					_logic.ApplyRadarModifiers(ref sensitive, ref signature, order1, 1);
 				}
 				prob = _logic.EncounterSeaSeaRadar(sensitive, signature);
 				if (Randomm()*100 < prob)
@@ -269,26 +269,26 @@ namespace VELRINIX
 		bool GeneralPath(DirectionValue dir1, HexCoor from, HexCoor to, List<HexCoor> path)
 		{
 			Direction dir = new Direction(dir1);
-			DirectionValue opposite1 = dir.Clockwise();
-			DirectionValue opposite2 = dir.Counterclock();
+			DirectionValue clockwise = dir.Clockwise();
+			DirectionValue counterclock = dir.Counterclock();
 
 			double m, b;
 			HexCoor.LineEquation(from, to, out m, out b);
 
 			_phex.Set(from);
-			DirectionValue intracant = DirectionValue.NoDir;
+			DirectionValue next_dir = DirectionValue.NoDir;
 			path.Add(new HexCoor(from));
 			while(!_phex.Equals(to))
 			{
 				if (Direction.Intersects(dir1, _phex, m, b))
-					intracant = dir1;
-				else if (Direction.Intersects(opposite1, _phex, m, b))
-						intracant = opposite1;
-				else if (Direction.Intersects(opposite2, _phex, m, b))
-						intracant = opposite2;
+					next_dir = dir1;
+				else if (Direction.Intersects(clockwise, _phex, m, b))
+						next_dir = clockwise;
+				else if (Direction.Intersects(counterclock, _phex, m, b))
+						next_dir = counterclock;
 				else return false; // failed to travel in the right direction(s)
 				HexCoor ihex = new HexCoor(-1, -1);
-				if (!IsHex(intracant, _phex, ref ihex)) return false; // have reached the edge of board
+				if (!IsHex(next_dir, _phex, ref ihex)) return false; // have reached the edge of board
 				if (HexCoor.Range(ihex, to) < HexCoor.Range(_phex, to)) path.Add(ihex);
 				_phex.Set(ihex);
 			}
@@ -419,23 +419,23 @@ namespace VELRINIX
 			List<AirMission> missions = counter.Orders[0];
 			AirMission mission = missions[0];
 			if (IsDynamicOrder(mission)) return;
-			AirMission drone = new AirMission();
-			drone.Flight = _logic.InterceptCode;
-			drone.Tasking = mission.Tasking;
-			drone.Number = mission.Number;
-			drone.Altitude = _logic.Altitudes[0].Code; // assumes normal
-			drone.Speed = mission.Speed;
-			drone.Interception = mission.Interception;
-			drone.From = new HexCoor(hex);
-			drone.To = new HexCoor(intercept.To);
-			drone.Target = intercept.Target;
-			drone.Target.AddFlag((uint) Node.Values.INTERCEPT);
-			drone.Thex = new HexCoor(intercept.To);
-			drone.Tidx = Counters(intercept.To).IndexOf(intercept.Target);
-			drone.Starting = new Time(CurrentTime);
-			drone.CurrentLoc(counter.XLoc, counter.YLoc);
-			MakePath(drone.From, drone.To, drone.Path);
-			missions.Insert(0, drone);
+			AirMission intercept_order = new AirMission();
+			intercept_order.Flight = _logic.InterceptCode;
+			intercept_order.Tasking = mission.Tasking;
+			intercept_order.Number = mission.Number;
+			intercept_order.Altitude = _logic.Altitudes[0].Code; // assumes normal
+			intercept_order.Speed = mission.Speed;
+			intercept_order.Interception = mission.Interception;
+			intercept_order.From = new HexCoor(hex);
+			intercept_order.To = new HexCoor(intercept.To);
+			intercept_order.Target = intercept.Target;
+			intercept_order.Target.AddFlag((uint) Node.Values.INTERCEPT);
+			intercept_order.Thex = new HexCoor(intercept.To);
+			intercept_order.Tidx = Counters(intercept.To).IndexOf(intercept.Target);
+			intercept_order.Starting = new Time(CurrentTime);
+			intercept_order.CurrentLoc(counter.XLoc, counter.YLoc);
+			MakePath(intercept_order.From, intercept_order.To, intercept_order.Path);
+			missions.Insert(0, intercept_order);
 			changed_hex.Add(new HexCoor(hex));
 		}
 		void ProcessReturn(Intercept intercept, List<HexCoor> changed_hex)
@@ -520,9 +520,9 @@ namespace VELRINIX
 			_ibuilder.AppendFormat("(BVR \"{0}\" {1})", idx, avgbvr);
 			_logic.Assert(_ibuilder.ToString());
 
-			int turnaround = HexCoor.Range(mission.From, intercept.From);
+			int travel = HexCoor.Range(mission.From, intercept.From);
 			_ibuilder.Clear();
-			_ibuilder.AppendFormat("(Travel \"{0}\" {1})", idx, turnaround);
+			_ibuilder.AppendFormat("(Travel \"{0}\" {1})", idx, travel);
 			_logic.Assert(_ibuilder.ToString());
 		}
 		void AssertIntercept(int idx)
@@ -627,10 +627,10 @@ MakeBox(hex, XIntRange, out xmin, out xmax, out ymin, out ymax);
 			Aircraft ac = (Aircraft) be.Base;
 			double range = _logic.HexSize/2;
 			int num = 0;
-			int altitude = counter.Active;
+			int active = counter.Active;
 			for (int j = 0; j < counter.Count.Length; j++)
 			{
-				Load load = ac.LoadOuts[altitude][j].Loaded;
+				Load load = ac.LoadOuts[active][j].Loaded;
 				if (load.HasFlag((uint) Node.Values.AIR) && load.Range > range) 
 					num += counter.Count[j];
 			}
@@ -642,10 +642,10 @@ MakeBox(hex, XIntRange, out xmin, out xmax, out ymin, out ymax);
 			Aircraft ac = (Aircraft) be.Base;
 			double range = _logic.HexSize/2;
 			int num = 0;
-			int altitude = counter.Active;
+			int active = counter.Active;
 			for (int j = 0; j < counter.Count.Length; j++)
 			{
-				Load load = ac.LoadOuts[altitude][j].Loaded;
+				Load load = ac.LoadOuts[active][j].Loaded;
 				if (load.HasFlag((uint) Node.Values.AIR) && load.Range <= range) 
 					num += counter.Count[j];
 			}
