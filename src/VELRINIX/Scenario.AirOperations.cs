@@ -109,7 +109,7 @@ namespace VELRINIX
 		private void ResolveAirAttack(AirCounter counter, AirCounter target, HexCoor to, double edefense, List<Hit> hits)
 		{
 			BaseItem base1 = target.Base;
-			Aircraft op_aircraft = (Aircraft) base1.Base;
+			Aircraft target_aircraft = (Aircraft) base1.Base;
 			int bvr = TotalBVR(counter);
 			int wvr = TotalWVR(counter);			
 			int missiles = bvr + wvr;
@@ -120,20 +120,20 @@ namespace VELRINIX
 			if(ops > missiles)	ops = missiles;
 			if(ops > target.Number) ops = target.Number;
 			
-			int op_signature = op_aircraft.Signature;
+			int target_signature = target_aircraft.Signature;
 			_ebuilder.Clear();
 			int losses = 0;
 			while(ops-- > 0)
 			{
 				int capability = ShotCapability(counter, ref bvr);
 				
-				double prob = _logic.EngagementEffectiveness(capability, op_signature) / 100.0;
+				double prob = _logic.EngagementEffectiveness(capability, target_signature) / 100.0;
 				prob *= edefense;
 				if(Randomm() < prob)	
 				{
 					target.NewLosses++;
 					losses++;
-					Log("Successful shot prob {0}% against {1} {2} {3}", (int) (prob * 100), _oob.Setting.NameOf[base1.Force], op_aircraft.Notation, base1.Name);
+					Log("Successful shot prob {0}% against {1} {2} {3}", (int) (prob * 100), _oob.Setting.NameOf[base1.Force], target_aircraft.Notation, base1.Name);
 					if(_ebuilder.Length == 0)
 					{
 						_ebuilder.Append("Shot prob ");

@@ -117,11 +117,11 @@ namespace VELRINIX
       {
       BaseItem true_base = counter.Base;
       Aircraft aircraft = (Aircraft) true_base.Base;
-      double x = (aircraft.Range - counter.RangeUsed);
+      double range_left = (aircraft.Range - counter.RangeUsed);
       HexCoor tbase = BaseHex(counter, true); // estimate base location
       if (tbase == null) return false;
-      double y = (HexCoor.Range(hex, tbase) + 1) * _logic.HexSize;
-      return y >= x;
+      double range_home = (HexCoor.Range(hex, tbase) + 1) * _logic.HexSize;
+      return range_home >= range_left;
       }
 
     private bool AdvanceAirUnit(AirCounter counter, HexCoor hex, int idx, List<HexCoor> changed_hex, List<Hit> hits)
@@ -356,20 +356,20 @@ namespace VELRINIX
 
     private bool CombineWithSquadron(int idx, HexCoor hex)
       {
-      AirCounter carrier = (AirCounter)Counters(hex)[idx];
-      BaseItem carrier_base = carrier.Base;
+      AirCounter flight = (AirCounter)Counters(hex)[idx];
+      BaseItem flight_base = flight.Base;
       for (int n = 0; n < idx; n++)
         {
         Counter squadron = Counters(hex)[n];
-        if ((squadron.Base == carrier_base) && !squadron.HasFlag(Counter.XIsFlight))
+        if ((squadron.Base == flight_base) && !squadron.HasFlag(Counter.XIsFlight))
           {
-          (squadron as AirCounter).Number += carrier.Number;
+          (squadron as AirCounter).Number += flight.Number;
           Counters(hex).RemoveAt(idx);
           return true;
           }
         }
-      carrier.DelFlag(Counter.XTurnAround | Counter.XIsFlight);
-      carrier.InitCounts();
+      flight.DelFlag(Counter.XTurnAround | Counter.XIsFlight);
+      flight.InitCounts();
       return false;
       }
 

@@ -1245,18 +1245,18 @@ namespace VELRINIX
         double     max  = sc.StayingPower;
         int        i    = DamageTableIdx (dmg, max);
         double     pct  = _logic.DamageTable (RestoreRow, i) / 100d;
-        double     xnd  = Randomm ();
+        double     rnd  = Randomm ();
 
-        if (xnd < pct)
+        if (rnd < pct)
         {
             counter.FromSinking ();
             return true;
         }
 
         pct = _logic.DamageTable (SinkRow, i) / 100d;
-        xnd = Randomm ();
+        rnd = Randomm ();
 
-        if (xnd < pct)
+        if (rnd < pct)
         {
             counter.ToSunk ();
             return true;

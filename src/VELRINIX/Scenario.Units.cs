@@ -633,8 +633,8 @@ namespace VELRINIX
         {
             for (int idx = 0; idx < _air_operations.Count; idx++)
             {
-                AirOperation zero = _air_operations[idx];
-                if (!zero.SameAs(operation))
+                AirOperation other = _air_operations[idx];
+                if (!other.SameAs(operation))
                     continue;
                 _air_operations.RemoveAt(idx);
                 break;
@@ -1010,8 +1010,8 @@ namespace VELRINIX
                 if (other.HasFlag((uint)CounterFlags.Flag))
                     return;
 
-                SeaCounter zero = other as SeaCounter;
-                if (zero != null && AdvanceSeaShots(hex, idx, shots))
+                SeaCounter sea_counter = other as SeaCounter;
+                if (sea_counter != null && AdvanceSeaShots(hex, idx, shots))
                 {
                     changed_hex.Add(hex);
                     return;

@@ -475,8 +475,8 @@ namespace VELRINIX {
 
 		private void SetSeaBase(AirCounter air_counter, HexCoor hex) {
 			air_counter.SeaBase = null;
-			int angle = Counters(hex).IndexOf(air_counter);
-			for (int i = angle; i >= 0; i--) {
+			int idx = Counters(hex).IndexOf(air_counter);
+			for (int i = idx; i >= 0; i--) {
 				Counter counter = Counters(hex)[i];
 				if (counter is SeaCounter) {
 					air_counter.SeaBase = (SeaCounter)counter;
