@@ -9,7 +9,7 @@ using Xunit;
 // set up for each case; every roll of the Scenario's Random gives one fixed value.
 public class ScenarioTests
 {
-	// Random.NextDouble (the Scenario's Randomm) always returns the same value
+	// Random.NextDouble (the Scenario's NextRandom) always returns the same value
 	sealed class Roll : Random
 	{
 		readonly double _value;

@@ -70,11 +70,11 @@ namespace VELRINIX
 			int other_signature = other_aircraft.Signature;
 			
 			double op_detects = _logic.EncounterSeaSeaRadar(op_capability, other_signature);
-			if(Randomm() * 100 < op_detects  || IsAEWDetect(SideOf(counter), other_counter, other_to))
+			if(NextRandom() * 100 < op_detects  || IsAEWDetect(SideOf(counter), other_counter, other_to))
 			{
 				ResolveAirAttack(counter, other_counter, other_to, edefense, hits);
 				double other_detects = _logic.EncounterSeaSeaRadar(other_capability, op_signature);
-				if(Randomm() * 100 < other_detects  || IsAEWDetect(SideOf(other_counter), counter, to))
+				if(NextRandom() * 100 < other_detects  || IsAEWDetect(SideOf(other_counter), counter, to))
 				{
 					ResolveAirAttack(other_counter, counter, to, other_edefense, hits);
 				}
@@ -129,7 +129,7 @@ namespace VELRINIX
 				
 				double prob = _logic.EngagementEffectiveness(capability, target_signature) / 100.0;
 				prob *= edefense;
-				if(Randomm() < prob)	
+				if(NextRandom() < prob)	
 				{
 					target.NewLosses++;
 					losses++;
@@ -240,7 +240,7 @@ namespace VELRINIX
 				int capability = load.Capability;
 				
 				double prob = _logic.EngagementEffectiveness(capability, signature) / 100.0;
-				if(Randomm() < prob)
+				if(NextRandom() < prob)
 				{
 					sum += load.Damage;
 					Log("Load damage {0} prob {1} against {2} {3}", load.Damage, (int) (prob * 100), _oob.Setting.NameOf[marker.Force], Marker.Description(marker));
@@ -395,7 +395,7 @@ namespace VELRINIX
 			{
 				double prob = _logic.EngagementEffectiveness(mcapability, op_signature) / 100.0;
 				prob *= edefense;
-				if(Randomm() < prob)	
+				if(NextRandom() < prob)	
 				{
 					counter.NewLosses++;
 					losses++;

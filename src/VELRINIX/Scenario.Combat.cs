@@ -57,7 +57,7 @@ namespace VELRINIX
 			while (volleys-- > 0) {
 				int capability = ShotCapability(counter, ref max_bvr);
 				double prob = _logic.EngagementEffectiveness(capability, signature) / 100.0;
-				if (Randomm() < prob) {
+				if (NextRandom() < prob) {
 					target.NewLosses++;
 					damage++;
 					Log("Successful shot prob {0}% against {1} {2} {3}",
@@ -136,7 +136,7 @@ namespace VELRINIX
 			while (number-- > 0) {
 				double prob = _logic.EngagementEffectiveness(capability, signature) / 100.0;
 				prob *= defense_prob;
-				if (Randomm() < prob) {
+				if (NextRandom() < prob) {
 					target.NewLosses++;
 					damage++;
 					Log("Successful shot prob {0}% against {1} {2} {3}",
@@ -220,7 +220,7 @@ namespace VELRINIX
 
 			int capability = load.Capability;
 			double prob = _logic.EngagementEffectiveness(capability, signature) / 100.0;
-			return Randomm() < prob;
+			return NextRandom() < prob;
 		}
 
 		Load AntiAirLoad(SeaCounter target, bool use_gun)
@@ -290,7 +290,7 @@ namespace VELRINIX
 				}
 
 				if (!intercepted) {
-					if (Randomm() < prob) {
+					if (NextRandom() < prob) {
 						count += missile.Damage;
 						double still;
 
@@ -450,7 +450,7 @@ namespace VELRINIX
 			_ebuilder.Clear();
 
 			double prob = _logic.EngagementEffectiveness(capability, signature) / 100.0;
-			if (Randomm() < prob) {
+			if (NextRandom() < prob) {
 				double count = load.Damage;
 				if (count + engagement.Damage + target.Damage > target_craft.StayingPower) {
 					count = target_craft.StayingPower - engagement.Damage - target.Damage;
@@ -506,7 +506,7 @@ namespace VELRINIX
 				if (MissileDefend(target, capability)) {
 					_ebuilder.Append(" intercept");
 				}
-				else if (Randomm() < prob) {
+				else if (NextRandom() < prob) {
 					double count = load.Damage;
 					if (count + engagement.Damage + target.Damage > target_craft.StayingPower) {
 						count = target_craft.StayingPower - engagement.Damage - target.Damage;
@@ -532,7 +532,7 @@ namespace VELRINIX
 				}
 			}
 			else {
-				if (Randomm() < prob) {
+				if (NextRandom() < prob) {
 					double count = load.Damage;
 					if (count + engagement.Damage + target.Damage > target_craft.StayingPower) {
 						count = target_craft.StayingPower - engagement.Damage - target.Damage;
@@ -613,7 +613,7 @@ namespace VELRINIX
 				int capability = load.Capability;
 				double prob = _logic.EngagementEffectiveness(capability, signature) / 100.0;
 
-				if (Randomm() < prob) {
+				if (NextRandom() < prob) {
 					damage += load.Damage;
 					Log("Load damage {0} prob {1} against {2} missile site", load.Damage,
 					    (int)(prob * 100), _oob.Setting.NameOf[missile_site.Force]);
@@ -650,7 +650,7 @@ namespace VELRINIX
 				int capability = load.Capability;
 				double prob = _logic.EngagementEffectiveness(capability, signature) / 100.0;
 
-				if (Randomm() < prob) {
+				if (NextRandom() < prob) {
 					damage += load.Damage;
 					Log("Load damage {0} prob {1} against {2} missile site", load.Damage,
 					    (int)(prob * 100), _oob.Setting.NameOf[missile_site.Force]);
@@ -690,7 +690,7 @@ namespace VELRINIX
 				int capability = load.Capability;
 				double prob = _logic.EngagementEffectiveness(capability, signature) / 100.0;
 
-				if (Randomm() < prob) {
+				if (NextRandom() < prob) {
 					damage += load.Damage;
 					Log("Load damage {0} prob {1} against {2} {3}", load.Damage,
 					    (int)(prob * 100), _oob.Setting.NameOf[marker.Force], Marker.Description(marker));
@@ -726,7 +726,7 @@ namespace VELRINIX
 				int capability = load.Capability;
 				double prob = _logic.EngagementEffectiveness(capability, signature) / 100.0;
 
-				if (Randomm() < prob) {
+				if (NextRandom() < prob) {
 					damage += load.Damage;
 					Log("Load damage {0} prob {1} against {2} {3}", load.Damage,
 					    (int)(prob * 100), _oob.Setting.NameOf[marker.Force], Marker.Description(marker));

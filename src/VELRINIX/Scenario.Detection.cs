@@ -555,7 +555,7 @@ namespace VELRINIX
 			double distance;
 
 			distance = HexCoor.Range (from, to) * _logic.HexSize;
-			if (distance == 0) distance = Randomm () * _logic.HexSize / 2d;
+			if (distance == 0) distance = NextRandom () * _logic.HexSize / 2d;
 			return distance;
 		}
 
@@ -1089,7 +1089,7 @@ namespace VELRINIX
 			double percentage = (water.Depth <= 1 ? 
 									_logic.EncounterActiveShallow (capability, signature) :
 									_logic.EncounterActiveDeep (capability, signature));
-			if (Randomm () * 100 < percentage)
+			if (NextRandom () * 100 < percentage)
 			{
 				AddEncounter (air_counter, hex, sea_counter, to, percentage, 
 				              EncounterValue.Sonar);

@@ -23,7 +23,7 @@ namespace VELRINIX
 				_logic.ApplyRadarModifiers(ref sensitive, ref signature, order, 1);
 			}
 			double prob = _logic.EncounterSeaSeaRadar(sensitive, signature);
-			if (Randomm()*100 < prob)
+			if (NextRandom()*100 < prob)
 			{
 				AddEncounter(air_counter, from, sea_counter, hex, prob, EncounterValue.Radar);
 				Log("Successful Radar detect prob {0}% against {1} {2}", (int)prob,
@@ -80,7 +80,7 @@ namespace VELRINIX
 										    _logic.EncounterPassiveShallow(sensitive, signature);
 			else prob = (is_Active) ? _logic.EncounterActiveDeep(sensitive, signature) :
 										_logic.EncounterPassiveDeep(sensitive, signature);
-			if (Randomm()*100 < prob)
+			if (NextRandom()*100 < prob)
 			{
 				AddEncounter(sea_counter0, from, sea_counter1, hex, prob, EncounterValue.Sonar);
 				Log("Successful Sonar detect prob {0}% against {1} {2}", (int)prob,
@@ -96,7 +96,7 @@ namespace VELRINIX
 			BaseItem be0 = sea_counter0.Base;
 			Seacraft ss0 = (Seacraft) be0.Base;
 			double prob = _logic.EncounterSeaSeaVisual(ss0.Size, ss1.Size);
-			if (Randomm()*100 < prob)
+			if (NextRandom()*100 < prob)
 			{
 				AddEncounter(sea_counter0, from, sea_counter1, hex, prob, EncounterValue.Visual);
 				Log("Successful Visual detect prob {0}% against {1} {2}", (int)prob,
@@ -118,7 +118,7 @@ namespace VELRINIX
 					_logic.ApplyRadarModifiers(ref sensitive, ref signature, order1, 1);
 				}
 				prob = _logic.EncounterSeaSeaRadar(sensitive, signature);
-				if (Randomm()*100 < prob)
+				if (NextRandom()*100 < prob)
 				{
 					AddEncounter(sea_counter0, from, sea_counter1, hex, prob, EncounterValue.Radar);
 					Log("Successful Radar detect prob {0}% against {1} {2}", (int)prob,

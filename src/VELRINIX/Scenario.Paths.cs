@@ -1118,7 +1118,7 @@ namespace VELRINIX
             }
 
             double chance = _logic.DamageTable(SinkRow, i) / 100d;
-            double rand_value = Randomm ();
+            double rand_value = NextRandom ();
 
             if (rand_value < chance)
             {
@@ -1126,7 +1126,7 @@ namespace VELRINIX
             }
 
             chance = _logic.DamageTable(KillRow, i) / 100d;
-            rand_value = Randomm ();
+            rand_value = NextRandom ();
 
             if (rand_value >= chance)
             {
@@ -1136,7 +1136,7 @@ namespace VELRINIX
             bool submerged = Counter.IsSubmerged (counter);
             double mobility_kill = _logic.MissionTable(row, 0);
 
-            rand_value = Randomm ();
+            rand_value = NextRandom ();
 
             if (rand_value < mobility_kill)
             {
@@ -1245,7 +1245,7 @@ namespace VELRINIX
         double     max  = sc.StayingPower;
         int        i    = DamageTableIdx (dmg, max);
         double     pct  = _logic.DamageTable (RestoreRow, i) / 100d;
-        double     rnd  = Randomm ();
+        double     rnd  = NextRandom ();
 
         if (rnd < pct)
         {
@@ -1254,7 +1254,7 @@ namespace VELRINIX
         }
 
         pct = _logic.DamageTable (SinkRow, i) / 100d;
-        rnd = Randomm ();
+        rnd = NextRandom ();
 
         if (rnd < pct)
         {

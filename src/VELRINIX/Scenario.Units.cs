@@ -254,7 +254,7 @@ namespace VELRINIX
             return _builder.ToString();
         }
 
-        public double Randomm()
+        public double NextRandom()
         {
             return _random.NextDouble();
         }
