@@ -757,7 +757,7 @@ namespace VELRINIX
 			CheckRisk(hex, idx, changed_hex);
 			CheckFriction(hex, idx, changed_hex);
 
-			// Mile 256: if duration left do one round else advance all
+			// if duration left do one round else advance all
 			SeaMission order = counter.Orders[0];
 			if (order.Duration > 0)
 				return AdvanceSeaPatrol(hex, idx, changed_hex, shots);
@@ -776,7 +776,7 @@ namespace VELRINIX
 
 			SeaMission mission = counter.Orders[0];
 
-			// Mile 257: look distance 20 for a combat hex
+			// look distance 20 for a combat hex
 			// most of the information will be missing: neither type nor notation
 
 			// Assert (not (Extended X Y Z)) if position is not known
@@ -797,7 +797,6 @@ namespace VELRINIX
 				+ " " + location.Y.ToString() + "))";
 			_logic.Assert(group);
 
-			// Mile 259:
 			Reason.Fact reason = _logic.Reason();
 			if (reason != null && reason.Length() == 3) {
 				if (reason[0].Name() == "Avoid") {
@@ -995,10 +994,10 @@ namespace VELRINIX
 		{
 			SeaCounter counter = (SeaCounter) Counters(hex) [idx];
 
-			// Attack land marker: mile 227
+			// Attack land marker
 			// Attack ship: if aircraft is still on this hex
 			// Attack in future LAMPS ?: future hex
-			// Mile 242: Since Strike, Operation, Damage etc DB are not loaded
+			// Since Strike, Operation, Damage etc DB are not loaded
 			// add an AirLaunchCode which is removed shortly; only used one
 			// when clearing if we got back to work.
 			bool redraw = CheckLandAttack(idx, hex, shots);
@@ -1037,7 +1036,7 @@ namespace VELRINIX
 					CheckMines(idx, hex, next, hits);
 					// NO RANGE lost in START HEX
 
-					// Mile 258: Move to next hex. Mile 260: attack destination hex beforehand
+					// Move to next hex; attack destination hex beforehand
 					MoveSeaUnits(idx, hex, next, changed_hex);
 					
 					changed_hex.Add(new HexCoor(hex));
@@ -1049,7 +1048,7 @@ namespace VELRINIX
 				changed_hex.Add(new HexCoor(hex));
 			}
 
-			// Mile 261: Remove a transit if sitting at destination (may go down one level avoiding risk)
+			// Remove a transit if sitting at destination (may go down one level avoiding risk)
 			TrimOrders(counter, hex, changed_hex);
 
 			return false;
