@@ -329,8 +329,6 @@ namespace VELRINIX
 				return;
 
             SeaCounter target = (SeaCounter)order.Target;
-            BaseItem target_item = target.Base;
-            Seacraft target_craft = (Seacraft)target_item.Base;
 
 			Load missile = craft.LoadOuts[counter.Active][0].Loaded;
 
@@ -564,8 +562,6 @@ namespace VELRINIX
 		{
 			foreach (Engagement engagement in _engagements) {
                 SeaCounter target = engagement.Target;
-                BaseItem target_item = target.Base;
-				Seacraft target_craft = (Seacraft)target_item.Base;
 				HexCoor target_hex = engagement.To;
 				double count = engagement.Damage;
 

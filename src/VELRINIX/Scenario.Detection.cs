@@ -543,7 +543,6 @@ namespace VELRINIX
 			found = false;
 			foreach (Counter counter in Counters (hex))
 			{
-				BaseItem item = counter.Base;
 				if (counter.OldDetection != counter.Detection) found = true;
 				counter.TSDetection = counter.Detection;
 			}
@@ -737,7 +736,6 @@ namespace VELRINIX
 			foreach (Counter counter in Counters (hex))
 			{
 				BaseItem item = counter.Base;
-				Craft craft = item.Base;
 				if (item.IsAirUnit () && !counter.HasFlag (Counter.XOnSurface))
 				{
 					counter.OldDetection = counter.Detection;
@@ -924,7 +922,6 @@ namespace VELRINIX
 			foreach (Counter counter in Counters (hex))
 			{
 				BaseItem item = counter.Base;
-				Craft craft = item.Base;
 				if (item.IsSeaUnit ())
 				{
 					counter.OldDetection = counter.Detection;

@@ -239,8 +239,6 @@ namespace VELRINIX
 
         public string OrderDesc(AirCounter counter, AirMission order)
         {
-            BaseItem base_item = counter.Base;
-            Craft craft = base_item.Base;
             string flight = FlightName(order);
             string tasking = TaskingName(order);
             
@@ -997,7 +995,6 @@ namespace VELRINIX
         }
         private void AdvanceSeaShots(HexCoor hex, int idx, List<HexCoor> changed_hex, List<Shot> shots)
         {
-            SeaCounter counter = (SeaCounter)Counters(hex)[idx];
             if (AdvanceSeaShots(hex, idx, shots))
             {
                 changed_hex.Add(hex);
