@@ -47,8 +47,7 @@ namespace VELRINIX
 		{
 			foreach (Counter counter in Counters(hex))
 			{
-				SideValue counterSide = SideOf(counter);
-				if (!IsFOW(counterSide))
+				if (!IsFOW(SideOf(counter)))
 				{
 					return true;
 				}

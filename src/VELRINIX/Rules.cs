@@ -800,8 +800,7 @@ namespace VELRINIX
                         List<int> fuel_used = new List<int>();
                         for (int i = 0; i < speeds.Length(); i++)
                         {
-                            int speed = (int)speeds[i].NumericValue();
-                            fuel_used.Add(speed);
+                            fuel_used.Add((int)speeds[i].NumericValue());
                         }
                         try
                         {
@@ -1548,8 +1547,7 @@ namespace VELRINIX
                 List<double> points = new List<double>();
                 for (int i = 0; i < types.Length(); i++)
                 {
-                    double v = types[i].NumericValue();
-                    points.Add(v);
+                    points.Add(types[i].NumericValue());
                 }
                 try
                 {
@@ -1583,8 +1581,7 @@ namespace VELRINIX
                 List<double> points = new List<double>();
                 for (int i = 0; i < types.Length(); i++)
                 {
-                    double v = types[i].NumericValue();
-                    points.Add(v);
+                    points.Add(types[i].NumericValue());
                 }
                 try
                 {

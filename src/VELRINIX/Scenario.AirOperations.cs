@@ -34,8 +34,7 @@ namespace VELRINIX
 			Package oth_package = other.HasAirSuperiority();
 			if(oth_package == null)	
 				oth_package = other.Packages[0];
-			Package epackage = other.HasElectronicAttack();
-			double edefense = EDefense(epackage, op_package);
+			double edefense = EDefense(other.HasElectronicAttack(), op_package);
 			double other_edefense = EDefense(operation.HasElectronicAttack(), oth_package);
 			ResolveAirAttack(op_package, operation.Radius, operation.To, oth_package, other.To, edefense, other_edefense, hits);
 			other.AddFlag(AirOperation.XAirCounterAttacked);
@@ -191,8 +190,7 @@ namespace VELRINIX
 		{
 			if(operation.HasFlag(AirOperation.XWasIntercepted))
 				return;	
-			HexCoor to = operation.To;
-			Marker target_at_to = MarkerAt(to);
+			Marker target_at_to = MarkerAt(operation.To);
 			if(target_at_to != null)
 			{
 				ResolveMarker(target_at_to, operation, Load.LandAttack, hits);
@@ -203,8 +201,7 @@ namespace VELRINIX
 		{
 			if(operation.HasFlag(AirOperation.XWasIntercepted))
 				return;			
-			HexCoor to = operation.To;
-			Marker target_at_to = MarkerAt(to);
+			Marker target_at_to = MarkerAt(operation.To);
 			if(target_at_to != null)
 			{
 				ResolveMarker(target_at_to, operation, Load.LandAttack | Load.AntiRadiation, hits);
@@ -380,8 +377,7 @@ namespace VELRINIX
 			BaseItem base1 = counter.Base;
 			Aircraft op_aircraft = (Aircraft) base1.Base;
 			int op_signature = op_aircraft.Signature;
-			Package epackage = operation.HasElectronicAttack();
-			double edefense = EDefense(epackage, package);
+			double edefense = EDefense(operation.HasElectronicAttack(), package);
 
 			HexCoor coor = operation.To;
 			int losses = 0;

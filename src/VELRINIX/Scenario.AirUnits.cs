@@ -414,14 +414,12 @@ namespace VELRINIX
 
     private void MakePaths(HexCoor hex)
       {
-      List<Counter> list = Counters(hex);
-      foreach (Counter counter in list)
+      foreach (Counter counter in Counters(hex))
         {
         BaseItem std_base = counter.Base;
         if (std_base.IsAirUnit())
           {
-          AirCounter air_counter = (AirCounter)counter;
-          MakePath(air_counter);
+          MakePath((AirCounter)counter);
           }
         }
       }
@@ -431,9 +429,7 @@ namespace VELRINIX
       foreach (List<AirMission> orders in counter.Orders)
         foreach (AirMission order in orders)
           {
-          HexCoor from = order.From;
-          HexCoor to = order.To;
-          MakePath(from, to, order.Path);
+          MakePath(order.From, order.To, order.Path);
           }
       }
 
@@ -444,8 +440,7 @@ namespace VELRINIX
       if (order.HasFlag(Mission.XPerpetual))
         {
         List<AirMission> repeat = orders.ConvertAll(mission => new AirMission(mission));
-        AirMission front = repeat[0];
-        front.Takeoff += 3600 * _logic.TurnDelta;
+        repeat[0].Takeoff += 3600 * _logic.TurnDelta;
         air_counter.Orders.Add(repeat);
         }
       }
@@ -475,8 +470,7 @@ namespace VELRINIX
         {
         for (int n = 0; n < new_flights.Count; n++)
           {
-          AirCounter flight = new_flights[n];
-          Counters(hex).Insert(n, flight);
+          Counters(hex).Insert(n, new_flights[n]);
           }
         changed_hex.Add(new HexCoor(hex));
         new_flights.Clear();
@@ -578,8 +572,7 @@ namespace VELRINIX
     private void Replenishment(List<HexCoor> changed_hex)
       {
       int total = CurrentTime.Total();
-      int sea_interval = _logic.SeaInterval;
-      if ((total % sea_interval) == 0)
+      if ((total % _logic.SeaInterval) == 0)
         {
         for (int x = 0; x < Width; x++)
           for (int y = 0; y < Height; y++)
@@ -675,8 +668,7 @@ namespace VELRINIX
       {
       foreach (Package package in operation.Packages)
         {
-        AirCounter air_counter = FindParent(operation, package);
-        package.Flight = MakeFlight(air_counter, operation, package);
+        package.Flight = MakeFlight(FindParent(operation, package), operation, package);
         }
       changed_hex.Add(operation.From);
       }

@@ -163,8 +163,7 @@ namespace VELRINIX
 
 		void ApplyLandShot(Shot shot, List<Hit> hits)
 		{
-			HexCoor hex = shot.To;
-			Marker marker = MarkerAt(hex);
+			Marker marker = MarkerAt(shot.To);
 			// BEWARE: probably because of circular dependency, Marker does not handle
 			// by good OO practice the different kinds of Marker. Aircraft does
 			// handle the different kind of aircraft
@@ -228,8 +227,7 @@ namespace VELRINIX
 			BaseItem item = target.Base;
 			Seacraft craft = (Seacraft)item.Base;
 
-			int length = target.Count.Length;
-			for (int idx = length - 1; idx >= 0; idx--) {
+			for (int idx = target.Count.Length - 1; idx >= 0; idx--) {
 				Carried carried = craft.Loads[idx];
 				Load load = carried.Loaded;
 				if (target.Count[idx] > 0 && load.HasFlag(LoadFlag.AntiAir)) {

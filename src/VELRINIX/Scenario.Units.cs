@@ -194,17 +194,14 @@ namespace VELRINIX
 
         public SideValue SideOf(Counter counter)
         {
-            BaseItem base_item = counter.Base;
-            int idx = base_item.Force;
-            return OrderOfBattle.Setting.SideOf[idx];
+            return OrderOfBattle.Setting.SideOf[counter.Base.Force];
         }
 
         public SideValue SideOf(Marker marker)
         {
             if (marker == null)
                 return SideValue.XNoSide;
-            int idx = marker.Force;
-            return OrderOfBattle.Setting.SideOf[idx];
+            return OrderOfBattle.Setting.SideOf[marker.Force];
         }
 
         public string OrderDesc(SeaCounter counter, SeaMission order)
@@ -708,10 +705,7 @@ namespace VELRINIX
             BaseItem base_item = counter.Base;
 
             Craft craft = base_item.Base;
-            string key = craft.Id;
-            int cap = craft.Capability;
-            double points = _logic.VPoints(key, cap);
-            return loss * points;
+            return loss * _logic.VPoints(craft.Id, craft.Capability);
         }
         public void ApplyPointLoss(Counter counter, double loss)
         {
@@ -763,8 +757,7 @@ namespace VELRINIX
             FixUpAirOperations();
 
             int total = CurrentTime.Total();
-            int delta = _logic.AirInterval;
-            if (total % delta == 0)
+            if (total % _logic.AirInterval == 0)
             {
                 BuildAirTargetList();
                 AdvanceSeaShots(changed_hex, shots);
@@ -809,8 +802,7 @@ namespace VELRINIX
         private void AdvanceSAM(List<Shot> shots)
         {
             int total = CurrentTime.Total();
-            int delta = _logic.AirInterval;
-            if (total % delta != 0)
+            if (total % _logic.AirInterval != 0)
                 return;
 
             foreach (Marker marker_item in Markers)

@@ -469,8 +469,7 @@ namespace VELRINIX {
 		}
 
 		private void SetAirBase(AirCounter air_counter, HexCoor hex) {
-			Marker airbase = MarkerAt(hex, MarkerType.XAirBaseMarker);
-			air_counter.AirBase = airbase;
+			air_counter.AirBase = MarkerAt(hex, MarkerType.XAirBaseMarker);
 		}
 
 		private void SetSeaBase(AirCounter air_counter, HexCoor hex) {
@@ -551,8 +550,7 @@ namespace VELRINIX {
 
 		private bool ReadMacros() {
 			_macros.Clear();
-			int a = _rule_file.Length;
-			string s = _rule_file.Substring(0, a - 3) + "mac";
+			string s = _rule_file.Substring(0, _rule_file.Length - 3) + "mac";
 			using (TextReader istr = _file_open(s)) {
 				if (istr == null) return true;
 				int n;
@@ -871,9 +869,7 @@ namespace VELRINIX {
 			BaseItem base_item = counter.Base;
 			Seacraft craft = (Seacraft)base_item.Base;
 			if (counter.HasFlag(Counter.XIsSunk | Counter.XMobilityKill | Counter.XFirepowerKill)) return 0;
-			string id = craft.Id;
-			int cap = craft.Capability;
-			double p = _logic.VPoints(id, cap);
+			double p = _logic.VPoints(craft.Id, craft.Capability);
 			return objective.Scale * p * (craft.StayingPower - counter.Damage);
 		}
 
