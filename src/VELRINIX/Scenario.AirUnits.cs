@@ -772,7 +772,7 @@ namespace VELRINIX
       if (order.Duration != 0) return 3600 * order.Duration;
       SeaManeuver maneuver = group.ToManeuver(order.Maneuver);
       int real_speed = (int)((order.Speed / maneuver.Cost) + 0.5);
-      int travel_time = (3600 * _logic.HexSize) / real_speed + 0; // seconds to each hex
+      int travel_time = (3600 * _logic.HexSize) / real_speed; // seconds to each hex
       int travel = (order.Path.Count - 1) * travel_time;
       int interval = _logic.SeaInterval;
       if ((travel % interval) != 0) travel += (interval - (travel % interval)); // ceiling to another sea turn
@@ -782,7 +782,7 @@ namespace VELRINIX
     public int OrderDuration(AirCounter counter, AirMission order)
       {
       if (order.Loiter != 0) return 60 * order.Loiter;
-      int travel_time = (3600 * _logic.HexSize) / order.Speed + 0; // seconds to each hex
+      int travel_time = (3600 * _logic.HexSize) / order.Speed; // seconds to each hex
       return HexCoor.Range(order.From, order.To) * travel_time;
       }
 
@@ -805,7 +805,7 @@ namespace VELRINIX
         double v1 = duration;
         SeaManeuver maneuver = group.ToManeuver(order.Maneuver);
         int real_speed = (int)((order.Speed / maneuver.Cost) + 0.5);
-        int travel_time = (3600 * _logic.HexSize) / real_speed + 0; // seconds to each hex
+        int travel_time = (3600 * _logic.HexSize) / real_speed; // seconds to each hex
         foreach (HexCoor mhex in order.Path)
           {
           v1 += travel_time;
@@ -829,7 +829,7 @@ namespace VELRINIX
         if (order.Loiter > 0)
           {
           int loiter_speed = (int)(order.Speed * _logic.LoiterSpeed);
-          int travel_time = (3600 * _logic.HexSize) / loiter_speed + 0; // seconds to each hex
+          int travel_time = (3600 * _logic.HexSize) / loiter_speed; // seconds to each hex
           double v2 = duration + 60 * order.Loiter;
           while (duration < v2)
             {
@@ -853,7 +853,7 @@ namespace VELRINIX
         else
           {
           int dspeed = order.Speed;
-          int travel_time = (3600 * _logic.HexSize) / dspeed + 0; // seconds to each hex
+          int travel_time = (3600 * _logic.HexSize) / dspeed; // seconds to each hex
           foreach (HexCoor mhex in order.Path)
             {
             duration += travel_time;
