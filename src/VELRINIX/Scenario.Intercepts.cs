@@ -59,7 +59,7 @@ namespace VELRINIX
 			Craft cs1 = be1.Base;
 			BaseItem be0 = sea_counter0.Base;
 			Craft cs0 = be0.Base;
-			bool is_Active = IsActiveSonar(sea_counter0, from);
+			bool is_active = IsActiveSonar(sea_counter0, from);
 			SeaHex sea = (SeaHex) Area(hex);
 
 			int sensitive = cs0.Capability;
@@ -76,9 +76,9 @@ namespace VELRINIX
 			}
 			double prob = 0.0;
 			if (sea.Depth <= 1)
-				prob = (is_Active) ? _logic.EncounterActiveShallow(sensitive, signature) :
+				prob = (is_active) ? _logic.EncounterActiveShallow(sensitive, signature) :
 										    _logic.EncounterPassiveShallow(sensitive, signature);
-			else prob = (is_Active) ? _logic.EncounterActiveDeep(sensitive, signature) :
+			else prob = (is_active) ? _logic.EncounterActiveDeep(sensitive, signature) :
 										_logic.EncounterPassiveDeep(sensitive, signature);
 			if (NextRandom()*100 < prob)
 			{
