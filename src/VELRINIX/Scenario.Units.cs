@@ -4,7 +4,7 @@ using System.IO;
 
 namespace VELRINIX
 {
-    public partial class Scenario : VELRINIX.Chart
+    public partial class Scenario : Chart
     {
         public bool ShowCounter(Counter counter)
         {
