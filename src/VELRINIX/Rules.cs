@@ -800,8 +800,7 @@ namespace VELRINIX
                         List<int> fuel_used = new List<int>();
                         for (int i = 0; i < speeds.Length(); i++)
                         {
-                            int speed = (int)speeds[i].NumericValue();
-                            fuel_used.Add(speed);
+                            fuel_used.Add((int)speeds[i].NumericValue());
                         }
                         try
                         {
@@ -1274,27 +1273,27 @@ namespace VELRINIX
         public double DetectionAirAirRange(int capability, int signature)
         {
             if (capability < 1) capability = 1;
-            if (capability > 9) capability = 9;
+            if (capability > Rules.CapabilityValue) capability = Rules.CapabilityValue;
             if (signature < 1) signature = 1;
-            if (signature > 9) signature = 9;
+            if (signature > Rules.CapabilityValue) signature = Rules.CapabilityValue;
             return _air_air_range[capability-1,signature-1];
         }
 
         public double DetectionAEWAirRange(int capability, int signature)
         {
             if (capability < 1) capability = 1;
-            if (capability > 9) capability = 9;
+            if (capability > Rules.CapabilityValue) capability = Rules.CapabilityValue;
             if (signature < 1) signature = 1;
-            if (signature > 9) signature = 9;
+            if (signature > Rules.CapabilityValue) signature = Rules.CapabilityValue;
             return _aew_air_range[capability-1,signature-1];
         }
 
         public double EncounterSeaSeaRadar(int capability, int signature)
         {
             if (capability < 1) capability = 1;
-            if (capability > 9) capability = 9;
+            if (capability > Rules.CapabilityValue) capability = Rules.CapabilityValue;
             if (signature < 1) signature = 1;
-            if (signature > 9) signature = 9;
+            if (signature > Rules.CapabilityValue) signature = Rules.CapabilityValue;
             return _sea_sea_radar[capability-1,signature-1];
         }
 
@@ -1306,36 +1305,36 @@ namespace VELRINIX
         public double EncounterPassiveShallow(int capability, int signature)
         {
             if (capability < 1) capability = 1;
-            if (capability > 9) capability = 9;
+            if (capability > Rules.CapabilityValue) capability = Rules.CapabilityValue;
             if (signature < 1) signature = 1;
-            if (signature > 9) signature = 9;
+            if (signature > Rules.CapabilityValue) signature = Rules.CapabilityValue;
             return _passive_shallow[capability-1,signature-1];
         }
 
         public double EncounterActiveShallow(int capability, int signature)
         {
             if (capability < 1) capability = 1;
-            if (capability > 9) capability = 9;
+            if (capability > Rules.CapabilityValue) capability = Rules.CapabilityValue;
             if (signature < 1) signature = 1;
-            if (signature > 9) signature = 9;
+            if (signature > Rules.CapabilityValue) signature = Rules.CapabilityValue;
             return _active_shallow[capability-1,signature-1];
         }
 
         public double EncounterPassiveDeep(int capability, int signature)
         {
             if (capability < 1) capability = 1;
-            if (capability > 9) capability = 9;
+            if (capability > Rules.CapabilityValue) capability = Rules.CapabilityValue;
             if (signature < 1) signature = 1;
-            if (signature > 9) signature = 9;
+            if (signature > Rules.CapabilityValue) signature = Rules.CapabilityValue;
             return _passive_deep[capability-1,signature-1];
         }
 
         public double EncounterActiveDeep(int capability, int signature)
         {
             if (capability < 1) capability = 1;
-            if (capability > 9) capability = 9;
+            if (capability > Rules.CapabilityValue) capability = Rules.CapabilityValue;
             if (signature < 1) signature = 1;
-            if (signature > 9) signature = 9;
+            if (signature > Rules.CapabilityValue) signature = Rules.CapabilityValue;
             return _active_deep[capability-1,signature-1];
         }
 
@@ -1448,9 +1447,9 @@ namespace VELRINIX
         public double EngagementEffectiveness(int capability, int signature)
         {
             if (capability < 1) capability = 1;
-            if (capability > 9) capability = 9;
+            if (capability > Rules.CapabilityValue) capability = Rules.CapabilityValue;
             if (signature < 1) signature = 1;
-            if (signature > 9) signature = 9;
+            if (signature > Rules.CapabilityValue) signature = Rules.CapabilityValue;
             return _effectiveness[capability-1,signature-1];
         }
 
@@ -1548,8 +1547,7 @@ namespace VELRINIX
                 List<double> points = new List<double>();
                 for (int i = 0; i < types.Length(); i++)
                 {
-                    double v = types[i].NumericValue();
-                    points.Add(v);
+                    points.Add(types[i].NumericValue());
                 }
                 try
                 {
@@ -1583,8 +1581,7 @@ namespace VELRINIX
                 List<double> points = new List<double>();
                 for (int i = 0; i < types.Length(); i++)
                 {
-                    double v = types[i].NumericValue();
-                    points.Add(v);
+                    points.Add(types[i].NumericValue());
                 }
                 try
                 {
@@ -1649,7 +1646,7 @@ namespace VELRINIX
             }
             catch
             {
-                return (double)capability;
+                return capability;
             }
         }
     }

@@ -34,8 +34,7 @@ namespace VELRINIX
 			Package oth_package = other.HasAirSuperiority();
 			if(oth_package == null)	
 				oth_package = other.Packages[0];
-			Package epackage = other.HasElectronicAttack();
-			double edefense = EDefense(epackage, op_package);
+			double edefense = EDefense(other.HasElectronicAttack(), op_package);
 			double other_edefense = EDefense(operation.HasElectronicAttack(), oth_package);
 			ResolveAirAttack(op_package, operation.Radius, operation.To, oth_package, other.To, edefense, other_edefense, hits);
 			other.AddFlag(AirOperation.HasBeenAttacked);
@@ -70,11 +69,11 @@ namespace VELRINIX
 			int other_signature = other_aircraft.Signature;
 			
 			double op_detects = _logic.EncounterSeaSeaRadar(op_capability, other_signature);
-			if(Randomm() * 100 < op_detects  || IsAEWDetect(SideOf(counter), other_counter, other_to))
+			if(NextRandom() * 100 < op_detects  || IsAEWDetect(SideOf(counter), other_counter, other_to))
 			{
 				ResolveAirAttack(counter, other_counter, other_to, edefense, hits);
 				double other_detects = _logic.EncounterSeaSeaRadar(other_capability, op_signature);
-				if(Randomm() * 100 < other_detects  || IsAEWDetect(SideOf(other_counter), counter, to))
+				if(NextRandom() * 100 < other_detects  || IsAEWDetect(SideOf(other_counter), counter, to))
 				{
 					ResolveAirAttack(other_counter, counter, to, other_edefense, hits);
 				}
@@ -109,7 +108,7 @@ namespace VELRINIX
 		private void ResolveAirAttack(AirCounter counter, AirCounter target, HexCoor to, double edefense, List<Hit> hits)
 		{
 			BaseItem base1 = target.Base;
-			Aircraft op_aircraft = (Aircraft) base1.Base;
+			Aircraft target_aircraft = (Aircraft) base1.Base;
 			int bvr = TotalBVR(counter);
 			int wvr = TotalWVR(counter);			
 			int missiles = bvr + wvr;
@@ -120,20 +119,20 @@ namespace VELRINIX
 			if(ops > missiles)	ops = missiles;
 			if(ops > target.Number) ops = target.Number;
 			
-			int op_signature = op_aircraft.Signature;
+			int target_signature = target_aircraft.Signature;
 			_ebuilder.Clear();
 			int losses = 0;
 			while(ops-- > 0)
 			{
 				int capability = ShotCapability(counter, ref bvr);
 				
-				double prob = _logic.EngagementEffectiveness(capability, op_signature) / 100.0;
+				double prob = _logic.EngagementEffectiveness(capability, target_signature) / 100.0;
 				prob *= edefense;
-				if(Randomm() < prob)	
+				if(NextRandom() < prob)	
 				{
 					target.NewLosses++;
 					losses++;
-					Log("Successful shot prob {0}% against {1} {2} {3}", (int) (prob * 100), _oob.Setting.NameOf[base1.Force], op_aircraft.Notation, base1.Name);
+					Log("Successful shot prob {0}% against {1} {2} {3}", (int) (prob * 100), _oob.Setting.NameOf[base1.Force], target_aircraft.Notation, base1.Name);
 					if(_ebuilder.Length == 0)
 					{
 						_ebuilder.Append("Shot prob ");
@@ -181,7 +180,7 @@ namespace VELRINIX
 					continue;
 				if(counter.Number == 0)
 					continue;
-				counter.AddFlag(130u);
+				counter.AddFlag(Counter.XTurnAround | Counter.XOnSurface);
 				Counters(operation.From).Insert(0,counter);
 				PositionWithSquadron(counter, operation.From);
 			}
@@ -191,11 +190,10 @@ namespace VELRINIX
 		{
 			if(operation.HasFlag(AirOperation.XWasIntercepted))
 				return;	
-			HexCoor to = operation.To;
-			Marker target_at_to = MarkerAt(to);
+			Marker target_at_to = MarkerAt(operation.To);
 			if(target_at_to != null)
 			{
-				ResolveMarker(target_at_to, operation, 8u, hits);
+				ResolveMarker(target_at_to, operation, Load.LandAttack, hits);
 			}
 		}
 		
@@ -203,11 +201,10 @@ namespace VELRINIX
 		{
 			if(operation.HasFlag(AirOperation.XWasIntercepted))
 				return;			
-			HexCoor to = operation.To;
-			Marker target_at_to = MarkerAt(to);
+			Marker target_at_to = MarkerAt(operation.To);
 			if(target_at_to != null)
 			{
-				ResolveMarker(target_at_to, operation, 24u, hits);
+				ResolveMarker(target_at_to, operation, Load.LandAttack | Load.AntiRadiation, hits);
 			}
 		}
 		
@@ -240,7 +237,7 @@ namespace VELRINIX
 				int capability = load.Capability;
 				
 				double prob = _logic.EngagementEffectiveness(capability, signature) / 100.0;
-				if(Randomm() < prob)
+				if(NextRandom() < prob)
 				{
 					sum += load.Damage;
 					Log("Load damage {0} prob {1} against {2} {3}", load.Damage, (int) (prob * 100), _oob.Setting.NameOf[marker.Force], Marker.Description(marker));
@@ -343,7 +340,7 @@ namespace VELRINIX
 		{
 			if(marker.Number == 0)
 				return;
-			if(marker.HasFlag(1u))
+			if(marker.HasFlag(Marker.NoRadar))
 				return;
 			
 			foreach(AirOperation operation in AirOperations)
@@ -357,7 +354,7 @@ namespace VELRINIX
 						if(package != null)
 						{
 							AirCounter counter = package.Flight;
-							uint load_flags = 24u;								
+							uint load_flags = Load.LandAttack | Load.AntiRadiation;								
 							if(counter != null && counter.Number != 0)
 								ResolveMarker(marker, counter, load_flags, hits);
 						}
@@ -380,8 +377,7 @@ namespace VELRINIX
 			BaseItem base1 = counter.Base;
 			Aircraft op_aircraft = (Aircraft) base1.Base;
 			int op_signature = op_aircraft.Signature;
-			Package epackage = operation.HasElectronicAttack();
-			double edefense = EDefense(epackage, package);
+			double edefense = EDefense(operation.HasElectronicAttack(), package);
 
 			HexCoor coor = operation.To;
 			int losses = 0;
@@ -395,7 +391,7 @@ namespace VELRINIX
 			{
 				double prob = _logic.EngagementEffectiveness(mcapability, op_signature) / 100.0;
 				prob *= edefense;
-				if(Randomm() < prob)	
+				if(NextRandom() < prob)	
 				{
 					counter.NewLosses++;
 					losses++;

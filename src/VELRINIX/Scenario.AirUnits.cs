@@ -117,11 +117,11 @@ namespace VELRINIX
       {
       BaseItem true_base = counter.Base;
       Aircraft aircraft = (Aircraft) true_base.Base;
-      double x = (aircraft.Range - counter.RangeUsed);
+      double range_left = (aircraft.Range - counter.RangeUsed);
       HexCoor tbase = BaseHex(counter, true); // estimate base location
       if (tbase == null) return false;
-      double y = (HexCoor.Range(hex, tbase) + 1) * _logic.HexSize;
-      return y >= x;
+      double range_home = (HexCoor.Range(hex, tbase) + 1) * _logic.HexSize;
+      return range_home >= range_left;
       }
 
     private bool AdvanceAirUnit(AirCounter counter, HexCoor hex, int idx, List<HexCoor> changed_hex, List<Hit> hits)
@@ -234,7 +234,7 @@ namespace VELRINIX
     private bool Landing(AirCounter counter, AirMission last_order, HexCoor hex, List<HexCoor> changed_hex)
       {
       if (last_order.Flight != _logic.LandCode) return false;
-      counter.AddFlag(128u | 2u);
+      counter.AddFlag(Counter.XTurnAround | Counter.XOnSurface);
       counter.Orders.Clear();
       counter.Starting = new Time(CurrentTime);
       counter.RangeUsed = 0;
@@ -347,7 +347,7 @@ namespace VELRINIX
       Counter counter = Counters(hex)[idx];
       BaseItem counter_base = counter.Base;
       if (!counter_base.IsAirUnit()) return false;
-      if (!counter.HasFlag(128u)) return false;
+      if (!counter.HasFlag(Counter.XTurnAround)) return false;
       if (CurrentTime.Total() < (counter.Starting.Total() + _logic.TurnDelta * 3600))
         return false;
 
@@ -356,20 +356,20 @@ namespace VELRINIX
 
     private bool CombineWithSquadron(int idx, HexCoor hex)
       {
-      AirCounter carrier = (AirCounter)Counters(hex)[idx];
-      BaseItem carrier_base = carrier.Base;
+      AirCounter flight = (AirCounter)Counters(hex)[idx];
+      BaseItem flight_base = flight.Base;
       for (int n = 0; n < idx; n++)
         {
         Counter squadron = Counters(hex)[n];
-        if ((squadron.Base == carrier_base) && !squadron.HasFlag(16u))
+        if ((squadron.Base == flight_base) && !squadron.HasFlag(Counter.XIsFlight))
           {
-          (squadron as AirCounter).Number += carrier.Number;
+          (squadron as AirCounter).Number += flight.Number;
           Counters(hex).RemoveAt(idx);
           return true;
           }
         }
-      carrier.DelFlag(128u | 16u);
-      carrier.InitCounts();
+      flight.DelFlag(Counter.XTurnAround | Counter.XIsFlight);
+      flight.InitCounts();
       return false;
       }
 
@@ -383,7 +383,7 @@ namespace VELRINIX
           if ((counter as SeaCounter).Orders.Count == 0)
             counter.Starting = new Time(CurrentTime);
           }
-        if (std_base.IsAirUnit() && !counter.HasFlag(16u))
+        if (std_base.IsAirUnit() && !counter.HasFlag(Counter.XIsFlight))
           SetStarting((AirCounter)counter);
         }
       }
@@ -414,14 +414,12 @@ namespace VELRINIX
 
     private void MakePaths(HexCoor hex)
       {
-      List<Counter> list = Counters(hex);
-      foreach (Counter counter in list)
+      foreach (Counter counter in Counters(hex))
         {
         BaseItem std_base = counter.Base;
         if (std_base.IsAirUnit())
           {
-          AirCounter air_counter = (AirCounter)counter;
-          MakePath(air_counter);
+          MakePath((AirCounter)counter);
           }
         }
       }
@@ -431,9 +429,7 @@ namespace VELRINIX
       foreach (List<AirMission> orders in counter.Orders)
         foreach (AirMission order in orders)
           {
-          HexCoor from = order.From;
-          HexCoor to = order.To;
-          MakePath(from, to, order.Path);
+          MakePath(order.From, order.To, order.Path);
           }
       }
 
@@ -441,11 +437,10 @@ namespace VELRINIX
       {
       if (orders.Count == 0) return;
       AirMission order = orders[0];
-      if (order.HasFlag(1u))
+      if (order.HasFlag(Mission.XPerpetual))
         {
         List<AirMission> repeat = orders.ConvertAll(mission => new AirMission(mission));
-        AirMission front = repeat[0];
-        front.Takeoff += 3600 * _logic.TurnDelta;
+        repeat[0].Takeoff += 3600 * _logic.TurnDelta;
         air_counter.Orders.Add(repeat);
         }
       }
@@ -455,7 +450,7 @@ namespace VELRINIX
       foreach (Counter counter in Counters(hex))
         {
         BaseItem std_base = counter.Base;
-        if (std_base.IsAirUnit() && !counter.HasFlag(16u))
+        if (std_base.IsAirUnit() && !counter.HasFlag(Counter.XIsFlight))
           {
           AirCounter air_counter = (AirCounter)counter;
           int n = 0;
@@ -475,8 +470,7 @@ namespace VELRINIX
         {
         for (int n = 0; n < new_flights.Count; n++)
           {
-          AirCounter flight = new_flights[n];
-          Counters(hex).Insert(n, flight);
+          Counters(hex).Insert(n, new_flights[n]);
           }
         changed_hex.Add(new HexCoor(hex));
         new_flights.Clear();
@@ -504,8 +498,8 @@ namespace VELRINIX
         }
       AirCounter flight = new AirCounter(air_counter.Base);
       flight.Flags = air_counter.Flags;
-      flight.AddFlag(16u);
-      flight.DelFlag(2u);
+      flight.AddFlag(Counter.XIsFlight);
+      flight.DelFlag(Counter.XOnSurface);
       flight.Friction = air_counter.Friction;
       flight.Detection = air_counter.Detection;
       flight.Number = number;
@@ -520,8 +514,8 @@ namespace VELRINIX
       else
         {
         if (!flight.SelectActive(tasking.Load))
-          if (tasking.Load == 16u)
-            flight.SelectActive(8u);
+          if (tasking.Load == Load.AntiRadiation)
+            flight.SelectActive(Load.LandAttack);
         }
       new_flights.Add(flight);
       air_counter.Number -= number;
@@ -578,8 +572,7 @@ namespace VELRINIX
     private void Replenishment(List<HexCoor> changed_hex)
       {
       int total = CurrentTime.Total();
-      int sea_interval = _logic.SeaInterval;
-      if ((total % sea_interval) == 0)
+      if ((total % _logic.SeaInterval) == 0)
         {
         for (int x = 0; x < Width; x++)
           for (int y = 0; y < Height; y++)
@@ -619,7 +612,7 @@ namespace VELRINIX
         SeaMission order = counter.Orders[0];
         if (order.Speed > _logic.Replenish.Speed) return false;
         }
-      if (craft.IsUndersea() && !counter.HasFlag(2u)) return false;
+      if (craft.IsUndersea() && !counter.HasFlag(Counter.XOnSurface)) return false;
       return MovingWithTanker(counter, hex);
       }
 
@@ -675,8 +668,7 @@ namespace VELRINIX
       {
       foreach (Package package in operation.Packages)
         {
-        AirCounter air_counter = FindParent(operation, package);
-        package.Flight = MakeFlight(air_counter, operation, package);
+        package.Flight = MakeFlight(FindParent(operation, package), operation, package);
         }
       changed_hex.Add(operation.From);
       }
@@ -688,8 +680,8 @@ namespace VELRINIX
       if (number == 0) return null;
       AirCounter flight = new AirCounter(air_counter.Base);
       flight.Flags = air_counter.Flags;
-      flight.AddFlag(16u);
-      flight.DelFlag(2u);
+      flight.AddFlag(Counter.XIsFlight);
+      flight.DelFlag(Counter.XOnSurface);
       flight.Friction = air_counter.Friction;
       flight.Detection = air_counter.Detection;
       flight.Number = number;
@@ -698,8 +690,8 @@ namespace VELRINIX
 
       uint load = AirOperation.Load[package.Operation];
       if (!flight.SelectActive(load))
-        if (load == 16u)
-          flight.SelectActive(8u);
+        if (load == Load.AntiRadiation)
+          flight.SelectActive(Load.LandAttack);
       air_counter.Number -= number;
       return flight;
       }
@@ -779,8 +771,8 @@ namespace VELRINIX
       if (group == null) return 0;
       if (order.Duration != 0) return 3600 * order.Duration;
       SeaManeuver maneuver = group.ToManeuver(order.Maneuver);
-      int real_speed = (int)(((double)order.Speed / maneuver.Cost) + 0.5);
-      int travel_time = (3600 * _logic.HexSize) / real_speed + 0; // seconds to each hex
+      int real_speed = (int)((order.Speed / maneuver.Cost) + 0.5);
+      int travel_time = (3600 * _logic.HexSize) / real_speed; // seconds to each hex
       int travel = (order.Path.Count - 1) * travel_time;
       int interval = _logic.SeaInterval;
       if ((travel % interval) != 0) travel += (interval - (travel % interval)); // ceiling to another sea turn
@@ -790,7 +782,7 @@ namespace VELRINIX
     public int OrderDuration(AirCounter counter, AirMission order)
       {
       if (order.Loiter != 0) return 60 * order.Loiter;
-      int travel_time = (3600 * _logic.HexSize) / order.Speed + 0; // seconds to each hex
+      int travel_time = (3600 * _logic.HexSize) / order.Speed; // seconds to each hex
       return HexCoor.Range(order.From, order.To) * travel_time;
       }
 
@@ -812,8 +804,8 @@ namespace VELRINIX
           }
         double v1 = duration;
         SeaManeuver maneuver = group.ToManeuver(order.Maneuver);
-        int real_speed = (int)(((double)order.Speed / maneuver.Cost) + 0.5);
-        int travel_time = (3600 * _logic.HexSize) / real_speed + 0; // seconds to each hex
+        int real_speed = (int)((order.Speed / maneuver.Cost) + 0.5);
+        int travel_time = (3600 * _logic.HexSize) / real_speed; // seconds to each hex
         foreach (HexCoor mhex in order.Path)
           {
           v1 += travel_time;
@@ -837,8 +829,8 @@ namespace VELRINIX
         if (order.Loiter > 0)
           {
           int loiter_speed = (int)(order.Speed * _logic.LoiterSpeed);
-          int travel_time = (3600 * _logic.HexSize) / loiter_speed + 0; // seconds to each hex
-          double v2 = duration + 60 * ((double)order.Loiter);
+          int travel_time = (3600 * _logic.HexSize) / loiter_speed; // seconds to each hex
+          double v2 = duration + 60 * order.Loiter;
           while (duration < v2)
             {
             foreach (HexCoor mhex in order.Path)
@@ -861,7 +853,7 @@ namespace VELRINIX
         else
           {
           int dspeed = order.Speed;
-          int travel_time = (3600 * _logic.HexSize) / dspeed + 0; // seconds to each hex
+          int travel_time = (3600 * _logic.HexSize) / dspeed; // seconds to each hex
           foreach (HexCoor mhex in order.Path)
             {
             duration += travel_time;
@@ -901,7 +893,7 @@ namespace VELRINIX
         {
         Shot shot = Shots[n];
         double range = HexCoor.Range(shot.From, shot.To) * _logic.HexSize;
-        double delta_hours = (((double)cutoff) - ((double)shot.Started)) / 3600.0;
+        double delta_hours = (cutoff - shot.Started) / 3600.0;
         if ((delta_hours * shot.Missile.Speed) >= range)
           Shots.RemoveAt(n);
         else n++;

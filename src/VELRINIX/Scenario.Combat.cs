@@ -57,7 +57,7 @@ namespace VELRINIX
 			while (volleys-- > 0) {
 				int capability = ShotCapability(counter, ref max_bvr);
 				double prob = _logic.EngagementEffectiveness(capability, signature) / 100.0;
-				if (Randomm() < prob) {
+				if (NextRandom() < prob) {
 					target.NewLosses++;
 					damage++;
 					Log("Successful shot prob {0}% against {1} {2} {3}",
@@ -136,7 +136,7 @@ namespace VELRINIX
 			while (number-- > 0) {
 				double prob = _logic.EngagementEffectiveness(capability, signature) / 100.0;
 				prob *= defense_prob;
-				if (Randomm() < prob) {
+				if (NextRandom() < prob) {
 					target.NewLosses++;
 					damage++;
 					Log("Successful shot prob {0}% against {1} {2} {3}",
@@ -163,8 +163,7 @@ namespace VELRINIX
 
 		void ApplyLandShot(Shot shot, List<Hit> hits)
 		{
-			HexCoor hex = shot.To;
-			Marker marker = MarkerAt(hex);
+			Marker marker = MarkerAt(shot.To);
 			// BEWARE: probably because of circular dependency, Marker does not handle
 			// by good OO practice the different kinds of Marker. Aircraft does
 			// handle the different kind of aircraft
@@ -220,7 +219,7 @@ namespace VELRINIX
 
 			int capability = load.Capability;
 			double prob = _logic.EngagementEffectiveness(capability, signature) / 100.0;
-			return Randomm() < prob;
+			return NextRandom() < prob;
 		}
 
 		Load AntiAirLoad(SeaCounter target, bool use_gun)
@@ -228,8 +227,7 @@ namespace VELRINIX
 			BaseItem item = target.Base;
 			Seacraft craft = (Seacraft)item.Base;
 
-			int length = target.Count.Length;
-			for (int idx = length - 1; idx >= 0; idx--) {
+			for (int idx = target.Count.Length - 1; idx >= 0; idx--) {
 				Carried carried = craft.Loads[idx];
 				Load load = carried.Loaded;
 				if (target.Count[idx] > 0 && load.HasFlag(Load.AntiAir)) {
@@ -290,7 +288,7 @@ namespace VELRINIX
 				}
 
 				if (!intercepted) {
-					if (Randomm() < prob) {
+					if (NextRandom() < prob) {
 						count += missile.Damage;
 						double still;
 
@@ -329,8 +327,6 @@ namespace VELRINIX
 				return;
 
             SeaCounter target = (SeaCounter)order.Target;
-            BaseItem target_item = target.Base;
-            Seacraft target_craft = (Seacraft)target_item.Base;
 
 			Load missile = craft.LoadOuts[counter.Active][0].Loaded;
 
@@ -450,7 +446,7 @@ namespace VELRINIX
 			_ebuilder.Clear();
 
 			double prob = _logic.EngagementEffectiveness(capability, signature) / 100.0;
-			if (Randomm() < prob) {
+			if (NextRandom() < prob) {
 				double count = load.Damage;
 				if (count + engagement.Damage + target.Damage > target_craft.StayingPower) {
 					count = target_craft.StayingPower - engagement.Damage - target.Damage;
@@ -506,7 +502,7 @@ namespace VELRINIX
 				if (MissileDefend(target, capability)) {
 					_ebuilder.Append(" intercept");
 				}
-				else if (Randomm() < prob) {
+				else if (NextRandom() < prob) {
 					double count = load.Damage;
 					if (count + engagement.Damage + target.Damage > target_craft.StayingPower) {
 						count = target_craft.StayingPower - engagement.Damage - target.Damage;
@@ -532,7 +528,7 @@ namespace VELRINIX
 				}
 			}
 			else {
-				if (Randomm() < prob) {
+				if (NextRandom() < prob) {
 					double count = load.Damage;
 					if (count + engagement.Damage + target.Damage > target_craft.StayingPower) {
 						count = target_craft.StayingPower - engagement.Damage - target.Damage;
@@ -564,8 +560,6 @@ namespace VELRINIX
 		{
 			foreach (Engagement engagement in _engagements) {
                 SeaCounter target = engagement.Target;
-                BaseItem target_item = target.Base;
-				Seacraft target_craft = (Seacraft)target_item.Base;
 				HexCoor target_hex = engagement.To;
 				double count = engagement.Damage;
 
@@ -613,7 +607,7 @@ namespace VELRINIX
 				int capability = load.Capability;
 				double prob = _logic.EngagementEffectiveness(capability, signature) / 100.0;
 
-				if (Randomm() < prob) {
+				if (NextRandom() < prob) {
 					damage += load.Damage;
 					Log("Load damage {0} prob {1} against {2} missile site", load.Damage,
 					    (int)(prob * 100), _oob.Setting.NameOf[missile_site.Force]);
@@ -650,7 +644,7 @@ namespace VELRINIX
 				int capability = load.Capability;
 				double prob = _logic.EngagementEffectiveness(capability, signature) / 100.0;
 
-				if (Randomm() < prob) {
+				if (NextRandom() < prob) {
 					damage += load.Damage;
 					Log("Load damage {0} prob {1} against {2} missile site", load.Damage,
 					    (int)(prob * 100), _oob.Setting.NameOf[missile_site.Force]);
@@ -690,7 +684,7 @@ namespace VELRINIX
 				int capability = load.Capability;
 				double prob = _logic.EngagementEffectiveness(capability, signature) / 100.0;
 
-				if (Randomm() < prob) {
+				if (NextRandom() < prob) {
 					damage += load.Damage;
 					Log("Load damage {0} prob {1} against {2} {3}", load.Damage,
 					    (int)(prob * 100), _oob.Setting.NameOf[marker.Force], Marker.Description(marker));
@@ -726,7 +720,7 @@ namespace VELRINIX
 				int capability = load.Capability;
 				double prob = _logic.EngagementEffectiveness(capability, signature) / 100.0;
 
-				if (Randomm() < prob) {
+				if (NextRandom() < prob) {
 					damage += load.Damage;
 					Log("Load damage {0} prob {1} against {2} {3}", load.Damage,
 					    (int)(prob * 100), _oob.Setting.NameOf[marker.Force], Marker.Description(marker));
@@ -757,7 +751,7 @@ namespace VELRINIX
 			CheckRisk(hex, idx, changed_hex);
 			CheckFriction(hex, idx, changed_hex);
 
-			// Mile 256: if duration left do one round else advance all
+			// if duration left do one round else advance all
 			SeaMission order = counter.Orders[0];
 			if (order.Duration > 0)
 				return AdvanceSeaPatrol(hex, idx, changed_hex, shots);
@@ -776,7 +770,7 @@ namespace VELRINIX
 
 			SeaMission mission = counter.Orders[0];
 
-			// Mile 257: look distance 20 for a combat hex
+			// look distance 20 for a combat hex
 			// most of the information will be missing: neither type nor notation
 
 			// Assert (not (Extended X Y Z)) if position is not known
@@ -797,7 +791,6 @@ namespace VELRINIX
 				+ " " + location.Y.ToString() + "))";
 			_logic.Assert(group);
 
-			// Mile 259:
 			Reason.Fact reason = _logic.Reason();
 			if (reason != null && reason.Length() == 3) {
 				if (reason[0].Name() == "Avoid") {
@@ -995,10 +988,10 @@ namespace VELRINIX
 		{
 			SeaCounter counter = (SeaCounter) Counters(hex) [idx];
 
-			// Attack land marker: mile 227
+			// Attack land marker
 			// Attack ship: if aircraft is still on this hex
 			// Attack in future LAMPS ?: future hex
-			// Mile 242: Since Strike, Operation, Damage etc DB are not loaded
+			// Since Strike, Operation, Damage etc DB are not loaded
 			// add an AirLaunchCode which is removed shortly; only used one
 			// when clearing if we got back to work.
 			bool redraw = CheckLandAttack(idx, hex, shots);
@@ -1037,7 +1030,7 @@ namespace VELRINIX
 					CheckMines(idx, hex, next, hits);
 					// NO RANGE lost in START HEX
 
-					// Mile 258: Move to next hex. Mile 260: attack destination hex beforehand
+					// Move to next hex; attack destination hex beforehand
 					MoveSeaUnits(idx, hex, next, changed_hex);
 					
 					changed_hex.Add(new HexCoor(hex));
@@ -1049,7 +1042,7 @@ namespace VELRINIX
 				changed_hex.Add(new HexCoor(hex));
 			}
 
-			// Mile 261: Remove a transit if sitting at destination (may go down one level avoiding risk)
+			// Remove a transit if sitting at destination (may go down one level avoiding risk)
 			TrimOrders(counter, hex, changed_hex);
 
 			return false;

@@ -153,7 +153,7 @@ namespace VELRINIX
 					SeaCounter target = encounter.Target;
 					HexCoor to = encounter.To;
 
-					if (target.HasFlag (1) && target.CanFire ())
+					if (target.HasFlag (Counter.XFlagship) && target.CanFire ())
 					{
 						Classic.Selection selection = new Classic.Selection ();
 						int start = Counters (to).IndexOf (target);
@@ -161,7 +161,7 @@ namespace VELRINIX
 						{
 							Counter counter = Counters (to) [e];
 							BaseItem item = counter.Base;
-							if (counter.HasFlag (1) && e > start) break;
+							if (counter.HasFlag (Counter.XFlagship) && e > start) break;
 							if (item.IsSeaUnit () && selection.Select ())
 							{
 								target = (SeaCounter) counter;
@@ -219,8 +219,8 @@ namespace VELRINIX
 				Load load = carried.Loaded;
 				if (counter.Count [i] > 0)
 				{
-					if ((submerged && load.HasFlag (4)) ||
-					    (!submerged && load.HasFlag (2)))
+					if ((submerged && load.HasFlag (Load.AntiSub)) ||
+					    (!submerged && load.HasFlag (Load.AntiShip)))
 					{
 						BuildSeaEngagement (engagement, i);
 						if (load.Type != LoadValue.XGun) counter.Count [i]--;
@@ -242,8 +242,8 @@ namespace VELRINIX
 				Load load = carried.Loaded;
 				if (counter.Count [i] > 0)
 				{
-					if ((Counter.IsSubmerged (target) && load.HasFlag (4)) ||
-					    (!Counter.IsSubmerged (target) && load.HasFlag (2)))
+					if ((Counter.IsSubmerged (target) && load.HasFlag (Load.AntiSub)) ||
+					    (!Counter.IsSubmerged (target) && load.HasFlag (Load.AntiShip)))
 					{
 						BuildAirEngagement (engagement, i);
 						counter.Count [i]--;
@@ -360,7 +360,7 @@ namespace VELRINIX
 			foreach (Counter counter in Counters (hex))
 			{
 				BaseItem item = counter.Base;
-				if (item.IsAirUnit () && !counter.HasFlag (2))
+				if (item.IsAirUnit () && !counter.HasFlag (Counter.XOnSurface))
 				{
 					DetectIntercepts ((AirCounter) counter, hex);
 				}
@@ -503,12 +503,12 @@ namespace VELRINIX
 				int block = Counters (hex).IndexOf (counter);
 				if (block != -1) 
 				{
-					while (block > 0 && !Counters (hex) [block].HasFlag (1)) block--;
+					while (block > 0 && !Counters (hex) [block].HasFlag (Counter.XFlagship)) block--;
 					SetDetection (Counters (hex) [block++], detect);
 					for (; block < Counters (hex).Count; block++)
 					{
 						Counter follow = Counters (hex) [block];
-						if (follow.HasFlag (1)) break;
+						if (follow.HasFlag (Counter.XFlagship)) break;
 						BaseItem next_item = follow.Base;
 						if (next_item.IsSeaUnit ()) SetDetection (follow, detect);
 					}
@@ -543,7 +543,6 @@ namespace VELRINIX
 			found = false;
 			foreach (Counter counter in Counters (hex))
 			{
-				BaseItem item = counter.Base;
 				if (counter.OldDetection != counter.Detection) found = true;
 				counter.TSDetection = counter.Detection;
 			}
@@ -555,7 +554,7 @@ namespace VELRINIX
 			double distance;
 
 			distance = HexCoor.Range (from, to) * _logic.HexSize;
-			if (distance == 0) distance = Randomm () * _logic.HexSize / 2d;
+			if (distance == 0) distance = NextRandom () * _logic.HexSize / 2d;
 			return distance;
 		}
 
@@ -579,7 +578,7 @@ namespace VELRINIX
 			radar = 0;
 
 			if (marker.Type != MarkerType.XMissileSiteMarker ||
-			    marker.HasFlag (1)) return false;
+			    marker.HasFlag (Marker.NoRadar)) return false;
 
 			MissileSite missile_site = (MissileSite) marker;
 			Load load = missile_site.Missile;
@@ -737,8 +736,7 @@ namespace VELRINIX
 			foreach (Counter counter in Counters (hex))
 			{
 				BaseItem item = counter.Base;
-				Craft craft = item.Base;
-				if (item.IsAirUnit () && !counter.HasFlag (2))
+				if (item.IsAirUnit () && !counter.HasFlag (Counter.XOnSurface))
 				{
 					counter.OldDetection = counter.Detection;
 					counter.Detection = 0;
@@ -774,13 +772,13 @@ namespace VELRINIX
 				Craft craft = item.Base;
 				if (counter.CanFire ())
 				{
-					if (counter is AirCounter && !counter.HasFlag (2))
+					if (counter is AirCounter && !counter.HasFlag (Counter.XOnSurface))
 					{
 						BuildCandidates ((AirCounter) counter, hex);
 						continue;
 					}
 					if (counter is SeaCounter &&
-						(!craft.IsUndersea () || counter.HasFlag (2)))
+						(!craft.IsUndersea () || counter.HasFlag (Counter.XOnSurface)))
 					{
 						BuildCandidates ((SeaCounter) counter, hex);
 						continue;
@@ -924,7 +922,6 @@ namespace VELRINIX
 			foreach (Counter counter in Counters (hex))
 			{
 				BaseItem item = counter.Base;
-				Craft craft = item.Base;
 				if (item.IsSeaUnit ())
 				{
 					counter.OldDetection = counter.Detection;
@@ -988,13 +985,13 @@ namespace VELRINIX
 			BaseItem item = counter.Base;
 			Aircraft air = (Aircraft) item.Base;
 
-			if (counter.HasFlag (2) || counter.Orders.Count == 0 ||
+			if (counter.HasFlag (Counter.XOnSurface) || counter.Orders.Count == 0 ||
 				counter.Orders [0].Count == 0) return false;
 
 			AirMission order = counter.Orders [0] [0];
 			int count = _logic.Altitudes.Count;
 			Altitude high = _logic.Altitudes [count - 1];
-			return air.HasLoad (4) && order.Altitude == high.Code && IsHoverPatrol (order);
+			return air.HasLoad (Load.AntiSub) && order.Altitude == high.Code && IsHoverPatrol (order);
 		}
 
 		public bool IsHoverPatrol (AirMission order)
@@ -1089,7 +1086,7 @@ namespace VELRINIX
 			double percentage = (water.Depth <= 1 ? 
 									_logic.EncounterActiveShallow (capability, signature) :
 									_logic.EncounterActiveDeep (capability, signature));
-			if (Randomm () * 100 < percentage)
+			if (NextRandom () * 100 < percentage)
 			{
 				AddEncounter (air_counter, hex, sea_counter, to, percentage, 
 				              EncounterValue.Sonar);

@@ -19,11 +19,11 @@ namespace VELRINIX
 			else if (radius < 3) _logic.ApplyModifier( 1, ref sensitive, ref signature);
 			if (sea_counter.Orders.Count > 0)
 			{
-				SeaMission tobe_sm = (SeaMission) sea_counter.Orders[0];
-				_logic.ApplyRadarModifiers(ref sensitive, ref signature, tobe_sm, 1);
+				SeaMission order = sea_counter.Orders[0];
+				_logic.ApplyRadarModifiers(ref sensitive, ref signature, order, 1);
 			}
 			double prob = _logic.EncounterSeaSeaRadar(sensitive, signature);
-			if (Randomm()*100 < prob)
+			if (NextRandom()*100 < prob)
 			{
 				AddEncounter(air_counter, from, sea_counter, hex, prob, EncounterValue.Radar);
 				Log("Successful Radar detect prob {0}% against {1} {2}", (int)prob,
@@ -56,31 +56,31 @@ namespace VELRINIX
 				SeaCounter sea_counter0, HexCoor from)
 		{
 			BaseItem be1 = sea_counter1.Base;
-			Craft cs1 = (Craft) be1.Base;
+			Craft cs1 = be1.Base;
 			BaseItem be0 = sea_counter0.Base;
-			Craft cs0 = (Craft) be0.Base;
-			bool is_Active = IsActiveSonar(sea_counter0, from);
+			Craft cs0 = be0.Base;
+			bool is_active = IsActiveSonar(sea_counter0, from);
 			SeaHex sea = (SeaHex) Area(hex);
 
 			int sensitive = cs0.Capability;
 			int signature = cs1.Signature;
 			if (sea_counter0.Orders.Count > 0)
 			{
-				SeaMission tobe_sm0 = (SeaMission) sea_counter0.Orders[0];
-				_logic.ApplySonarModifiers(ref sensitive, ref signature, tobe_sm0, 0);
+				SeaMission order0 = sea_counter0.Orders[0];
+				_logic.ApplySonarModifiers(ref sensitive, ref signature, order0, 0);
 			}
 			if (sea_counter1.Orders.Count > 0)
 			{
-				SeaMission tobe_sm1 = (SeaMission) sea_counter1.Orders[0];
-				_logic.ApplySonarModifiers(ref sensitive, ref signature, tobe_sm1, 1);
+				SeaMission order1 = sea_counter1.Orders[0];
+				_logic.ApplySonarModifiers(ref sensitive, ref signature, order1, 1);
 			}
 			double prob = 0.0;
 			if (sea.Depth <= 1)
-				prob = (is_Active) ? _logic.EncounterActiveShallow(sensitive, signature) :
+				prob = (is_active) ? _logic.EncounterActiveShallow(sensitive, signature) :
 										    _logic.EncounterPassiveShallow(sensitive, signature);
-			else prob = (is_Active) ? _logic.EncounterActiveDeep(sensitive, signature) :
+			else prob = (is_active) ? _logic.EncounterActiveDeep(sensitive, signature) :
 										_logic.EncounterPassiveDeep(sensitive, signature);
-			if (Randomm()*100 < prob)
+			if (NextRandom()*100 < prob)
 			{
 				AddEncounter(sea_counter0, from, sea_counter1, hex, prob, EncounterValue.Sonar);
 				Log("Successful Sonar detect prob {0}% against {1} {2}", (int)prob,
@@ -96,7 +96,7 @@ namespace VELRINIX
 			BaseItem be0 = sea_counter0.Base;
 			Seacraft ss0 = (Seacraft) be0.Base;
 			double prob = _logic.EncounterSeaSeaVisual(ss0.Size, ss1.Size);
-			if (Randomm()*100 < prob)
+			if (NextRandom()*100 < prob)
 			{
 				AddEncounter(sea_counter0, from, sea_counter1, hex, prob, EncounterValue.Visual);
 				Log("Successful Visual detect prob {0}% against {1} {2}", (int)prob,
@@ -109,16 +109,16 @@ namespace VELRINIX
 				int signature = ss1.Signature;
 				if (sea_counter0.Orders.Count > 0)
 				{
-					SeaMission tobe_sm0 = (SeaMission) sea_counter0.Orders[0];
-					_logic.ApplyRadarModifiers(ref sensitive, ref signature, tobe_sm0, 0);
+					SeaMission order0 = sea_counter0.Orders[0];
+					_logic.ApplyRadarModifiers(ref sensitive, ref signature, order0, 0);
 				}
 				if (sea_counter1.Orders.Count > 0)
 				{
-					SeaMission tobe_sm1 = (SeaMission) sea_counter1.Orders[0];
-					_logic.ApplyRadarModifiers(ref sensitive, ref signature, tobe_sm1, 1);
+					SeaMission order1 = sea_counter1.Orders[0];
+					_logic.ApplyRadarModifiers(ref sensitive, ref signature, order1, 1);
 				}
 				prob = _logic.EncounterSeaSeaRadar(sensitive, signature);
-				if (Randomm()*100 < prob)
+				if (NextRandom()*100 < prob)
 				{
 					AddEncounter(sea_counter0, from, sea_counter1, hex, prob, EncounterValue.Radar);
 					Log("Successful Radar detect prob {0}% against {1} {2}", (int)prob,
@@ -132,7 +132,7 @@ namespace VELRINIX
 			SeaCounter ship = FlagshipOf(sea_counter, hex);
 			if (ship.Orders.Count > 0)
 			{
-				SeaMission sm = (SeaMission) ship.Orders[0];
+				SeaMission sm = ship.Orders[0];
 				for (int i = 0; i < _logic.SeaEmissions.Count; i++)
 					if (_logic.SeaEmissions[i].Code == sm.Emission)
 						return _logic.SeaEmissions[i].Active;
@@ -144,7 +144,7 @@ namespace VELRINIX
 			SeaCounter ship = FlagshipOf(sea_counter, hex);
 			if (ship.Orders.Count > 0)
 			{
-				SeaMission sm = (SeaMission) ship.Orders[0];
+				SeaMission sm = ship.Orders[0];
 				for (int i = 0; i < _logic.SeaEmissions.Count; i++)
 					if (_logic.SeaEmissions[i].Code == sm.Emission)
 						return _logic.SeaEmissions[i].Radar;
@@ -269,26 +269,26 @@ namespace VELRINIX
 		bool GeneralPath(DirectionValue dir1, HexCoor from, HexCoor to, List<HexCoor> path)
 		{
 			Direction dir = new Direction(dir1);
-			DirectionValue opposite1 = dir.Clockwise();
-			DirectionValue opposite2 = dir.Counterclock();
+			DirectionValue clockwise = dir.Clockwise();
+			DirectionValue counterclock = dir.Counterclock();
 
 			double m, b;
 			HexCoor.LineEquation(from, to, out m, out b);
 
 			_phex.Set(from);
-			DirectionValue intracant = DirectionValue.NoDir;
+			DirectionValue next_dir = DirectionValue.NoDir;
 			path.Add(new HexCoor(from));
 			while(!_phex.Equals(to))
 			{
 				if (Direction.Intersects(dir1, _phex, m, b))
-					intracant = dir1;
-				else if (Direction.Intersects(opposite1, _phex, m, b))
-						intracant = opposite1;
-				else if (Direction.Intersects(opposite2, _phex, m, b))
-						intracant = opposite2;
+					next_dir = dir1;
+				else if (Direction.Intersects(clockwise, _phex, m, b))
+						next_dir = clockwise;
+				else if (Direction.Intersects(counterclock, _phex, m, b))
+						next_dir = counterclock;
 				else return false; // failed to travel in the right direction(s)
 				HexCoor ihex = new HexCoor(-1, -1);
-				if (!IsHex(intracant, _phex, ref ihex)) return false; // have reached the edge of board
+				if (!IsHex(next_dir, _phex, ref ihex)) return false; // have reached the edge of board
 				if (HexCoor.Range(ihex, to) < HexCoor.Range(_phex, to)) path.Add(ihex);
 				_phex.Set(ihex);
 			}
@@ -419,23 +419,23 @@ namespace VELRINIX
 			List<AirMission> missions = counter.Orders[0];
 			AirMission mission = missions[0];
 			if (IsDynamicOrder(mission)) return;
-			AirMission drone = new AirMission();
-			drone.Flight = _logic.InterceptCode;
-			drone.Tasking = mission.Tasking;
-			drone.Number = mission.Number;
-			drone.Altitude = _logic.Altitudes[0].Code; // assumes normal
-			drone.Speed = mission.Speed;
-			drone.Interception = mission.Interception;
-			drone.From = new HexCoor(hex);
-			drone.To = new HexCoor(intercept.To);
-			drone.Target = intercept.Target;
-			drone.Target.AddFlag(Counter.XIntercepted);
-			drone.Thex = new HexCoor(intercept.To);
-			drone.Tidx = Counters(intercept.To).IndexOf(intercept.Target);
-			drone.Starting = new Time(CurrentTime);
-			drone.CurrentLoc(counter.XLoc, counter.YLoc);
-			MakePath(drone.From, drone.To, drone.Path);
-			missions.Insert(0, drone);
+			AirMission intercept_order = new AirMission();
+			intercept_order.Flight = _logic.InterceptCode;
+			intercept_order.Tasking = mission.Tasking;
+			intercept_order.Number = mission.Number;
+			intercept_order.Altitude = _logic.Altitudes[0].Code; // assumes normal
+			intercept_order.Speed = mission.Speed;
+			intercept_order.Interception = mission.Interception;
+			intercept_order.From = new HexCoor(hex);
+			intercept_order.To = new HexCoor(intercept.To);
+			intercept_order.Target = intercept.Target;
+			intercept_order.Target.AddFlag(Counter.XIntercepted);
+			intercept_order.Thex = new HexCoor(intercept.To);
+			intercept_order.Tidx = Counters(intercept.To).IndexOf(intercept.Target);
+			intercept_order.Starting = new Time(CurrentTime);
+			intercept_order.CurrentLoc(counter.XLoc, counter.YLoc);
+			MakePath(intercept_order.From, intercept_order.To, intercept_order.Path);
+			missions.Insert(0, intercept_order);
 			changed_hex.Add(new HexCoor(hex));
 		}
 		void ProcessReturn(Intercept intercept, List<HexCoor> changed_hex)
@@ -520,9 +520,9 @@ namespace VELRINIX
 			_ibuilder.AppendFormat("(BVR \"{0}\" {1})", idx, avgbvr);
 			_logic.Assert(_ibuilder.ToString());
 
-			int turnaround = HexCoor.Range(mission.From, intercept.From);
+			int travel = HexCoor.Range(mission.From, intercept.From);
 			_ibuilder.Clear();
-			_ibuilder.AppendFormat("(Travel \"{0}\" {1})", idx, turnaround);
+			_ibuilder.AppendFormat("(Travel \"{0}\" {1})", idx, travel);
 			_logic.Assert(_ibuilder.ToString());
 		}
 		void AssertIntercept(int idx)
@@ -579,7 +579,7 @@ MakeBox(hex, XIntRange, out xmin, out xmax, out ymin, out ymax);
 		bool ValidInterception(AirCounter air_counter, Counter target)
 		{
 			BaseItem be = target.Base;
-			if (target.Detection == 0 || target.HasFlag(96) || 
+			if (target.Detection == 0 || target.HasFlag(Counter.XIntercepted | Counter.XIsSunk) || 
 					SideOf(target) == SideOf(air_counter)) return false;
 			if (be.IsAirUnit() && !target.HasFlag(Counter.XOnSurface))
 				return air_counter.HasLoad(Load.AntiAir);
@@ -627,10 +627,10 @@ MakeBox(hex, XIntRange, out xmin, out xmax, out ymin, out ymax);
 			Aircraft ac = (Aircraft) be.Base;
 			double range = _logic.HexSize/2;
 			int num = 0;
-			int altitude = counter.Active;
+			int active = counter.Active;
 			for (int j = 0; j < counter.Count.Length; j++)
 			{
-				Load load = ac.LoadOuts[altitude][j].Loaded;
+				Load load = ac.LoadOuts[active][j].Loaded;
 				if (load.HasFlag(Load.AntiAir) && load.Range > range) 
 					num += counter.Count[j];
 			}
@@ -642,10 +642,10 @@ MakeBox(hex, XIntRange, out xmin, out xmax, out ymin, out ymax);
 			Aircraft ac = (Aircraft) be.Base;
 			double range = _logic.HexSize/2;
 			int num = 0;
-			int altitude = counter.Active;
+			int active = counter.Active;
 			for (int j = 0; j < counter.Count.Length; j++)
 			{
-				Load load = ac.LoadOuts[altitude][j].Loaded;
+				Load load = ac.LoadOuts[active][j].Loaded;
 				if (load.HasFlag(Load.AntiAir) && load.Range <= range) 
 					num += counter.Count[j];
 			}

@@ -20,7 +20,7 @@ namespace VELRINIX
                 Counter  aux  = Counters (hex) [idx++];
                 BaseItem b    = aux.Base;
 
-                if (aux.HasFlag (1u))
+                if (aux.HasFlag (Counter.XFlagship))
                 {
                     return;
                 }
@@ -77,7 +77,7 @@ namespace VELRINIX
                     ++idx;
                     continue;
                 }
-                if (aux.HasFlag (1u))
+                if (aux.HasFlag (Counter.XFlagship))
                 {
                     break;
                 }
@@ -188,7 +188,7 @@ namespace VELRINIX
                 Counter  aux  = Counters (hex) [idx];
                 BaseItem b    = aux.Base;
 
-                if (aux.HasFlag (1u))
+                if (aux.HasFlag (Counter.XFlagship))
                 {
                     break;
                 }
@@ -226,7 +226,7 @@ namespace VELRINIX
                 {
                     continue;
                 }
-                if (!l.HasFlag (8u))
+                if (!l.HasFlag (Load.LandAttack))
                 {
                     continue;
                 }
@@ -603,9 +603,9 @@ namespace VELRINIX
 
                 uint load = task.Load;
 
-                if (load == 16u)
+                if (load == Load.AntiRadiation)
                 {
-                    load |= 8u;
+                    load |= Load.LandAttack;
                 }
                 return (task.HasCapability(aircraft.Notation) && aircraft.HasLoad(load));
             }
@@ -1008,7 +1008,7 @@ namespace VELRINIX
 
             for (int i = 0; i < cols; ++i)
             {
-                double percent = _logic.DamageTable(0, i);
+                double percent = _logic.DamageTable(PercentRow, i);
 
                 if (damage_percent <= (percent / 100d))
                 {
@@ -1020,7 +1020,7 @@ namespace VELRINIX
 
         private void DetachFlag (Counter counter, HexCoor hex)
         {
-            if (!counter.HasFlag (1u))
+            if (!counter.HasFlag (Counter.XFlagship))
             {
                 return;
             }
@@ -1034,11 +1034,11 @@ namespace VELRINIX
                 {
                     continue;
                 }
-                if (aux.HasFlag (1u))
+                if (aux.HasFlag (Counter.XFlagship))
                 {
                     break;
                 }
-                aux.AddFlag (1u);
+                aux.AddFlag (Counter.XFlagship);
                 ((SeaCounter)aux).Orders = ((SeaCounter)counter).Orders;
                 break;
             }
@@ -1070,7 +1070,7 @@ namespace VELRINIX
 
         private void MoveToEnd (Counter counter, HexCoor hex)
         {
-            counter.AddFlag (1u);
+            counter.AddFlag (Counter.XFlagship);
             int idx = Counters (hex).IndexOf (counter);
 
             if ((idx + 1) >= Counters (hex).Count)
@@ -1105,7 +1105,7 @@ namespace VELRINIX
 
         private EngagementValue EngageFlag (SeaCounter counter, int row, double damage, double remaining)
         {
-            if (counter.HasFlag (1024u))
+            if (counter.HasFlag (Counter.XSinking))
             {
                 return EngagementValue.None;
             }
@@ -1117,16 +1117,16 @@ namespace VELRINIX
                 return EngagementValue.None;
             }
 
-            double chance = _logic.DamageTable(1, i) / 100d;
-            double rand_value = Randomm ();
+            double chance = _logic.DamageTable(SinkRow, i) / 100d;
+            double rand_value = NextRandom ();
 
             if (rand_value < chance)
             {
                 return EngagementValue.Sinking;
             }
 
-            chance = _logic.DamageTable(2, i) / 100d;
-            rand_value = Randomm ();
+            chance = _logic.DamageTable(KillRow, i) / 100d;
+            rand_value = NextRandom ();
 
             if (rand_value >= chance)
             {
@@ -1136,7 +1136,7 @@ namespace VELRINIX
             bool submerged = Counter.IsSubmerged (counter);
             double mobility_kill = _logic.MissionTable(row, 0);
 
-            rand_value = Randomm ();
+            rand_value = NextRandom ();
 
             if (rand_value < mobility_kill)
             {
@@ -1186,13 +1186,13 @@ namespace VELRINIX
                     ToSinking(counter, hex);
                     break;
                 case EngagementValue.MobilityKill:
-                    ToKill(counter, 256u, hex);
+                    ToKill(counter, Counter.XMobilityKill, hex);
                     break;
                 case EngagementValue.FirepowerKill:
-                    ToKill(counter, 512u, hex);
+                    ToKill(counter, Counter.XFirepowerKill, hex);
                     break;
                 case EngagementValue.BothKill:
-                    ToKill(counter, 768u, hex);
+                    ToKill(counter, Counter.XMobilityKill | Counter.XFirepowerKill, hex);
                     break;
             }
         }
@@ -1215,7 +1215,7 @@ namespace VELRINIX
 
             foreach (Counter aux in Counters (hex))
             {
-                if (!aux.HasFlag (1024u))
+                if (!aux.HasFlag (Counter.XSinking))
                 {
                     continue;
                 }
@@ -1244,19 +1244,19 @@ namespace VELRINIX
         double     dmg  = sd.Damage;
         double     max  = sc.StayingPower;
         int        i    = DamageTableIdx (dmg, max);
-        double     pct  = _logic.DamageTable (3, i) / 100d;
-        double     xnd  = Randomm ();
+        double     pct  = _logic.DamageTable (RestoreRow, i) / 100d;
+        double     rnd  = NextRandom ();
 
-        if (xnd < pct)
+        if (rnd < pct)
         {
             counter.FromSinking ();
             return true;
         }
 
-        pct = _logic.DamageTable (1, i) / 100d;
-        xnd = Randomm ();
+        pct = _logic.DamageTable (SinkRow, i) / 100d;
+        rnd = NextRandom ();
 
-        if (xnd < pct)
+        if (rnd < pct)
         {
             counter.ToSunk ();
             return true;
@@ -1277,7 +1277,7 @@ namespace VELRINIX
             {
                 if (operation.HasAirSuperiority () != null)
                 {
-                    if (!operation.HasFlag (1u))
+                    if (!operation.HasFlag (AirOperation.ReturnToBase))
                     {
                         AirEngagements (operation, hits, is_intercept);
                     }
@@ -1291,7 +1291,7 @@ namespace VELRINIX
             {
                 if (operation.Side != vs.Side)
                 {
-                    if (!operation.HasFlag (1u))
+                    if (!operation.HasFlag (AirOperation.ReturnToBase))
                     {
                         AirEngagement (operation, vs, hits, is_intercept);
                     }

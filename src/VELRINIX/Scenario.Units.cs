@@ -4,7 +4,7 @@ using System.IO;
 
 namespace VELRINIX
 {
-    public partial class Scenario : VELRINIX.Chart
+    public partial class Scenario : Chart
     {
         public bool ShowCounter(Counter counter)
         {
@@ -194,17 +194,14 @@ namespace VELRINIX
 
         public SideValue SideOf(Counter counter)
         {
-            BaseItem base_item = counter.Base;
-            int idx = base_item.Force;
-            return OrderOfBattle.Setting.SideOf[idx];
+            return OrderOfBattle.Setting.SideOf[counter.Base.Force];
         }
 
         public SideValue SideOf(Marker marker)
         {
             if (marker == null)
                 return SideValue.XNoSide;
-            int idx = marker.Force;
-            return OrderOfBattle.Setting.SideOf[idx];
+            return OrderOfBattle.Setting.SideOf[marker.Force];
         }
 
         public string OrderDesc(SeaCounter counter, SeaMission order)
@@ -239,8 +236,6 @@ namespace VELRINIX
 
         public string OrderDesc(AirCounter counter, AirMission order)
         {
-            BaseItem base_item = counter.Base;
-            Craft craft = base_item.Base;
             string flight = FlightName(order);
             string tasking = TaskingName(order);
             
@@ -254,7 +249,7 @@ namespace VELRINIX
             return _builder.ToString();
         }
 
-        public double Randomm()
+        public double NextRandom()
         {
             return _random.NextDouble();
         }
@@ -633,8 +628,8 @@ namespace VELRINIX
         {
             for (int idx = 0; idx < _air_operations.Count; idx++)
             {
-                AirOperation zero = _air_operations[idx];
-                if (!zero.SameAs(operation))
+                AirOperation other = _air_operations[idx];
+                if (!other.SameAs(operation))
                     continue;
                 _air_operations.RemoveAt(idx);
                 break;
@@ -710,10 +705,7 @@ namespace VELRINIX
             BaseItem base_item = counter.Base;
 
             Craft craft = base_item.Base;
-            string key = craft.Id;
-            int cap = craft.Capability;
-            double points = _logic.VPoints(key, cap);
-            return loss * points;
+            return loss * _logic.VPoints(craft.Id, craft.Capability);
         }
         public void ApplyPointLoss(Counter counter, double loss)
         {
@@ -765,8 +757,7 @@ namespace VELRINIX
             FixUpAirOperations();
 
             int total = CurrentTime.Total();
-            int delta = _logic.AirInterval;
-            if (total % delta == 0)
+            if (total % _logic.AirInterval == 0)
             {
                 BuildAirTargetList();
                 AdvanceSeaShots(changed_hex, shots);
@@ -811,8 +802,7 @@ namespace VELRINIX
         private void AdvanceSAM(List<Shot> shots)
         {
             int total = CurrentTime.Total();
-            int delta = _logic.AirInterval;
-            if (total % delta != 0)
+            if (total % _logic.AirInterval != 0)
                 return;
 
             foreach (Marker marker_item in Markers)
@@ -997,7 +987,6 @@ namespace VELRINIX
         }
         private void AdvanceSeaShots(HexCoor hex, int idx, List<HexCoor> changed_hex, List<Shot> shots)
         {
-            SeaCounter counter = (SeaCounter)Counters(hex)[idx];
             if (AdvanceSeaShots(hex, idx, shots))
             {
                 changed_hex.Add(hex);
@@ -1010,8 +999,8 @@ namespace VELRINIX
                 if (other.HasFlag(Counter.XFlagship))
                     return;
 
-                SeaCounter zero = other as SeaCounter;
-                if (zero != null && AdvanceSeaShots(hex, idx, shots))
+                SeaCounter sea_counter = other as SeaCounter;
+                if (sea_counter != null && AdvanceSeaShots(hex, idx, shots))
                 {
                     changed_hex.Add(hex);
                     return;

@@ -163,7 +163,7 @@ namespace VELRINIX {
 		public virtual bool IsAI(SideValue side) { return false; }
 		private void WriteMarkers(TextWriter ostr) {
 			foreach (Marker marker in Markers) {
-				ostr.Write(4);
+				ostr.Write(XMarkerCode);
 				ostr.Write(' ');
 				ostr.Write((int)marker.Type);
 				ostr.Write(' ');
@@ -469,14 +469,13 @@ namespace VELRINIX {
 		}
 
 		private void SetAirBase(AirCounter air_counter, HexCoor hex) {
-			Marker airbase = MarkerAt(hex, MarkerType.XAirBaseMarker);
-			air_counter.AirBase = airbase;
+			air_counter.AirBase = MarkerAt(hex, MarkerType.XAirBaseMarker);
 		}
 
 		private void SetSeaBase(AirCounter air_counter, HexCoor hex) {
 			air_counter.SeaBase = null;
-			int angle = Counters(hex).IndexOf(air_counter);
-			for (int i = angle; i >= 0; i--) {
+			int idx = Counters(hex).IndexOf(air_counter);
+			for (int i = idx; i >= 0; i--) {
 				Counter counter = Counters(hex)[i];
 				if (counter is SeaCounter) {
 					air_counter.SeaBase = (SeaCounter)counter;
@@ -551,8 +550,7 @@ namespace VELRINIX {
 
 		private bool ReadMacros() {
 			_macros.Clear();
-			int a = _rule_file.Length;
-			string s = _rule_file.Substring(0, a - 3) + "mac";
+			string s = _rule_file.Substring(0, _rule_file.Length - 3) + "mac";
 			using (TextReader istr = _file_open(s)) {
 				if (istr == null) return true;
 				int n;
@@ -870,10 +868,8 @@ namespace VELRINIX {
 		private double ObjectivePoints(Objective objective, SeaCounter counter) {
 			BaseItem base_item = counter.Base;
 			Seacraft craft = (Seacraft)base_item.Base;
-			if (counter.HasFlag(832u)) return 0;
-			string id = craft.Id;
-			int cap = craft.Capability;
-			double p = _logic.VPoints(id, cap);
+			if (counter.HasFlag(Counter.XIsSunk | Counter.XMobilityKill | Counter.XFirepowerKill)) return 0;
+			double p = _logic.VPoints(craft.Id, craft.Capability);
 			return objective.Scale * p * (craft.StayingPower - counter.Damage);
 		}
 
