@@ -236,49 +236,49 @@ namespace VELRINIX
 			AlertDialog.Builder builder = new AlertDialog.Builder(this);
 			switch (idx)
 			{
-				case 0x00:
+				case MainLayout.XServerDialog:
 					CreateServerDialog(builder);
 					break;
-				case 0x01:
+				case MainLayout.XModeDialog:
 					CreateModeDialog(builder);
 					break;
-				case 0x02:
+				case MainLayout.XPlayerDialog:
 					CreatePlayerDialog(builder);
 					break;
-				case 0x03:
+				case MainLayout.XSideDialog:
 					CreateSideDialog(builder);
 					break;
-				case 0x04:
+				case MainLayout.XFileLoadDialog:
 					CreateFileLoadDialog(builder);
 					break;
-				case 0x05:
+				case MainLayout.XAboutDialog:
 					CreateAboutDialog(builder);
 					break;
-				case 0x0e:
+				case MainLayout.XQuickDialog:
 					CreateQuickDialog(builder);
 					break;
-				case 0x0d:
+				case MainLayout.XStartedDialog:
 					CreateStartedDialog(builder);
 					break;
-				case 0x06:
+				case MainLayout.XSeaMissionDialog:
 					CreateSeaMissionDialog(builder);
 					break;
-				case 0x07:
+				case MainLayout.XAirMissionDialog:
 					CreateAirMissionDialog(builder);
 					break;
-				case 0x08:
+				case MainLayout.XBriefingDialog:
 					CreateBriefingDialog(builder);
 					break;
-				case 0x09:
+				case MainLayout.XVictoryDialog:
 					CreateVictoryDialog(builder);
 					break;
-				case 0x0a:
+				case MainLayout.XAirOperationDialog:
 					CreateAirOperationDialog(builder);
 					break;
-				case 0x0b:
+				case MainLayout.XPackageDialog:
 					CreatePackageDialog(builder);
 					break;
-				case 0x0c:
+				case MainLayout.XHelpDialog:
 					CreateHelpDialog(builder);
 					break;
 			}
@@ -313,25 +313,25 @@ namespace VELRINIX
 			int id = item.ItemId;
 			switch (id)
 			{
-				case 0x01:
+				case XLoadItem:
 					_view.OnLoad();
 					return true;
-				case 0x03:
+				case XAdvanceItem:
 					_view.OnAdvance();
 					return true;
-				case 0x05:
+				case XCallerItem:
 					_view.OnCaller();
 					return true;
-				case 0x04:
+				case XVictoryItem:
 					_view.OnVictory();
 					return true;
-				case 0x02:
+				case XAirOperationItem:
 					_view.OnAirOperation();
 					return true;
-				case 0x06:
+				case XHelpItem:
 					_view.OnHelp();
 					return true;
-				case 0x07:
+				case XServerItem:
 					_view.OnServer();
 					return true;
 			}
