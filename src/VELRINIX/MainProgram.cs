@@ -31,14 +31,12 @@ namespace VELRINIX
 
 		void CreateSeaMissionDialog(AlertDialog.Builder builder)
 		{
-			SeaMissionDialog sdialog = new SeaMissionDialog(this, _view);
-			sdialog.Create(builder);
+			new SeaMissionDialog(this, _view).Create(builder);
 		}
 
 		void CreateAirMissionDialog(AlertDialog.Builder builder)
 		{
-			AirMissionDialog amission = new AirMissionDialog(this, _view);
-			amission.Create(builder);
+			new AirMissionDialog(this, _view).Create(builder);
 		}
 
 		void CreateServerDialog(AlertDialog.Builder builder)
@@ -132,8 +130,7 @@ namespace VELRINIX
 
 		void FileLoadListClicked(object sender, DialogClickEventArgs args)
 		{
-			int which = args.Which;
-			_view.LoadFile(which);
+			_view.LoadFile(args.Which);
 		}
 
 		void CreateAboutDialog(AlertDialog.Builder builder)
@@ -171,14 +168,12 @@ namespace VELRINIX
 
 		void CreateAirOperationDialog(AlertDialog.Builder builder)
 		{
-			AirOperationDialog air = new AirOperationDialog(this, _view);
-			air.Create(builder);
+			new AirOperationDialog(this, _view).Create(builder);
 		}
 
 		void CreatePackageDialog(AlertDialog.Builder builder)
 		{
-			PackageDialog package = new PackageDialog(this, _view);
-			package.Create(builder);
+			new PackageDialog(this, _view).Create(builder);
 		}
 
 		void CreateVictoryDialog(AlertDialog.Builder builder)
@@ -198,8 +193,7 @@ namespace VELRINIX
 
 		void HelpListClicked(object sender, DialogClickEventArgs args)
 		{
-			int which = args.Which;
-			_view.HelpSel(which);
+			_view.HelpSel(args.Which);
 		}
 
 		protected override void OnCreate(Bundle bundle)
@@ -301,8 +295,7 @@ namespace VELRINIX
 		public override bool OnPrepareOptionsMenu(IMenu menu)
 		{
 			base.OnPrepareOptionsMenu(menu);
-			IMenuItem item = menu.FindItem(XCallerItem);
-			item.SetTitle(_view.IsCaller() ? "> Caller" : "Caller");
+			menu.FindItem(XCallerItem).SetTitle(_view.IsCaller() ? "> Caller" : "Caller");
 			menu.FindItem(XServerItem).SetTitle(_view.IsServer() ? "> Server" : "Server");
 			return true;
 		}
@@ -310,8 +303,7 @@ namespace VELRINIX
 		public override bool OnOptionsItemSelected(IMenuItem item)
 		{
 			base.OnOptionsItemSelected(item);
-			int id = item.ItemId;
-			switch (id)
+			switch (item.ItemId)
 			{
 				case XLoadItem:
 					_view.OnLoad();
