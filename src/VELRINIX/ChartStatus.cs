@@ -72,16 +72,16 @@ namespace VELRINIX
 			}
 			Time currentTime = this._scenario.CurrentTime;
 			this._builder.AppendFormat("Day {0} Time {1:d2}:{2:d2}:{3:d2}", currentTime.Day, currentTime.Hour, currentTime.Minute, currentTime.Second);
-			Hex item = this._scenario.Area(this._hex_coor);
-			if (item.IsWater)
+			Hex hex = this._scenario.Area(this._hex_coor);
+			if (hex.IsWater)
 			{
-				SeaHex item1 = (SeaHex)item;
-				int depth = item1.Depth;
+				SeaHex sea = (SeaHex)hex;
+				int depth = sea.Depth;
 				if (depth < this._scenario.Depth.Length)
 				{
 					this._builder.AppendFormat(", {0} Depth", this._scenario.Depth[depth].Name);
 				}
-				int clutter = item1.Clutter;
+				int clutter = sea.Clutter;
 				if (clutter < this._scenario.Clutter.Length)
 				{
 					this._builder.AppendFormat(", {0} Clutter", this._scenario.Clutter[clutter].Name);
