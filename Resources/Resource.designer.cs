@@ -40,8 +40,7 @@ namespace VELRINIX
 
         public partial class Layout
         {
-            // The one layout: a plain one-line text list row. AirOperationDialog passes its id as
-            // the literal 2130903040 to ArrayAdapter<string>; src names no Resource.Layout member.
+            // The one layout: a plain one-line text list row. AirOperationDialog passes it to ArrayAdapter<string>.
             public const int list_item = 0x7f030000;
         }
     }

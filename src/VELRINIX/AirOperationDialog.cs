@@ -125,7 +125,7 @@ namespace VELRINIX
      {
        ArrayAdapter<string> adapter =
              new ArrayAdapter<string> (_activity,
-               2130903040,
+               Resource.Layout.list_item,
                _locations_str.ToArray());
 
        _locations_view.Adapter = adapter;

@@ -97,14 +97,14 @@ namespace VELRINIX
 		{
 			base.OnDraw(canvas);
 
-            float scale = (float)base.Height / (float)_status_bar.Height;
+            float scale = (float)base.Height / _status_bar.Height;
             canvas.Scale(scale, scale);
             this.DrawStatus(canvas);
 		}
 
 		public float InfoHeight()
 		{
-			return 40;
+			return StatusBarHeight;
 		}
 
 		public void Location(HexCoor hex_coor)

@@ -904,7 +904,7 @@ namespace VELRINIX
                 float xorg = xoff - XCounterWidth / 2;
                 float yorg = yoff - XCounterHeight / 2;
 
-                int form = 3;
+                int form = XBurningLand;
 
                 _draw_src.Set(0,form * XCounterHeight,
                                 XCounterWidth,(form + 1) * XCounterHeight);

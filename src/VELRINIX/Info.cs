@@ -988,7 +988,7 @@ namespace VELRINIX
 				Counter counter = _scenario.Counters(_gr.Hot) [i];
 				if (IsDrawnUnit (counter))
 				{
-					x += 260;
+					x += XWidth;
 					if (x > xcoor)
 					{
 						return i;
@@ -1008,7 +1008,7 @@ namespace VELRINIX
 				Counter counter = _scenario.Counters(_gr.Hot) [i];
 				if (IsDrawnUnit (counter))
 				{
-					y += 120;
+					y += XHeight;
 					if (y > ycoor)
 					{
 						return i;
