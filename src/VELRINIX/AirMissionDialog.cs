@@ -281,7 +281,7 @@ namespace VELRINIX {
 				SetAltitudeDefault();
 		}
         private void SetFlagsDefault(AirMission order) {
-            _perpetual.Checked = (order.HasFlag(1u));
+            _perpetual.Checked = (order.HasFlag(Mission.XPerpetual));
             _perpetual.Enabled = (false);
         }
         private void SetAltitudeDefault()
@@ -448,7 +448,7 @@ namespace VELRINIX {
         private uint Flags() {
             uint result = 0;
             if (_perpetual.Checked)
-                result |= 1u;
+                result |= Mission.XPerpetual;
             return result;
         }
 	}

@@ -326,7 +326,7 @@ namespace VELRINIX
 			{
 				DrawAltLoads (canvas, counter as SeaCounter);
 			}
-			else if (bi.IsAirUnit () && counter.HasFlag (16u))
+			else if (bi.IsAirUnit () && counter.HasFlag (Counter.XIsFlight))
 			{
 				DrawAltLoads (canvas, counter as AirCounter);
 			}
@@ -394,8 +394,8 @@ namespace VELRINIX
 			{
 				AirTasking t = _scenario.Logic.AirTaskings [i];
 				uint load = t.Load;
-				if (load == 16u)
-					load |= 8u;
+				if (load == Load.AntiRadiation)
+					load |= Load.LandAttack;
 				if (t.HasCapability (a.Notation) && a.HasLoad (load))
 				{
 					DrawShadow (canvas, t.Desc, x, y, 1, _alt_font);
@@ -566,7 +566,7 @@ namespace VELRINIX
 			Craft c = bi.Base;
 			int row = 0;
 
-			if (c.IsUndersea () && !counter.HasFlag (2u))
+			if (c.IsUndersea () && !counter.HasFlag (Counter.XOnSurface))
 			{
 				row = 3;
 			}
@@ -586,7 +586,7 @@ namespace VELRINIX
 
 		void DrawAirBackground (Canvas canvas, Counter counter, int idx, bool on_ship)
 		{
-			if (counter.HasFlag (2u))
+			if (counter.HasFlag (Counter.XOnSurface))
 			{
 				DrawHangarBackground (canvas, counter, idx, on_ship);
 			}
@@ -724,7 +724,7 @@ namespace VELRINIX
 			{
 				name = "Air";
 			}
-			else if (!counter.HasFlag (2u))
+			else if (!counter.HasFlag (Counter.XOnSurface))
 			{
 				name = "Sub";
 			}

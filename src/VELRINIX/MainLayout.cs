@@ -1383,10 +1383,10 @@ namespace VELRINIX
         {
             BaseItem org = counter.Base;
             if (InCommand(org)) {
-                counter.DelFlag(8u);
+                counter.DelFlag(Counter.XOtherControl);
             }
             else {
-                counter.AddFlag(8u);
+                counter.AddFlag(Counter.XOtherControl);
             }
         }
 
@@ -1397,7 +1397,7 @@ namespace VELRINIX
 
         private bool InCommand(Counter counter)
         {
-            return ! counter.HasFlag(8u) && ! counter.HasFlag(192u);
+            return ! counter.HasFlag(Counter.XOtherControl) && ! counter.HasFlag(Counter.XIsSunk | Counter.XTurnAround);
         }
 
 		private int IdFromOrg(BaseItem org)
@@ -1513,7 +1513,7 @@ namespace VELRINIX
 					if (unit.IsAirUnit() && ! GoodStartingOrder((AirCounter)counter, hot, warm)) {
 						return false;
 					}
-					if (unit.IsSeaUnit() && counter.HasFlag(1u) && ! GoodStartingOrder((SeaCounter)counter, hot, warm)) {
+					if (unit.IsSeaUnit() && counter.HasFlag(Counter.XFlagship) && ! GoodStartingOrder((SeaCounter)counter, hot, warm)) {
 						return false;
 					}
 				}
@@ -1581,7 +1581,7 @@ namespace VELRINIX
             while (idx < _control.Counters(_chart.Hot).Count && _info.Selected[idx]) {
                 Counter counter = _control.Counters(_chart.Hot)[idx];
                 BaseItem org = counter.Base;
-                if (counter.HasFlag(1u)
+                if (counter.HasFlag(Counter.XFlagship)
                     && _selected.Count != 0)
                 {
                     break;
@@ -2106,7 +2106,7 @@ namespace VELRINIX
             for (int ix = 0; ix < _control.Counters(_chart.Hot).Count; ix++) {
                 Counter counter = _control.Counters(_chart.Hot)[ix];
                 BaseItem org = counter.Base;
-                if (_info.Selected[ix] && InCommand(counter) && org.IsSeaUnit() && counter.HasFlag(1u)) {
+                if (_info.Selected[ix] && InCommand(counter) && org.IsSeaUnit() && counter.HasFlag(Counter.XFlagship)) {
                     MakeMacro(counter);
                     return;
                 }
@@ -2119,7 +2119,7 @@ namespace VELRINIX
                 Counter counter = _control.Counters(_chart.Hot)[ix];
                 BaseItem org = counter.Base;
                 if (_info.Selected[ix] && InCommand(counter)) {
-                    if (org.IsSeaUnit() && counter.HasFlag(1u)) {
+                    if (org.IsSeaUnit() && counter.HasFlag(Counter.XFlagship)) {
                         MakeSeaOrder(ref ix);
                         return;
                     }
