@@ -35,7 +35,7 @@ namespace VELRINIX
                    XAntiSub = 4,
                    XLandAttack = 8,
                    XAntiRadiation = 16,
-                   XHasAWACS = 1,
+                   XFlagship = 1,
                    XBased = 2,
                    XInOperation = 16,
                    XSunkFlag = 64,
@@ -319,7 +319,7 @@ namespace VELRINIX
                 if (item.IsAirUnit()) {
                     DrawRadar(canvas, (AirCounter)counter,hex);
                 }
-                else if (item.IsSeaUnit() && counter.HasFlag(XHasAWACS)) {
+                else if (item.IsSeaUnit() && counter.HasFlag(XFlagship)) {
                     DrawRadar(canvas,list,i,hex);
                 }
             }
@@ -353,7 +353,7 @@ namespace VELRINIX
                 BaseItem    item = counter.Base;
                 Craft       craft = item.Base;
 
-                if (counter.HasFlag(XHasAWACS))
+                if (counter.HasFlag(XFlagship))
                     break;
 
                 if (!item.IsSeaUnit())
