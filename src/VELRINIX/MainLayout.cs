@@ -1165,15 +1165,15 @@ namespace VELRINIX
 				ErrorMessage(message);
 				return;
 			}
-			int flung = (int)(_chart.Scale * _chart.Xoffset(hex) - _chart.LeftEdge) - _chart.Width / 2;
-			int fsung = (int)(_chart.Scale * _chart.Yoffset(hex) - _chart.TopEdge) - _chart.Height / 2;
+			int x_offset = (int)(_chart.Scale * _chart.Xoffset(hex) - _chart.LeftEdge) - _chart.Width / 2;
+			int y_offset = (int)(_chart.Scale * _chart.Yoffset(hex) - _chart.TopEdge) - _chart.Height / 2;
 			if (_info.Portrait) {
-				fsung -= _info.Height / 2;
+				y_offset -= _info.Height / 2;
 			}
 			else {
-				flung += _info.Width / 2;
+				x_offset += _info.Width / 2;
 			}
-			_hex_message.SetGravity(GravityFlags.Center, flung, fsung);
+			_hex_message.SetGravity(GravityFlags.Center, x_offset, y_offset);
 			_hex_message.SetText(message);
 			_hex_message.Show();
 		}
