@@ -173,8 +173,8 @@ namespace VELRINIX {
             _takeoff_group = new RadioGroup(_activity);
             _takeoff_group.Orientation = (Orientation.Horizontal);
             int takeoff_code = 0;
-            int m_delta = _view.Control.Logic.TurnDelta;
-            for (int hours = 0; hours <= (24 - m_delta); hours += m_delta)
+            int turn_delta = _view.Control.Logic.TurnDelta;
+            for (int hours = 0; hours <= (24 - turn_delta); hours += turn_delta)
             {
                 RadioButton takeoff_button = new RadioButton(_activity);
                 takeoff_button.Id = (takeoff_code++);

@@ -125,11 +125,11 @@ namespace VELRINIX {
       BaseItem basePiece = counter.Base;
       Aircraft aircraft = (Aircraft) basePiece.Base;
       int existing = counter.Number;
-      int maxNumber = 24 / _view.Control.Logic.TurnDelta;
+      int turnsPerDay = 24 / _view.Control.Logic.TurnDelta;
 
-      int age = (_view.Control.CurrentTurn - 1) % maxNumber;
+      int today = (_view.Control.CurrentTurn - 1) % turnsPerDay;
 
-      int available = counter.Allocated(_view.Takeoff() + age);
+      int available = counter.Allocated(_view.Takeoff() + today);
       int committed = _view.Control.InAirOperation(counter, _view.Takeoff());
 
       _builder.Clear();
