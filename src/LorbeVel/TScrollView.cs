@@ -238,7 +238,7 @@ namespace LorbeVel
 			_left_edge = _top_edge = 0;
 			_last_x = _last_y = _orig_x = _orig_y = _speed_x = _speed_y = _accel = _old_dist = 0;
 			_min_scale = 0.1f;
-			_max_scale = XMoveDistance;
+			_max_scale = 10;
 			_width = _height = _max_x = _max_y = _mid_x = _mid_y = _real_left = _real_top = 0;
 			_last_tap = _last_move = _last_check = 0;
 			_is_move = _is_double = _was_moving  = _is_down = _is_long = _is_two = false;
