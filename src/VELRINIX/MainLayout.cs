@@ -972,10 +972,9 @@ namespace VELRINIX
 			_error_message.SetGravity(GravityFlags.Center, 0, 0);
 			_hex_message = Toast.MakeText(_context, "", ToastLength.Short);
 
-            int MatchParent = -1;
-			AddView(_chart, new LayoutParams(MatchParent, MatchParent));
-			AddView(_info, new LayoutParams(MatchParent, MatchParent));
-			AddView(_status, new LayoutParams(MatchParent, MatchParent));
+			AddView(_chart, new LayoutParams(LayoutParams.MatchParent, LayoutParams.MatchParent));
+			AddView(_info, new LayoutParams(LayoutParams.MatchParent, LayoutParams.MatchParent));
+			AddView(_status, new LayoutParams(LayoutParams.MatchParent, LayoutParams.MatchParent));
 
 			SetPictures();
             SetCharts();
