@@ -13,10 +13,10 @@ namespace VELRINIX
 {
 	public class Info : TScrollView
 	{
-		public Info (Scenario scenario, ForcesView gr, Context context) : base (context, 30)
+		public Info (Scenario scenario, ForcesView chart, Context context) : base (context, 30)
 		{
 			_scenario = scenario;
-			_gr = gr;
+			_chart = chart;
 			Initialize ();
 		}
 
@@ -46,7 +46,7 @@ namespace VELRINIX
 
 		Scenario _scenario;
 		HexCoor _thex = new HexCoor (-1, -1);
-		ForcesView _gr;
+		ForcesView _chart;
 		int _xoff;
 		int _yoff;
 		Paint _name_font;
@@ -189,9 +189,9 @@ namespace VELRINIX
 			_yoff = 0;
 			_xoff = 0;
 
-			for (int i = 0; i < _scenario.Counters(_gr.Hot).Count; i++)
+			for (int i = 0; i < _scenario.Counters(_chart.Hot).Count; i++)
 			{
-				Counter counter = _scenario.Counters(_gr.Hot) [i];
+				Counter counter = _scenario.Counters(_chart.Hot) [i];
 				BaseItem bi = counter.Base;
 
 				if (IsDrawnUnit (counter))
@@ -521,7 +521,7 @@ namespace VELRINIX
 				else
 				{
 					// Enemy
-					if (_scenario.HasGroups (_gr.Hot))
+					if (_scenario.HasGroups (_chart.Hot))
 					{
 						DrawShadow (canvas, MsgFlagship, x, y, 1, _mission_font);
 					}
@@ -875,13 +875,13 @@ namespace VELRINIX
 		{
 			if (_portrait)
 			{
-				SetWidth (TotalWidth (_gr.Hot));
+				SetWidth (TotalWidth (_chart.Hot));
 				SetHeight (_h_blankbox.Height);
 			}
 			else
 			{
 				SetWidth (_v_blankbox.Width);
-				SetHeight (TotalHeight (_gr.Hot));
+				SetHeight (TotalHeight (_chart.Hot));
 			}
 			_xoff = _yoff = 0;
 		}
@@ -890,9 +890,9 @@ namespace VELRINIX
 		{
 			int units = 0;
 
-			for (int i = 0; i < _scenario.Counters(_gr.Hot).Count; i++)
+			for (int i = 0; i < _scenario.Counters(_chart.Hot).Count; i++)
 			{
-				Counter counter = _scenario.Counters(_gr.Hot) [i];
+				Counter counter = _scenario.Counters(_chart.Hot) [i];
 				BaseItem bi = counter.Base;
 
 				if (IsDrawnUnit (counter))
@@ -946,9 +946,9 @@ namespace VELRINIX
 		bool SelectAllShips ()
 		{
 			bool selected = false;
-			for (int i = 0; i < _scenario.Counters(_gr.Hot).Count; i++)
+			for (int i = 0; i < _scenario.Counters(_chart.Hot).Count; i++)
 			{
-				Counter counter = _scenario.Counters(_gr.Hot) [i];
+				Counter counter = _scenario.Counters(_chart.Hot) [i];
 				BaseItem bi = counter.Base;
 				SideValue side = _scenario.SideOf (counter);
 
@@ -964,9 +964,9 @@ namespace VELRINIX
 
 		void SelectFriendlyAir ()
 		{
-			for (int i = 0; i < _scenario.Counters(_gr.Hot).Count; i++)
+			for (int i = 0; i < _scenario.Counters(_chart.Hot).Count; i++)
 			{
-				Counter counter = _scenario.Counters(_gr.Hot) [i];
+				Counter counter = _scenario.Counters(_chart.Hot) [i];
 				BaseItem bi = counter.Base;
 				SideValue side = _scenario.SideOf (counter);
 
@@ -983,9 +983,9 @@ namespace VELRINIX
 		{
 			int x = 0;
 
-			for (int i = 0; i < _scenario.Counters(_gr.Hot).Count; i++)
+			for (int i = 0; i < _scenario.Counters(_chart.Hot).Count; i++)
 			{
-				Counter counter = _scenario.Counters(_gr.Hot) [i];
+				Counter counter = _scenario.Counters(_chart.Hot) [i];
 				if (IsDrawnUnit (counter))
 				{
 					x += XWidth;
@@ -1003,9 +1003,9 @@ namespace VELRINIX
 		{
 			int y = 0;
 
-			for (int i = 0; i < _scenario.Counters(_gr.Hot).Count; i++)
+			for (int i = 0; i < _scenario.Counters(_chart.Hot).Count; i++)
 			{
-				Counter counter = _scenario.Counters(_gr.Hot) [i];
+				Counter counter = _scenario.Counters(_chart.Hot) [i];
 				if (IsDrawnUnit (counter))
 				{
 					y += XHeight;
@@ -1042,7 +1042,7 @@ namespace VELRINIX
 
 		void SelectGroup (int idx)
 		{
-			Counter counter = _scenario.Counters(_gr.Hot) [idx];
+			Counter counter = _scenario.Counters(_chart.Hot) [idx];
 			BaseItem bi = counter.Base;
 
 			if (counter.HasFlag (CounterValue.Sunk))
@@ -1067,10 +1067,10 @@ namespace VELRINIX
 				if (counter.HasFlag (CounterValue.Flagship))
 				{
 					bool value = _selected [idx];
-					while ((++idx) < _scenario.Counters(_gr.Hot).Count)
+					while ((++idx) < _scenario.Counters(_chart.Hot).Count)
 					{
 						// Next flagship?
-						Counter c_next = _scenario.Counters(_gr.Hot) [idx];
+						Counter c_next = _scenario.Counters(_chart.Hot) [idx];
 						BaseItem b_next = c_next.Base;
 						if (b_next.IsSeaUnit () && c_next.HasFlag (CounterValue.Flagship))
 							break;
@@ -1095,9 +1095,9 @@ namespace VELRINIX
 
 		void UnselectAllSea ()
 		{
-			for (int i = 0; i < _scenario.Counters(_gr.Hot).Count; i++)
+			for (int i = 0; i < _scenario.Counters(_chart.Hot).Count; i++)
 			{
-				Counter counter = _scenario.Counters(_gr.Hot) [i];
+				Counter counter = _scenario.Counters(_chart.Hot) [i];
 				BaseItem bi = counter.Base;
 
 				if (bi.IsSeaUnit ())
@@ -1109,9 +1109,9 @@ namespace VELRINIX
 
 		void UnselectAllAir ()
 		{
-			for (int i = 0; i < _scenario.Counters(_gr.Hot).Count; i++)
+			for (int i = 0; i < _scenario.Counters(_chart.Hot).Count; i++)
 			{
-				Counter counter = _scenario.Counters(_gr.Hot) [i];
+				Counter counter = _scenario.Counters(_chart.Hot) [i];
 				BaseItem bi = counter.Base;
 
 				if (bi.IsAirUnit ())
@@ -1123,13 +1123,13 @@ namespace VELRINIX
 
 		void SetSelected ()
 		{
-			_gr.Selected = null;
+			_chart.Selected = null;
 
-			for (int i = 0; i < _scenario.Counters(_gr.Hot).Count; i++)
+			for (int i = 0; i < _scenario.Counters(_chart.Hot).Count; i++)
 			{
 				if (_selected [i])
 				{
-					_gr.Selected = _scenario.Counters(_gr.Hot) [i];
+					_chart.Selected = _scenario.Counters(_chart.Hot) [i];
 					break;
 				}
 			}
