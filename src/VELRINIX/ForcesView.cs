@@ -1820,16 +1820,16 @@ namespace VELRINIX
 
                 Package       package = air_operation.Packages[0];
 
-                AirCounter    temp = package.Flight;
+                AirCounter    counter = package.Flight;
 
                 //
                 // Uncommitted list
                 //
-                if (temp == null)
-                    temp = _scenario.FindParent(air_operation,package);
+                if (counter == null)
+                    counter = _scenario.FindParent(air_operation,package);
 
-                if (temp != null) {
-                    DrawCircleAirRadar(canvas,temp,xto,yto);
+                if (counter != null) {
+                    DrawCircleAirRadar(canvas,counter,xto,yto);
                     return;
                 }
             }
