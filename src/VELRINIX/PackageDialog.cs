@@ -270,10 +270,10 @@ namespace VELRINIX {
 	int operation = _operations[i];
 	RadioGroup group = _buttons[i];
 	
-	int id_v = group.CheckedRadioButtonId;
+	int checked_id = group.CheckedRadioButtonId;
 	// The id 0 stands for a flight size of zero
-	if(id_v != 0) {
-	  Package package = new Package(operation, FlightSize(id_v), basePiece.Index, null);
+	if(checked_id != 0) {
+	  Package package = new Package(operation, FlightSize(checked_id), basePiece.Index, null);
 	  packages.Add(package);
 	}
       }
