@@ -44,10 +44,10 @@ namespace VELRINIX
         //
         // Air operation codes
         //
-        const int XOperCover = 0,
-                  XOperEW = 1,
-                  XOperAC = 6,
-                  XOperRaid = 7;
+        const int XOperStrike = 0,
+                  XOperDCA = 1,
+                  XOperAEW = 6,
+                  XOperSEAD = 7;
 
         const string
             MsgNoRadar = "No Radar";
@@ -1797,10 +1797,10 @@ namespace VELRINIX
             //
             // Target hex showing radius of action
             //
-            bool radius = air_operation.Operation != XOperCover &&
-                           air_operation.Operation != XOperRaid;
+            bool radius = air_operation.Operation != XOperStrike &&
+                           air_operation.Operation != XOperSEAD;
 
-            if (air_operation.Operation == XOperEW) {
+            if (air_operation.Operation == XOperDCA) {
                 canvas.Save();
 
                 canvas.Translate(xto,yto);
@@ -1816,7 +1816,7 @@ namespace VELRINIX
 
                 canvas.Restore();
             }
-            else if (air_operation.Operation == XOperAC) {
+            else if (air_operation.Operation == XOperAEW) {
 
                 Package       package = air_operation.Packages[0];
 
