@@ -663,10 +663,10 @@ namespace VELRINIX
 
 			if (p != -1)
 			{
-				int row = p % XPictureCol;
-				int col = p / XPictureCol;
+				int col = p % XPictureCol;
+				int row = p / XPictureCol;
 				_draw_dest.Set (_xoff, _yoff - 4, _xoff + XPictureWidth, _yoff - 4 + XPictureHeight);
-				_draw_src.Set (row * XPictureWidth, col * XPictureHeight, (row + 1) * XPictureWidth, (col + 1) * XPictureHeight);
+				_draw_src.Set (col * XPictureWidth, row * XPictureHeight, (col + 1) * XPictureWidth, (row + 1) * XPictureHeight);
 
 				Bitmap bitmap = null;
 				switch (c.Type)
