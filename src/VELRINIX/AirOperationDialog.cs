@@ -278,10 +278,10 @@ namespace VELRINIX
        } catch {
          return;
        }
-       int activity = _operation_group.CheckedRadioButtonId;
+       int operation = _operation_group.CheckedRadioButtonId;
        int takeoff = _takeoff_group.CheckedRadioButtonId *
                       _view.Control.Logic.TurnDelta;
-       _view.SetAirOperation(hex, activity, takeoff);
+       _view.SetAirOperation(hex, operation, takeoff);
      }
    }
 }
