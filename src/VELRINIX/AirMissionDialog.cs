@@ -173,8 +173,8 @@ namespace VELRINIX {
             _takeoff_group = new RadioGroup(_activity);
             _takeoff_group.Orientation = (Orientation.Horizontal);
             int takeoff_code = 0;
-            int m_delta = _view.Control.Logic.TurnDelta;
-            for (int hours = 0; hours <= (24 - m_delta); hours += m_delta)
+            int turn_delta = _view.Control.Logic.TurnDelta;
+            for (int hours = 0; hours <= (24 - turn_delta); hours += turn_delta)
             {
                 RadioButton takeoff_button = new RadioButton(_activity);
                 takeoff_button.Id = (takeoff_code++);
@@ -281,7 +281,7 @@ namespace VELRINIX {
 				SetAltitudeDefault();
 		}
         private void SetFlagsDefault(AirMission order) {
-            _perpetual.Checked = (order.HasFlag(1u));
+            _perpetual.Checked = (order.HasFlag(Mission.XPerpetual));
             _perpetual.Enabled = (false);
         }
         private void SetAltitudeDefault()
@@ -448,7 +448,7 @@ namespace VELRINIX {
         private uint Flags() {
             uint result = 0;
             if (_perpetual.Checked)
-                result |= 1u;
+                result |= Mission.XPerpetual;
             return result;
         }
 	}

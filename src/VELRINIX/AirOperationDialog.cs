@@ -125,7 +125,7 @@ namespace VELRINIX
      {
        ArrayAdapter<string> adapter =
              new ArrayAdapter<string> (_activity,
-               2130903040,
+               Resource.Layout.list_item,
                _locations_str.ToArray());
 
        _locations_view.Adapter = adapter;
@@ -278,10 +278,10 @@ namespace VELRINIX
        } catch {
          return;
        }
-       int activity = _operation_group.CheckedRadioButtonId;
+       int operation = _operation_group.CheckedRadioButtonId;
        int takeoff = _takeoff_group.CheckedRadioButtonId *
                       _view.Control.Logic.TurnDelta;
-       _view.SetAirOperation(hex, activity, takeoff);
+       _view.SetAirOperation(hex, operation, takeoff);
      }
    }
 }

@@ -35,7 +35,7 @@ namespace VELRINIX
                    XAntiSub = 4,
                    XLandAttack = 8,
                    XAntiRadiation = 16,
-                   XHasAWACS = 1,
+                   XFlagship = 1,
                    XBased = 2,
                    XInOperation = 16,
                    XSunkFlag = 64,
@@ -44,10 +44,10 @@ namespace VELRINIX
         //
         // Air operation codes
         //
-        const int XOperCover = 0,
-                  XOperEW = 1,
-                  XOperAC = 6,
-                  XOperRaid = 7;
+        const int XOperStrike = 0,
+                  XOperDCA = 1,
+                  XOperAEW = 6,
+                  XOperSEAD = 7;
 
         const string
             MsgNoRadar = "No Radar";
@@ -319,7 +319,7 @@ namespace VELRINIX
                 if (item.IsAirUnit()) {
                     DrawRadar(canvas, (AirCounter)counter,hex);
                 }
-                else if (item.IsSeaUnit() && counter.HasFlag(XHasAWACS)) {
+                else if (item.IsSeaUnit() && counter.HasFlag(XFlagship)) {
                     DrawRadar(canvas,list,i,hex);
                 }
             }
@@ -353,7 +353,7 @@ namespace VELRINIX
                 BaseItem    item = counter.Base;
                 Craft       craft = item.Base;
 
-                if (counter.HasFlag(XHasAWACS))
+                if (counter.HasFlag(XFlagship))
                     break;
 
                 if (!item.IsSeaUnit())
@@ -904,7 +904,7 @@ namespace VELRINIX
                 float xorg = xoff - XCounterWidth / 2;
                 float yorg = yoff - XCounterHeight / 2;
 
-                int form = 3;
+                int form = XBurningLand;
 
                 _draw_src.Set(0,form * XCounterHeight,
                                 XCounterWidth,(form + 1) * XCounterHeight);
@@ -1797,10 +1797,10 @@ namespace VELRINIX
             //
             // Target hex showing radius of action
             //
-            bool radius = air_operation.Operation != XOperCover &&
-                           air_operation.Operation != XOperRaid;
+            bool radius = air_operation.Operation != XOperStrike &&
+                           air_operation.Operation != XOperSEAD;
 
-            if (air_operation.Operation == XOperEW) {
+            if (air_operation.Operation == XOperDCA) {
                 canvas.Save();
 
                 canvas.Translate(xto,yto);
@@ -1816,20 +1816,20 @@ namespace VELRINIX
 
                 canvas.Restore();
             }
-            else if (air_operation.Operation == XOperAC) {
+            else if (air_operation.Operation == XOperAEW) {
 
                 Package       package = air_operation.Packages[0];
 
-                AirCounter    temp = package.Flight;
+                AirCounter    counter = package.Flight;
 
                 //
                 // Uncommitted list
                 //
-                if (temp == null)
-                    temp = _scenario.FindParent(air_operation,package);
+                if (counter == null)
+                    counter = _scenario.FindParent(air_operation,package);
 
-                if (temp != null) {
-                    DrawCircleAirRadar(canvas,temp,xto,yto);
+                if (counter != null) {
+                    DrawCircleAirRadar(canvas,counter,xto,yto);
                     return;
                 }
             }

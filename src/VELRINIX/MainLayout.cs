@@ -972,10 +972,9 @@ namespace VELRINIX
 			_error_message.SetGravity(GravityFlags.Center, 0, 0);
 			_hex_message = Toast.MakeText(_context, "", ToastLength.Short);
 
-            int MatchParent = -1;
-			AddView(_chart, new LayoutParams(MatchParent, MatchParent));
-			AddView(_info, new LayoutParams(MatchParent, MatchParent));
-			AddView(_status, new LayoutParams(MatchParent, MatchParent));
+			AddView(_chart, new LayoutParams(LayoutParams.MatchParent, LayoutParams.MatchParent));
+			AddView(_info, new LayoutParams(LayoutParams.MatchParent, LayoutParams.MatchParent));
+			AddView(_status, new LayoutParams(LayoutParams.MatchParent, LayoutParams.MatchParent));
 
 			SetPictures();
             SetCharts();
@@ -1165,15 +1164,15 @@ namespace VELRINIX
 				ErrorMessage(message);
 				return;
 			}
-			int flung = (int)(_chart.Scale * _chart.Xoffset(hex) - _chart.LeftEdge) - _chart.Width / 2;
-			int fsung = (int)(_chart.Scale * _chart.Yoffset(hex) - _chart.TopEdge) - _chart.Height / 2;
+			int x_offset = (int)(_chart.Scale * _chart.Xoffset(hex) - _chart.LeftEdge) - _chart.Width / 2;
+			int y_offset = (int)(_chart.Scale * _chart.Yoffset(hex) - _chart.TopEdge) - _chart.Height / 2;
 			if (_info.Portrait) {
-				fsung -= _info.Height / 2;
+				y_offset -= _info.Height / 2;
 			}
 			else {
-				flung += _info.Width / 2;
+				x_offset += _info.Width / 2;
 			}
-			_hex_message.SetGravity(GravityFlags.Center, flung, fsung);
+			_hex_message.SetGravity(GravityFlags.Center, x_offset, y_offset);
 			_hex_message.SetText(message);
 			_hex_message.Show();
 		}
@@ -1383,10 +1382,10 @@ namespace VELRINIX
         {
             BaseItem org = counter.Base;
             if (InCommand(org)) {
-                counter.DelFlag(8u);
+                counter.DelFlag(Counter.XOtherControl);
             }
             else {
-                counter.AddFlag(8u);
+                counter.AddFlag(Counter.XOtherControl);
             }
         }
 
@@ -1397,7 +1396,7 @@ namespace VELRINIX
 
         private bool InCommand(Counter counter)
         {
-            return ! counter.HasFlag(8u) && ! counter.HasFlag(192u);
+            return ! counter.HasFlag(Counter.XOtherControl) && ! counter.HasFlag(Counter.XIsSunk | Counter.XTurnAround);
         }
 
 		private int IdFromOrg(BaseItem org)
@@ -1513,7 +1512,7 @@ namespace VELRINIX
 					if (unit.IsAirUnit() && ! GoodStartingOrder((AirCounter)counter, hot, warm)) {
 						return false;
 					}
-					if (unit.IsSeaUnit() && counter.HasFlag(1u) && ! GoodStartingOrder((SeaCounter)counter, hot, warm)) {
+					if (unit.IsSeaUnit() && counter.HasFlag(Counter.XFlagship) && ! GoodStartingOrder((SeaCounter)counter, hot, warm)) {
 						return false;
 					}
 				}
@@ -1581,7 +1580,7 @@ namespace VELRINIX
             while (idx < _control.Counters(_chart.Hot).Count && _info.Selected[idx]) {
                 Counter counter = _control.Counters(_chart.Hot)[idx];
                 BaseItem org = counter.Base;
-                if (counter.HasFlag(1u)
+                if (counter.HasFlag(Counter.XFlagship)
                     && _selected.Count != 0)
                 {
                     break;
@@ -2106,7 +2105,7 @@ namespace VELRINIX
             for (int ix = 0; ix < _control.Counters(_chart.Hot).Count; ix++) {
                 Counter counter = _control.Counters(_chart.Hot)[ix];
                 BaseItem org = counter.Base;
-                if (_info.Selected[ix] && InCommand(counter) && org.IsSeaUnit() && counter.HasFlag(1u)) {
+                if (_info.Selected[ix] && InCommand(counter) && org.IsSeaUnit() && counter.HasFlag(Counter.XFlagship)) {
                     MakeMacro(counter);
                     return;
                 }
@@ -2119,7 +2118,7 @@ namespace VELRINIX
                 Counter counter = _control.Counters(_chart.Hot)[ix];
                 BaseItem org = counter.Base;
                 if (_info.Selected[ix] && InCommand(counter)) {
-                    if (org.IsSeaUnit() && counter.HasFlag(1u)) {
+                    if (org.IsSeaUnit() && counter.HasFlag(Counter.XFlagship)) {
                         MakeSeaOrder(ref ix);
                         return;
                     }

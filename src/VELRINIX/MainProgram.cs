@@ -31,14 +31,12 @@ namespace VELRINIX
 
 		void CreateSeaMissionDialog(AlertDialog.Builder builder)
 		{
-			SeaMissionDialog sdialog = new SeaMissionDialog(this, _view);
-			sdialog.Create(builder);
+			new SeaMissionDialog(this, _view).Create(builder);
 		}
 
 		void CreateAirMissionDialog(AlertDialog.Builder builder)
 		{
-			AirMissionDialog amission = new AirMissionDialog(this, _view);
-			amission.Create(builder);
+			new AirMissionDialog(this, _view).Create(builder);
 		}
 
 		void CreateServerDialog(AlertDialog.Builder builder)
@@ -132,8 +130,7 @@ namespace VELRINIX
 
 		void FileLoadListClicked(object sender, DialogClickEventArgs args)
 		{
-			int which = args.Which;
-			_view.LoadFile(which);
+			_view.LoadFile(args.Which);
 		}
 
 		void CreateAboutDialog(AlertDialog.Builder builder)
@@ -171,14 +168,12 @@ namespace VELRINIX
 
 		void CreateAirOperationDialog(AlertDialog.Builder builder)
 		{
-			AirOperationDialog air = new AirOperationDialog(this, _view);
-			air.Create(builder);
+			new AirOperationDialog(this, _view).Create(builder);
 		}
 
 		void CreatePackageDialog(AlertDialog.Builder builder)
 		{
-			PackageDialog package = new PackageDialog(this, _view);
-			package.Create(builder);
+			new PackageDialog(this, _view).Create(builder);
 		}
 
 		void CreateVictoryDialog(AlertDialog.Builder builder)
@@ -198,8 +193,7 @@ namespace VELRINIX
 
 		void HelpListClicked(object sender, DialogClickEventArgs args)
 		{
-			int which = args.Which;
-			_view.HelpSel(which);
+			_view.HelpSel(args.Which);
 		}
 
 		protected override void OnCreate(Bundle bundle)
@@ -236,49 +230,49 @@ namespace VELRINIX
 			AlertDialog.Builder builder = new AlertDialog.Builder(this);
 			switch (idx)
 			{
-				case 0x00:
+				case MainLayout.XServerDialog:
 					CreateServerDialog(builder);
 					break;
-				case 0x01:
+				case MainLayout.XModeDialog:
 					CreateModeDialog(builder);
 					break;
-				case 0x02:
+				case MainLayout.XPlayerDialog:
 					CreatePlayerDialog(builder);
 					break;
-				case 0x03:
+				case MainLayout.XSideDialog:
 					CreateSideDialog(builder);
 					break;
-				case 0x04:
+				case MainLayout.XFileLoadDialog:
 					CreateFileLoadDialog(builder);
 					break;
-				case 0x05:
+				case MainLayout.XAboutDialog:
 					CreateAboutDialog(builder);
 					break;
-				case 0x0e:
+				case MainLayout.XQuickDialog:
 					CreateQuickDialog(builder);
 					break;
-				case 0x0d:
+				case MainLayout.XStartedDialog:
 					CreateStartedDialog(builder);
 					break;
-				case 0x06:
+				case MainLayout.XSeaMissionDialog:
 					CreateSeaMissionDialog(builder);
 					break;
-				case 0x07:
+				case MainLayout.XAirMissionDialog:
 					CreateAirMissionDialog(builder);
 					break;
-				case 0x08:
+				case MainLayout.XBriefingDialog:
 					CreateBriefingDialog(builder);
 					break;
-				case 0x09:
+				case MainLayout.XVictoryDialog:
 					CreateVictoryDialog(builder);
 					break;
-				case 0x0a:
+				case MainLayout.XAirOperationDialog:
 					CreateAirOperationDialog(builder);
 					break;
-				case 0x0b:
+				case MainLayout.XPackageDialog:
 					CreatePackageDialog(builder);
 					break;
-				case 0x0c:
+				case MainLayout.XHelpDialog:
 					CreateHelpDialog(builder);
 					break;
 			}
@@ -301,8 +295,7 @@ namespace VELRINIX
 		public override bool OnPrepareOptionsMenu(IMenu menu)
 		{
 			base.OnPrepareOptionsMenu(menu);
-			IMenuItem item = menu.FindItem(XCallerItem);
-			item.SetTitle(_view.IsCaller() ? "> Caller" : "Caller");
+			menu.FindItem(XCallerItem).SetTitle(_view.IsCaller() ? "> Caller" : "Caller");
 			menu.FindItem(XServerItem).SetTitle(_view.IsServer() ? "> Server" : "Server");
 			return true;
 		}
@@ -310,28 +303,27 @@ namespace VELRINIX
 		public override bool OnOptionsItemSelected(IMenuItem item)
 		{
 			base.OnOptionsItemSelected(item);
-			int id = item.ItemId;
-			switch (id)
+			switch (item.ItemId)
 			{
-				case 0x01:
+				case XLoadItem:
 					_view.OnLoad();
 					return true;
-				case 0x03:
+				case XAdvanceItem:
 					_view.OnAdvance();
 					return true;
-				case 0x05:
+				case XCallerItem:
 					_view.OnCaller();
 					return true;
-				case 0x04:
+				case XVictoryItem:
 					_view.OnVictory();
 					return true;
-				case 0x02:
+				case XAirOperationItem:
 					_view.OnAirOperation();
 					return true;
-				case 0x06:
+				case XHelpItem:
 					_view.OnHelp();
 					return true;
-				case 0x07:
+				case XServerItem:
 					_view.OnServer();
 					return true;
 			}

@@ -125,11 +125,11 @@ namespace VELRINIX {
       BaseItem basePiece = counter.Base;
       Aircraft aircraft = (Aircraft) basePiece.Base;
       int existing = counter.Number;
-      int maxNumber = 24 / _view.Control.Logic.TurnDelta;
+      int turnsPerDay = 24 / _view.Control.Logic.TurnDelta;
 
-      int age = (_view.Control.CurrentTurn - 1) % maxNumber;
+      int today = (_view.Control.CurrentTurn - 1) % turnsPerDay;
 
-      int available = counter.Allocated(_view.Takeoff() + age);
+      int available = counter.Allocated(_view.Takeoff() + today);
       int committed = _view.Control.InAirOperation(counter, _view.Takeoff());
 
       _builder.Clear();
@@ -270,10 +270,10 @@ namespace VELRINIX {
 	int operation = _operations[i];
 	RadioGroup group = _buttons[i];
 	
-	int id_v = group.CheckedRadioButtonId;
+	int checked_id = group.CheckedRadioButtonId;
 	// The id 0 stands for a flight size of zero
-	if(id_v != 0) {
-	  Package package = new Package(operation, FlightSize(id_v), basePiece.Index, null);
+	if(checked_id != 0) {
+	  Package package = new Package(operation, FlightSize(checked_id), basePiece.Index, null);
 	  packages.Add(package);
 	}
       }
